@@ -3,13 +3,13 @@ namespace BrameMex.AppKit.Feedback;
 /// <summary>What went wrong, with what the server (or this computer's own checks) said to tell the person.</summary>
 public sealed class FeedbackException : Exception
 {
-    public FeedbackException(string code, string message, bool local = false,
-        int? httpStatus = null, TimeSpan? retryAfter = null, DateTimeOffset? serverTime = null,
-        Exception? inner = null) : base(message, inner)
+    public FeedbackException(string code, string message, bool appMatters = false,
+        int? statusCode = null, TimeSpan? retryAfter = null, DateTimeOffset? serverTime = null,
+        Exception? cause = null) : base(message, cause)
     {
         Code = code;
-        Local = local;
-        HttpStatus = httpStatus;
+        Local = appMatters;
+        HttpStatus = statusCode;
         RetryAfter = retryAfter;
         ServerTime = serverTime;
     }

@@ -125,8 +125,8 @@ public sealed class FeedbackAttachment
     /// </summary>
     public static FeedbackAttachment FromBytes(string name, byte[] bytes)
     {
-        // Passing true marks the error as transient, so SendOrSave would keep such a report in the
-        // outbox.
+        // Passing true marks the error as this computer's own (Local); "bad_request" is not transient,
+        // so SendOrSave does not keep such a report in the outbox.
         var type = Sniff(bytes) ?? throw new FeedbackException("bad_request",
             $"\"{name}\" is not a PNG or JPEG picture or a plain text file.", true);
         return new FeedbackAttachment
