@@ -126,7 +126,7 @@ public static class DotNetReleases
 
     // Downloads the index again when the cached copy is missing or older than RefreshEvery. Returns
     // whether a new copy was written.
-    public static async Task<bool> RefreshIfStale (CancellationToken ct)
+    public static async Task<bool> RefreshIfStale (CancellationToken ct = default)
         {
         if ( !Stale () )
             return false ;

@@ -9,6 +9,17 @@ namespace BrameMex.AppKit.Setup
         Optional,
         Updates,
         Information,
+
+        // The names the program's setup check and its window use: each one lands in a group
+        // the window lists.
+        Required = Needed,
+        Files = Needed,
+        Maintenance = Updates,
+        System = Updates,
+        Voice = Optional,
+        Info = Information,
+        Output = Information,
+        Other = Information,
     }
 
     /// <summary>
@@ -22,5 +33,16 @@ namespace BrameMex.AppKit.Setup
         OutOfDate,
         Info,
         Checking,
+
+        // The names the program uses. Ok must stay apart from Problem and Missing, and Unknown
+        // apart from Partial, for the view model's switches.
+        Pass = Ready,
+        Ok = Ready,
+        Required = Needed,
+        Missing = Needed,
+        Partial = Needed,
+        Outdated = OutOfDate,
+        Problem = OutOfDate,
+        Unknown = WorksWithout,
     }
 }
