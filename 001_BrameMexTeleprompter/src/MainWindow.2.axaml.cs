@@ -19,7 +19,6 @@ using BrameMex.Teleprompter.Infrastructure;
 using BrameMex.Teleprompter.Services;
 using BrameMex.Teleprompter.ViewModels;
 using BrameMex.Teleprompter.Views;
-using BrameMex.Teleprompter.Views.Dialogs;
 
 namespace BrameMex.Teleprompter;
 

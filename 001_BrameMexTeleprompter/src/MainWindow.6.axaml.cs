@@ -77,7 +77,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Open a menu by name, draw its drop-down into a PNG file and close the menu again.</summary>
-    private async Task<object> SnapshotMenu(string name, string file)
+    internal async Task<object> SnapshotMenu(string name, string file)
     {
         var menu = FindMenu(name);
         menu.IsSubMenuOpen = true;

@@ -132,7 +132,7 @@ public static class SnapshotMode
 				(new BrameMex.AppKit.Avalonia.WhatsNewWindow(
 					BrameMex.Teleprompter.Engine.TeleprompterInfo.Version,
 					BrameMex.AppKit.Updates.WhatsNew.Load(BrameMex.AppKit.Updates.WhatsNew.PathHere)), "whatsnew"),
-				(new BrameMex.Teleprompter.Views.SetupCheckWindow(main.Vm, fromMenu: true), "setup"),
+				(new BrameMex.Teleprompter.Views.SetupCheckWindow(main.Vm, firstRun: false), "setup"),
 				(main.Feedback.CreateForSnapshot("feedback"), "feedback"),
 				(main.Feedback.CreateForSnapshot("privacy"), "feedback-privacy")})
 			{

@@ -1,4 +1,9 @@
 using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform;
 using BrameMex.Teleprompter.Engine;
 using BrameMex.Teleprompter.Services;
 
@@ -53,7 +58,7 @@ public sealed class AboutWindow : Window
 
         // Licence and notices share one read-only box, parted by a row of 72 equals signs, in the
         // grid's stretching middle row.
-        var copy = DialogLook.Frame(DialogLook.ReadOnlyText(Resource(asm, "LICENSE.txt") + "\n\n" + new string('=', 72) + "\n\n" + Resource(asm, "THIRD-PARTY-NOTICES.txt"), grow: true));
+        var copy = DialogLook.Frame(DialogLook.ReadOnlyText(Resource(asm, "LICENSE.txt") + "\n\n" + new string('=', 72) + "\n\n" + Resource(asm, "THIRD-PARTY-NOTICES.txt"), mono: true));
         Grid.SetRow(copy, 1);
 
         var close = DialogLook.Close(this, "Close");

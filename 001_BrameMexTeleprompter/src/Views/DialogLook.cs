@@ -142,6 +142,14 @@ internal static class DialogLook
         return b;
     }
 
+    /// a text box in the dialogs' look, with room below it
+    public static TextBox Text(TextBox box)
+    {
+        box.FontFamily = Font("UiFont");
+        box.Margin = new Thickness(0, 0, 0, 10);
+        return box;
+    }
+
     /// a button of one notch less: the themed small button
     public static Button SmallButton(string text) =>
         new() { Content = text, Classes = { "SmallButton" } };

@@ -1,3 +1,6 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
 using BrameMex.Teleprompter.Engine;
 using BrameMex.Teleprompter.Services;
 

@@ -40,7 +40,7 @@ public sealed class VoiceCommandsWindow : Window
         reset.Margin = new Avalonia.Thickness(0, 0, 8, 0);
         // Reset replaces the working copy and both boxes but saves nothing until OK is pressed.
         reset.Click += (_, _) => { rules.Clear(); rules.AddRange(VoiceCommands.Defaults()); wake.Text = "prompter"; scratch.Text = "scratch that"; Fill(); };
-        var ok = DialogLook.DialogButton("OK", primary: true, width: 100); ok.IsDefault = true;
+        var ok = DialogLook.DialogButton("OK", accent: true, width: 100); ok.IsDefault = true;
         ok.Margin = new Avalonia.Thickness(0, 0, 8, 0);
         ok.Click += (_, _) =>
         {
@@ -57,7 +57,7 @@ public sealed class VoiceCommandsWindow : Window
             voice.CommandRules = rules;
             Close(true);
         };
-        var cancel = DialogLook.DialogButton("Cancel", primary: false, width: 100); cancel.IsCancel = true;
+        var cancel = DialogLook.DialogButton("Cancel", accent: false, width: 100); cancel.IsCancel = true;
         cancel.Click += (_, _) => Close(false);
         buttons.Children.Add(reset); buttons.Children.Add(ok); buttons.Children.Add(cancel);
         DockPanel.SetDock(buttons, Dock.Bottom);
