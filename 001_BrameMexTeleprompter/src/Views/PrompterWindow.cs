@@ -60,6 +60,48 @@ public sealed class PrompterWindow : Window
     public double ActualWidth => ClientSize.Width;
     public double ActualHeight => ClientSize.Height;
 
+    public PrompterWindow(MainViewModel vm, OutputSettings output)
+    {
+        _vm = vm;
+        Output = output;
+        // Whether the native window is see-through is settled here, once: only a strip that is
+        // not fully opaque asks for it (NeedsNewWindow tells when that no longer fits).
+        _transparent = output.Style == OutputStyle.Strip && output.WindowOpacity < 0.999;
+        Title = "BrameMex Teleprompter: " + output.Name;
+        Icon = DialogLook.AppIcon();
+        Background = _transparent ? Brushes.Transparent : Brushes.Black;
+        if (_transparent)
+        {
+            TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
+            WindowDecorations = WindowDecorations.None;
+        }
+        Width = output.Width;
+        Height = output.Height;
+        if (!double.IsNaN(output.Left) && !double.IsNaN(output.Top))
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            Position = ToDesktop(output.Left, output.Top);
+        }
+        Surface = new Rendering.PrompterSurface();
+        _turn = new LayoutTransformControl { Child = Surface };
+        _root = new Panel { Children = { _turn } };
+        Content = _root;
+        // In full screen the pointer hides after two still seconds.
+        _cursorTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        _cursorTimer.Tick += OnCursorHide;
+        KeyDown += OnKey;
+        PointerPressed += OnPointerPressed;
+        PointerMoved += OnPointerMoved;
+        PointerWheelChanged += OnWheel;
+        PositionChanged += OnMoved;
+        Resized += OnResized;
+        // A display changing size or going away: the window is placed again.
+        Screens.Changed += OnResized;
+        Closing += OnClosing;
+        Closed += OnClosed;
+        Closed += (_, _) => Screens.Changed -= OnResized;
+    }
+
     public void ShowPrompter()
     {
         // The first Apply sets rotation, mirroring and placement before the window appears. The
