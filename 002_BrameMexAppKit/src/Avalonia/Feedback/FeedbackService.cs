@@ -127,7 +127,7 @@ public sealed class FeedbackService
             using var bitmap = new RenderTargetBitmap(new PixelSize((int)Math.Ceiling(root.Bounds.Width), (int)Math.Ceiling(root.Bounds.Height)));
             bitmap.Render(root);
             using var png = new MemoryStream();
-            bitmap.Save(png);
+            bitmap.Save(png, PngBitmapEncoderOptions.Default);
             var name = string.Concat((w.Title ?? "window").Where(c => !Path.GetInvalidFileNameChars().Contains(c))).Trim();
             pictures.Add(new FeedbackPicture($"{pictures.Count + 1} {name}.png", png.ToArray()));
         }
