@@ -17,7 +17,9 @@ internal static class FountainImporter
         text = Regex.Replace(text, @"(?<![\w\\])_(?=\S)(.+?)(?<=\S)_(?!\w)", "++$1++");
         var blocks = Regex.Split(text.Trim('\n'), @"\n[ \t]*\n").Select(b => b.Split('\n')).ToList();
         // A title page is key: value lines before the first blank line.
-        if (blocks.Count > 0 && Regex.IsMatch(blocks[0][0], @"^[A-Za-z][\w ]*:(\s|$)") && !Scene.IsMatch(blocks[0][0]))
+        // A key in capitals is a transition such as FADE IN: instead.
+        if (blocks.Count > 0 && Regex.Match(blocks[0][0], @"^([A-Za-z][\w ]*):(\s|$)") is { Success: true } key
+            && key.Groups[1].Value != key.Groups[1].Value.ToUpperInvariant())
         {
             blocks.RemoveAt(0);
             warnings.Add("The title page is left out.");
@@ -39,7 +41,7 @@ internal static class FountainImporter
                 output.Add("## " + Regex.Replace(first.TrimStart('.'), @"\s*#[^#]*#\s*$", ""));
             else if (lines.Length > 1 && !first.StartsWith('!') && IsCue(first))
             {
-                var name = Regex.Replace(first.TrimStart('@').TrimEnd('^', ' '), @"\s*\(.*?\)", "").Trim();
+                var name = Regex.Replace(first.TrimStart('@').TrimEnd('^', ' '), @"\s*\(.*?\)", "").Trim().ToUpperInvariant();
                 var said = lines.Skip(1).Select(l => l.Trim().TrimStart('~').Trim())
                     .Select(l => l.StartsWith('(') && l.EndsWith(')') ? "[" + l[1..^1] + "]" : l);
                 output.Add(name + ": " + string.Join("\n", said));

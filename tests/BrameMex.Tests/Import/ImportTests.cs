@@ -175,6 +175,7 @@ public class ImportTests : IDisposable
         Assert.Equal("# Act One\n\n## INT. KITCHEN - DAY\n\n[Joe enters, ++slowly++.]\n\nJOE: [quietly]\nIs it *done*?\n\n" +
                      "ANN: Yes. {{check line}}\n\n[CUT TO:]\n\n<!-- old scene -->\n\n## FLASHBACK\n\n<!-- a synopsis -->", r.Markup);
         Assert.Equal(["The title page is left out."], r.Warnings);
+        Assert.Equal("[FADE IN:]\n\n[A room.]\n\nMCCLANE: Hi.", Import(Save("b.fountain", "FADE IN:\n\nA room.\n\n@McClane\nHi.")).Markup);
     }
 
     [Theory]
