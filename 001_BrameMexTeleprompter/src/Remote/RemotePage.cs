@@ -63,7 +63,7 @@ internal static class RemotePage
         "<div class=\"muted\">Sections</div><div class=\"sections\" id=\"secs\"></div>\n" +
         "<script>\n" +
         "let busy=false,lastSecs=\"\";\n" +
-        "async function call(u){try{const r=await fetch(u,{cache:\"no-store\"});if(r.status==403){location.href=\"/\";return null}const j=await r.json();if(j.ok)show(j.result);return j}catch(e){document.getElementById('st').textContent='Not connected'}}\n" +
+        "async function call(u){try{const r=await fetch(u,{cache:\"no-store\"});if(r.status==403){location.href=\"/\";return null}const j=await r.json();if(j.ok)show(j.data);return j}catch(e){document.getElementById('st').textContent='Not connected'}}\n" +
         "function go(a){if(navigator.vibrate)navigator.vibrate(15);call('/api/do?a='+encodeURIComponent(a))}\n" +
         "let t=null;function speed(v){busy=true;clearTimeout(t);t=setTimeout(()=>{call('/api/speed?v='+v).then(()=>busy=false)},120)}\n" +
         "function show(s){if(!s||!s.state)return;\n" +
