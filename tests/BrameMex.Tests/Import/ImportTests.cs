@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using BrameMex.Teleprompter.Engine.Import;
+using BrameMex.Teleprompter.Engine.Script;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -41,6 +42,19 @@ public class ImportTests : IDisposable
                      "not bold\n\n- one\n\n  - two\n\n---\n\n### Deep\n\na\nb\n", r.Markup);
         Assert.Equal(("Pasted", "From HTML"), (r.Title, r.Format));
         Assert.Equal(["Pictures and media are left out."], r.Warnings);
+    }
+
+    [Fact]
+    public void Imported_markup_reads_back_as_the_same_words_and_looks()
+    {
+        var r = HtmlImporter.FromHtml("<p>Say <b>this</b> <b><i>both</i></b> <u>u</u> <s>s</s> <mark>m</mark> <code>c</code> " +
+                                      "<font color=red>red</font> 2*3 C++ a==b \\ ~~</p><p># not a heading</p>", "t", "f");
+        var runs = MarkupParser.Parse(r.Markup, new MarkupOptions()).Blocks.SelectMany(b => b.Runs).ToList();
+        Assert.Equal("Say this both u s m c red 2*3 C++ a==b \\ ~~# not a heading", string.Concat(runs.Select(x => x.Text)));
+        Assert.Equal(RunStyle.Bold | RunStyle.Italic, runs.Single(x => x.Text == "both").Style);
+        Assert.Equal([RunStyle.Underline, RunStyle.Strike, RunStyle.Highlight, RunStyle.Code],
+                     runs.Where(x => x.Text is "u" or "s" or "m" or "c").Select(x => x.Style));
+        Assert.Equal("#FF0000", runs.Single(x => x.Text == "red").Color);
     }
 
     [Fact]
