@@ -19,15 +19,19 @@ public static class TeleprompterInfo
     public static string Full { get; } = BuildStamp.Length == 0 ? Version
         : $"{Version} (build {BuildStamp[..Math.Min(12, BuildStamp.Length)]})";
 
+    // A folder that does not exist yet still gives its path (Documents on a fresh Linux account).
+    private static string Folder(Environment.SpecialFolder folder) =>
+        Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify);
+
     /// <summary>Per-user settings that roam with the user.</summary>
     public static string DataFolder { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrameMex", "Teleprompter");
+        Folder(Environment.SpecialFolder.ApplicationData), "BrameMex", "Teleprompter");
 
     /// <summary>Per-machine files: logs, unsaved copies, downloads.</summary>
     public static string LocalFolder { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrameMex", "Teleprompter");
+        Folder(Environment.SpecialFolder.LocalApplicationData), "BrameMex", "Teleprompter");
 
     /// <summary>Where the script library lives until the user picks another folder.</summary>
     public static string DefaultLibrary { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Teleprompter Scripts");
+        Folder(Environment.SpecialFolder.MyDocuments), "Teleprompter Scripts");
 }
