@@ -18,7 +18,7 @@ public static class HtmlImporter
         var doc = new HtmlDocument();
         doc.LoadHtml(html);
         Walk(doc.DocumentNode, new Look(), -1, w);
-        w.Block();
+        w.End();
     }
 
     static void Walk(HtmlNode node, Look look, int list, MarkupWriter w)
@@ -48,14 +48,14 @@ public static class HtmlImporter
                 case "img" or "svg" or "video" or "audio" or "iframe" or "object" or "canvas":
                     w.Warn("Pictures and media are left out"); break;
                 case "h1" or "h2" or "h3" or "h4" or "h5" or "h6":
-                    w.Heading(name[1] - '0'); Walk(n, inner, list, w); w.Block(); break;
+                    w.Heading(name[1] - '0'); Walk(n, inner, list, w); w.End(); break;
                 case "ul" or "ol": Walk(n, inner, list + 1, w); break;
-                case "li": w.Item(list); Walk(n, inner, list, w); w.Block(); break;
+                case "li": w.Item(list); Walk(n, inner, list, w); w.End(); break;
                 case "table": w.Warn("Tables are read as plain paragraphs"); Walk(n, inner, list, w); break;
                 case "td" or "th": Walk(n, inner, list, w); w.Text(" ", look); break;
                 case "p" or "div" or "blockquote" or "pre" or "section" or "article" or "header" or "footer" or "tr"
                     or "dt" or "dd" or "figcaption" or "address" or "aside" or "main" or "nav" or "body":
-                    w.Block(); Walk(n, inner, list, w); w.Block(); break;
+                    w.Block(); Walk(n, inner, list, w); w.End(); break;
                 default: Walk(n, inner, list, w); break;
             }
         }

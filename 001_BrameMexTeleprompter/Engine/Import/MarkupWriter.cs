@@ -16,11 +16,17 @@ internal sealed class MarkupWriter
     Look look;
     string prefix = "";
 
-    /// <summary>Ends the block in hand and starts one with this prefix ("# ", "  - ", "> "…).</summary>
-    public void Block(string prefix = "") { EndBlock(); this.prefix = prefix; }
+    /// <summary>Ends the block in hand and starts one with this prefix ("# ", "  - ", "> "…). A
+    /// plain paragraph opened in a block that has no text yet joins it, as in &lt;li&gt;&lt;p&gt;.</summary>
+    public void Block(string prefix = "")
+    {
+        if (prefix.Length == 0 && block.ToString().Trim().Length == 0 && run.ToString().Trim().Length == 0) return;
+        End();
+        this.prefix = prefix;
+    }
     public void Heading(int level) => Block(new string('#', Math.Clamp(level, 1, 3)) + " ");
     public void Item(int level) => Block(new string(' ', 2 * Math.Max(level, 0)) + "- ");
-    public void SlideBreak() { EndBlock(); if (done.Length > 0) done.Append("---\n\n"); }
+    public void SlideBreak() { End(); if (done.Length > 0) done.Append("---\n\n"); }
     public void LineBreak() { FlushRun(); block.Append('\n'); }
     public void Warn(string what) => warned[what] = warned.GetValueOrDefault(what) + 1;
 
@@ -41,7 +47,7 @@ internal sealed class MarkupWriter
 
     public ImportResult Result(string title, string format)
     {
-        EndBlock();
+        End();
         var markup = done.ToString();
         while (markup.EndsWith("---\n\n")) markup = markup[..^5];
         markup = markup.TrimEnd('\n');
@@ -49,7 +55,8 @@ internal sealed class MarkupWriter
             warned.Select(w => w.Value > 1 ? $"{w.Key} ({w.Value} times)." : w.Key + ".").ToArray());
     }
 
-    void EndBlock()
+    /// <summary>Ends the block in hand.</summary>
+    public void End()
     {
         FlushRun();
         // Spaces are collapsed as a page shows them; a heading stays on one line.

@@ -79,7 +79,7 @@ internal static class OfficeImporter
                 else if (pPr?.Element(W + "numPr") is { } num) w.Item(int.TryParse(Val(num.Element(W + "ilvl")), out var l) ? l : 0);
                 else w.Block();
                 Inline(e);
-                w.Block();
+                w.End();
             }
             else if (e.Name == W + "tbl")
             {
@@ -151,12 +151,12 @@ internal static class OfficeImporter
         void Block(XElement e, int list)
         {
             var name = e.Name.LocalName;
-            if (e.Name == Text + "h") { w.Heading((int?)e.Attribute(Text + "outline-level") ?? 1); Inline(e, new Look()); w.Block(); }
+            if (e.Name == Text + "h") { w.Heading((int?)e.Attribute(Text + "outline-level") ?? 1); Inline(e, new Look()); w.End(); }
             else if (e.Name == Text + "p")
             {
                 if (list >= 0) w.Item(list); else w.Block();
                 Inline(e, Styled(new Look(), (string?)e.Attribute(Text + "style-name")));
-                w.Block();
+                w.End();
             }
             else if (e.Name == Text + "list") foreach (var item in e.Elements()) foreach (var inner in item.Elements()) Block(inner, list + 1);
             else if (e.Name == Table + "table")
@@ -207,7 +207,7 @@ internal static class OfficeImporter
                     if (e.Name == A + "br") w.LineBreak();
                     else if (e.Name == A + "r" || e.Name == A + "fld") w.Text((string?)e.Element(A + "t") ?? "", SlideLook(e.Element(A + "rPr")));
                 }
-                w.Block();
+                w.End();
             }
         }
     }

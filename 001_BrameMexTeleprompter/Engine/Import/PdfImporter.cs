@@ -46,7 +46,7 @@ internal static class PdfImporter
                     Italic: font.FontDetails?.IsItalic == true || font.FontName?.Contains("Italic", StringComparison.OrdinalIgnoreCase) == true
                             || font.FontName?.Contains("Oblique", StringComparison.OrdinalIgnoreCase) == true));
             }
-            if (level > 0) w.Block();
+            if (level > 0) w.End();
             previous = line;
         }
         w.Warn("A PDF has no paragraphs or headings as such: they were rebuilt from the layout");

@@ -36,7 +36,7 @@ public class ImportTests : IDisposable
             "<html><head><title>T</title><style>p{}</style></head><body><h1>Intro</h1><!-- cut here -->" +
             "<p>Say <b>this</b> and <em>that</em>, <u>under</u> <s>gone</s> <mark>lit</mark> <span style='color:#f00'>red</span> " +
             "<span style='color:black'>plain</span> 2*3 C++</p><b style='font-weight:normal'>not bold</b>" +
-            "<ul><li>one<ul><li>two</li></ul></li></ul><hr><h4>Deep</h4><p>a<br>b<img src=x></p></body></html>",
+            "<ul><li><p>one</p><ul><li>two</li></ul></li></ul><hr><h4>Deep</h4><p>a<br>b<img src=x></p></body></html>",
             "Pasted", "From HTML");
         Assert.Equal("# Intro\n\n<!-- cut here -->\n\nSay **this** and *that*, ++under++ ~~gone~~ ==lit== {#FF0000}red{/} plain 2\\*3 C\\++\n\n" +
                      "not bold\n\n- one\n\n  - two\n\n---\n\n### Deep\n\na\nb\n", r.Markup);
