@@ -336,8 +336,10 @@ public sealed class VoiceFollower : IDisposable
         if (heard.Count == 0) return;
         lock (_gate)
         {
-            Heard = string.Join(" ", heard.Select(h => h.Word));
-            string text = Heard;
+            string text = string.Join(" ", heard.Select(h => h.Word));
+            // The engine repeats a guess while nothing new is heard.
+            if (!final && text == Heard) return;
+            Heard = text;
             Fire(() => HeardText?.Invoke(text, final));
             int pos = _pos;
             var segment = new List<Said>();
@@ -415,8 +417,9 @@ public sealed class VoiceFollower : IDisposable
     /// <summary>
     /// Aligns heard words to the script from token <paramref name="from"/> on, within the window the
     /// lead lines give: a word said as written scores 2, a word said differently -1, a word said that
-    /// is not in the script -1, a script word left out -0.5. Returns the token reached; unless a dry
-    /// run, moves the position there and, when final, writes the take's verdicts.
+    /// is not in the script -1, a script word left out -0.5 (-1.5 while the utterance goes on, so the
+    /// engine's first guesses don't jump ahead). Returns the token reached; unless a dry run, moves the
+    /// position there and, when final, writes the take's verdicts.
     /// </summary>
     private int Align(int from, List<Said> heard, bool final, bool dryRun)
     {
@@ -425,13 +428,14 @@ public sealed class VoiceFollower : IDisposable
         int window = Math.Max(4, (int)Math.Ceiling((2 + LeadLines) * WordsPerLine));
         int m = Math.Min(_tokens.Length - from, window + n);
         var score = new double[n + 1, m + 1];
-        for (int j = 1; j <= m; j++) score[0, j] = score[0, j - 1] - 0.5;
+        double skip = final ? 0.5 : 1.5;
+        for (int j = 1; j <= m; j++) score[0, j] = score[0, j - 1] - skip;
         for (int i = 1; i <= n; i++)
         {
             score[i, 0] = score[i - 1, 0] - 1;
             for (int j = 1; j <= m; j++)
                 score[i, j] = Math.Max(score[i - 1, j - 1] + (heard[i - 1].Word == _tokens[from + j - 1] ? 2 : -1),
-                    Math.Max(score[i - 1, j] - 1, score[i, j - 1] - 0.5));
+                    Math.Max(score[i - 1, j] - 1, score[i, j - 1] - skip));
         }
         int end = 0;
         for (int j = 1; j <= m; j++) if (score[n, j] > score[n, end]) end = j;
@@ -474,10 +478,14 @@ public sealed class VoiceFollower : IDisposable
         return from + end;
     }
 
-    /// <summary>The position at a token; committed positions are where the next utterance is matched from.</summary>
+    /// <summary>
+    /// The position at a token; committed positions are where the next utterance is matched from. While
+    /// an utterance goes on the position only moves forward.
+    /// </summary>
     private void MoveTo(int token, bool commit)
     {
         if (commit) _pos = token;
+        else if (token <= _tentative) return;
         _tentative = token;
         int word = token < _tokenWord.Length ? _tokenWord[token] : _doc.Words.Count;
         Take.Current = word;
