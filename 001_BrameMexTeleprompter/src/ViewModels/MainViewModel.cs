@@ -751,7 +751,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             case "Stop":
                 Engine.Pause();
                 Engine.Forward();
-                Engine.Set(layout is { Slides: true } ? layout.SlideY(0) : 0, layout);
+                // A jump, which also brings the eased speed to a halt at once.
+                Engine.JumpTo(layout is { Slides: true } ? layout.SlideY(0) : 0, layout);
                 break;
             case "Countdown": Engine.StartCountdown(scroll.Countdown); break;
             case "Faster" or "Slower":

@@ -37,8 +37,7 @@ public sealed class OutputCard : Border
         toggle.Click += (_, _) =>
         {
             var w = vm.Outputs.FirstOrDefault(w => w.Output == o);
-            // A closed window is kept in the list, so an existing entry is closed rather than
-            // opened again.
+            // A window leaves the list when it closes, so an entry found is open and is closed.
             if (w != null) w.Close();
             else { o.OpenAtStart = true; vm.OpenOutput(o); }
             vm.SaveSoon();

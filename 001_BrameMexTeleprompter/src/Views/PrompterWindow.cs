@@ -83,7 +83,9 @@ public sealed class PrompterWindow : Window
             Position = ToDesktop(output.Left, output.Top);
         }
         Surface = new Rendering.PrompterSurface();
-        _turn = new LayoutTransformControl { Child = Surface };
+        // The rotation control moves its child by that child's own render transform, so the
+        // surface (mirrored by its render transform) sits in a panel of its own.
+        _turn = new LayoutTransformControl { Child = new Panel { Children = { Surface } } };
         _root = new Panel { Children = { _turn } };
         Content = _root;
         // In full screen the pointer hides after two still seconds.
