@@ -31,7 +31,7 @@ internal static class OfficeImporter
     public static void Docx(string path, MarkupWriter w)
     {
         using var zip = ZipFile.OpenRead(path);
-        var body = Part(zip, "word/document.xml")?.Root?.Element(W + "body") ?? throw new InvalidDataException("It has no document body.");
+        var body = Part(zip, "word/document.xml")?.Root?.Element(W + "body") ?? throw new InvalidDataException("no document body was found");
         var styles = (Part(zip, "word/styles.xml")?.Descendants(W + "style") ?? [])
             .Where(s => Val(s, "styleId") != null).GroupBy(s => Val(s, "styleId")!).ToDictionary(g => g.Key, g => g.First());
         var comments = (Part(zip, "word/comments.xml")?.Descendants(W + "comment") ?? [])
@@ -113,7 +113,7 @@ internal static class OfficeImporter
     {
         using var zip = ZipFile.OpenRead(path);
         var content = Part(zip, "content.xml");
-        var body = content?.Root?.Element(Office + "body")?.Element(Office + "text") ?? throw new InvalidDataException("It has no text body.");
+        var body = content?.Root?.Element(Office + "body")?.Element(Office + "text") ?? throw new InvalidDataException("no text body was found");
         var styles = content.Descendants(Style + "style").Concat(Part(zip, "styles.xml")?.Descendants(Style + "style") ?? [])
             .GroupBy(s => (string?)s.Attribute(Style + "name") ?? "").ToDictionary(g => g.Key, g => g.First());
 
@@ -176,7 +176,7 @@ internal static class OfficeImporter
         using var zip = ZipFile.OpenRead(path);
         const string presentation = "ppt/presentation.xml";
         var slides = Part(zip, presentation)?.Descendants().Where(e => e.Name.LocalName == "sldId")
-            ?? throw new InvalidDataException("It has no list of slides.");
+            ?? throw new InvalidDataException("no list of slides was found");
         var rels = Relations(zip, presentation);
         foreach (var id in slides)
         {

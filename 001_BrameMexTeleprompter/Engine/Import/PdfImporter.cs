@@ -26,7 +26,7 @@ internal static class PdfImporter
                 line.Size = Math.Max(line.Size, size);
             }
         }
-        if (lines.Count == 0) throw new InvalidDataException("It has no text to read (it may hold only scanned pictures of pages).");
+        if (lines.Count == 0) throw new InvalidDataException("it holds no text, only pictures of pages perhaps");
 
         // The size most of the words have is the body text; larger lines are headings.
         double body = lines.SelectMany(l => l.Words.Select(_ => Math.Round(l.Size))).GroupBy(s => s).MaxBy(g => g.Count())!.Key;

@@ -10,7 +10,7 @@ public static class RtfImporter
         // RTF names Windows code pages, which .NET only knows once this provider is registered.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var rtf = File.ReadAllText(path, Encoding.Latin1);
-        if (!rtf.TrimStart().StartsWith(@"{\rtf")) throw new InvalidDataException("It is not rich text.");
+        if (!rtf.TrimStart().StartsWith(@"{\rtf")) throw new InvalidDataException("it does not start as rich text does");
         return HtmlImporter.FromHtml(RtfPipe.Rtf.ToHtml(rtf), Path.GetFileNameWithoutExtension(path), "Imported from rich text.");
     }
 }

@@ -34,7 +34,7 @@ public static class ScriptImporter
 
     /// <summary>An unknown kind of file throws NotSupportedException and one that cannot be read
     /// InvalidDataException (or the IOException of a missing or locked file), each with a message
-    /// to show as it is.</summary>
+    /// to show after the file's name, as the view model does.</summary>
     public static ImportResult Import(string path, ImportOptions options)
     {
         var extension = Path.GetExtension(path).ToLowerInvariant();
@@ -42,8 +42,8 @@ public static class ScriptImporter
         var title = Path.GetFileNameWithoutExtension(path);
         var (_, kind, _) = Kinds.FirstOrDefault(k => k.Extensions.Contains(extension));
         if (kind == null)
-            throw new NotSupportedException($"\"{name}\" is not a kind of file the prompter can read. It reads scripts (.md, .txt), "
-                + "Word, OpenDocument, rich text, web pages, PDF, PowerPoint, subtitles, Fountain screenplays, e-books and CSV.");
+            throw new NotSupportedException($"files of this kind ({(extension.Length > 0 ? extension : name)}) are not read; the prompter reads "
+                + "scripts (.md, .txt), Word, OpenDocument, rich text, web pages, PDF, PowerPoint, subtitles, Fountain screenplays, e-books and CSV.");
         var format = kind.Length == 0 ? "" : $"Imported from {kind}.";
         try
         {
@@ -70,7 +70,7 @@ public static class ScriptImporter
         }
         catch (Exception ex) when (ex is not (IOException or UnauthorizedAccessException))
         {
-            throw new InvalidDataException($"\"{name}\" could not be read as {(kind.Length == 0 ? "text" : kind)}. {ex.Message}", ex);
+            throw new InvalidDataException($"it is not readable as {(kind.Length == 0 ? "text" : kind)} ({ex.Message.TrimEnd('.')}).", ex);
         }
     }
 

@@ -194,6 +194,7 @@ public class ImportTests : IDisposable
 
     [Theory]
     [InlineData("notes.xyz", typeof(NotSupportedException))]
+    [InlineData("empty.pdf", typeof(InvalidDataException))]
     [InlineData("broken.docx", typeof(InvalidDataException))]
     [InlineData("broken.odt", typeof(InvalidDataException))]
     [InlineData("broken.pptx", typeof(InvalidDataException))]
@@ -203,8 +204,16 @@ public class ImportTests : IDisposable
     [InlineData("missing.docx", typeof(FileNotFoundException))]
     public void Unknown_or_unreadable_files_give_a_plain_error(string name, Type error)
     {
-        var path = name.StartsWith("missing") ? Path.Combine(folder, name) : Save(name, "this is not that kind of file");
+        var path = name.StartsWith("missing") ? Path.Combine(folder, name)
+            : name == "empty.pdf" ? Save(name, EmptyPdf()) : Save(name, "this is not that kind of file");
         var ex = Assert.Throws(error, () => Import(path));
-        Assert.Contains(name, ex.Message);
+        Assert.Contains(name.StartsWith("missing") ? name : name == "notes.xyz" ? ".xyz" : "not readable as", ex.Message);
+    }
+
+    static byte[] EmptyPdf()
+    {
+        var builder = new PdfDocumentBuilder();
+        builder.AddPage(PageSize.A4);
+        return builder.Build();
     }
 }
