@@ -24,7 +24,7 @@ Python 3 standard library only.
   --seconds     leave after N seconds (default: stay until the computer closes).
 
 Each message received is printed as one line: "<- TYPE {json}" (a script message is shortened
-to its title, word count and first words). Lines starting "##" are the client's own notes.
+to its title, word count and first words; a position only when it reaches another word). Lines starting "##" are the client's own notes.
 """
 import argparse
 import base64
@@ -183,6 +183,7 @@ def main():
     ws.send_json(hello)
 
     pending = list(a.say)
+    last_word = None
 
     def say(words):
         ws.send_json({"type": "heard", "text": words, "final": True})
@@ -221,7 +222,11 @@ def main():
             note("not JSON: " + text[:200])
             continue
         kind = m.get("type", "?")
-        print("<- %s %s" % (kind, shorten(m)), flush=True)
+        # Positions come with every frame while the text moves; one line per word reached.
+        if kind != "position" or m.get("word") != last_word:
+            print("<- %s %s" % (kind, shorten(m)), flush=True)
+        if kind == "position":
+            last_word = m.get("word")
         if kind == "tick":
             ws.send_json({"type": "tock", "t": m.get("t")})
         elif kind == "asking":

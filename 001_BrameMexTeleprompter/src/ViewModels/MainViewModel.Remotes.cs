@@ -68,7 +68,9 @@ public partial class MainViewModel
     public void StartRemotes()
     {
         StartWeb();
-        StartGamepad();
+        // At start a system without controllers only says so in the log; the switch says it aloud.
+        if (Gamepad.IsAvailable) StartGamepad();
+        else if (Settings.Remote.Gamepad) AppLog.Write("gamepad: " + Gamepad.NotAvailableReason);
         if (Settings.Remote.Midi) StartMidi();
         StartScreens();
         if (Settings.Keys.Any(k => k.Global)) RegisterHotkeys();
