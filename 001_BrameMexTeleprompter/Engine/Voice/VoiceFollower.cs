@@ -48,10 +48,9 @@ public sealed class VoiceFollower : IDisposable
     private WordVerdict[] _tokenVerdicts = [];
     private readonly Stopwatch _clock = new();
     private CancellationTokenSource? _listen;
-    private Task? _source;
-    private bool _engineSource, _reload;
+    private bool _reload;
 
-    public VoiceFollower() => NewTake();
+    public VoiceFollower() => Load(ScriptDocument.Empty);
 
     public ScriptDocument Document => _doc;
     public TakeCheck Take { get; private set; } = new(ScriptDocument.Empty);
@@ -188,8 +187,8 @@ public sealed class VoiceFollower : IDisposable
         try { mic = new Microphone(microphone, chunk => chunks.Add(chunk)); }
         catch (Exception ex) { recognizer.Dispose(); return "The microphone could not be opened: " + ex.Message; }
         var cts = new CancellationTokenSource();
-        Begin(cts, engine: true);
-        _source = Task.Run(() =>
+        Begin(cts);
+        Task.Run(() =>
         {
             VoskRecognizer? rec = recognizer;
             try
@@ -209,7 +208,7 @@ public sealed class VoiceFollower : IDisposable
     public void StartText()
     {
         Stop();
-        Begin(new CancellationTokenSource(), engine: false);
+        Begin(new CancellationTokenSource());
     }
 
     /// <summary>Words as if heard, as one finished utterance (the text path: no engine needed).</summary>
@@ -226,7 +225,7 @@ public sealed class VoiceFollower : IDisposable
         byte[] pcm = VoskRecognizer.ReadWav(wav);
         var recognizer = OpenRecognizer(out string? failure) ?? throw new InvalidOperationException(failure);
         var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        Begin(cts, engine: true);
+        Begin(cts);
         var heard = new List<string>();
         HeardText += Collect;
         try
@@ -279,9 +278,9 @@ public sealed class VoiceFollower : IDisposable
 
     public void Dispose() => Stop();
 
-    private void Begin(CancellationTokenSource cts, bool engine)
+    private void Begin(CancellationTokenSource cts)
     {
-        lock (_gate) { _listen = cts; Listening = true; _engineSource = engine; _reload = false; }
+        lock (_gate) { _listen = cts; Listening = true; }
     }
 
     private VoskRecognizer? OpenRecognizer(out string? failure)
@@ -440,7 +439,7 @@ public sealed class VoiceFollower : IDisposable
         int end = 0;
         for (int j = 1; j <= m; j++) if (score[n, j] > score[n, end]) end = j;
         if (dryRun) return from + end;
-        if (final && CheckTake)
+        if (final && CheckTake && end > 0)
         {
             // Back through the table: each script token reached gets its verdict.
             var verdicts = new (WordVerdict Verdict, string? Heard, double Time)[end];

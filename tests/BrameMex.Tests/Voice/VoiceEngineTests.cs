@@ -14,7 +14,7 @@ public sealed class StubEngineFactAttribute : FactAttribute
     public StubEngineFactAttribute()
     {
         if (!File.Exists(Path.Combine(Repo(), "stubs", "vosk", "libvosk.so")))
-            Skip = "stubs/vosk/libvosk.so is not built: apt-get install gcc pkg-config libpocketsphinx-dev libsphinxbase-dev pocketsphinx-en-us, then stubs/vosk/build.sh";
+            Skip = "stubs/vosk/libvosk.so is not built: apt-get install gcc libpocketsphinx-dev pocketsphinx-en-us, then stubs/vosk/build.sh";
     }
 }
 
