@@ -187,7 +187,8 @@ internal static class OfficeImporter
             if (xml.Descendants().Any(e => e.Name.LocalName == "pic")) w.Warn("Pictures are left out");
             Shapes(xml, w, title: true, prefix: "");
             // The speaker notes are notes for the presenter, so they become NOTE lines.
-            if (Relations(zip, slide).GetValueOrDefault("notesSlide") is { } notesPart && Part(zip, notesPart) is { } notes) Shapes(notes, w, title: false, prefix: "> ");
+            if (Relations(zip, slide).GetValueOrDefault("notesSlide") is { } notesPart && Part(zip, notesPart) is { } notes)
+                Shapes(notes, w, title: false, prefix: "> ");
         }
     }
 
