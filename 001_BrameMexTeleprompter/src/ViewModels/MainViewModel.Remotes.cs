@@ -82,6 +82,7 @@ public partial class MainViewModel
         _web?.Dispose();
         _web = null;
         WebRunning = false;
+        WebAddresses = [];
         if (Settings.Remote.Web)
         {
             var port = Settings.Remote.WebPort;
