@@ -14,9 +14,9 @@ public partial class MainViewModel
     private string? _setupBanner;
     private string? _bannerKey;
     private List<SetupItem>? _lastSetup;
-    private Updater? _updater;
 
-    public Updater Updater => _updater ??= MakeUpdater();
+    /// <summary>Made once at start (InitExtras), on Settings.UpdateFeed.</summary>
+    public Updater Updater { get; private set; } = null!;
     public event Action? UpdaterChanged;
     public string UpdateText => Updater.Text;
 

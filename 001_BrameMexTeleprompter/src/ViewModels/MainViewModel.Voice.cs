@@ -44,6 +44,7 @@ public partial class MainViewModel
         Settings.Scroll.PropertyChanged += OnVoiceModeChanged;
         Settings.Voice.PropertyChanged += OnVoiceSettingChanged;
         ApplyVoiceSettings();
+        Updater = MakeUpdater();
         // A script saved in Voice mode listens again once the window is up.
         if (Mode == PrompterMode.Voice) Dispatcher.UIThread.Post(() => StartVoice(interactive: false), DispatcherPriority.Background);
     }
@@ -248,7 +249,11 @@ public partial class MainViewModel
     /// </summary>
     public Task VoiceInject(string words, bool said)
     {
-        if (!VoiceListening && said) StartVoiceText(Settings.Voice.Commands);
+        if (!VoiceListening && said)
+        {
+            ApplyVoiceSettings();
+            StartVoiceText(Voice.Commands);
+        }
         if (VoiceListening) Voice.Hear(words);
         return Task.CompletedTask;
     }
