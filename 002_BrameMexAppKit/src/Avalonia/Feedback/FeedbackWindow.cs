@@ -4,7 +4,7 @@ namespace BrameMex.AppKit.Avalonia.Feedback;
 
 /// <summary>
 /// A window of the feedback part: the report form, My reports or the privacy page. Closing the
-/// form with typed text in it asks first; <see cref="CloseQuietly"/> never asks.
+/// form with typed text in it asks first (not when the program closes); <see cref="CloseQuietly"/> never asks.
 /// </summary>
 public class FeedbackWindow : Window
 {
@@ -28,7 +28,8 @@ public class FeedbackWindow : Window
 
     private async void OnClosing(object? sender, WindowClosingEventArgs e)
     {
-        if (_mayClose || !HasUnsentText) return;
+        // Only a close of this window asks: when the program itself goes, nothing may hold it up.
+        if (_mayClose || !HasUnsentText || e.CloseReason != WindowCloseReason.WindowClosing) return;
         // The answer comes after an await, so this close is stopped and made again on a yes.
         e.Cancel = true;
         if (await Panel.Ask(this, "Close and throw away this report? What you typed will be lost.", "Throw away", "Keep writing"))
