@@ -57,7 +57,7 @@ public static class VoiceInstaller
             string digest = (await Downloader.GetText(url + ".sha256", ct)).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
             if (digest.Length != 64) throw new InvalidDataException($"{url} has no SHA-256 beside it to check it against");
             string zip = Path.Combine(Folder, Path.GetFileName(url));
-            var bytes = new Progress<long>(done => progress?.Report(("downloading " + what, (before + Math.Min(done, size)) / (double)TotalBytes)));
+            var bytes = new Relay(done => progress?.Report(("downloading " + what, (before + Math.Min(done, size)) / (double)TotalBytes)));
             await Downloader.DownloadFile(url, zip, digest, bytes, ct);
             progress?.Report(("unpacking " + what, (double)(before + size) / TotalBytes));
             string temp = folder + ".new";
@@ -76,5 +76,11 @@ public static class VoiceInstaller
                 File.Delete(zip);
             }
         }
+    }
+
+    /// <summary>Passes the bytes on as they come, in order (Progress&lt;T&gt; would post them to a thread pool).</summary>
+    private sealed class Relay(Action<long> report) : IProgress<long>
+    {
+        public void Report(long value) => report(value);
     }
 }
