@@ -83,6 +83,8 @@ public static class SnapshotMode
 			await Task.Delay(TimeSpan.FromSeconds(delaySeconds));
 			// One frame step at 60 frames a second so the prompter draws its current state.
 			main.Vm.Frame(1.0 / 60.0);
+			// The words that frame placed are measured before the pictures are taken.
+			main.UpdateLayout();
 			// For "out/shot.png" the stem is "out/shot", giving names like "out/shot-about.png".
 			string stem = Path.Combine(Path.GetDirectoryName(path) ?? ".", Path.GetFileNameWithoutExtension(path));
 			Save(main, path);
