@@ -11,10 +11,11 @@ The real server cannot be had here. This one does the same job on 127.0.0.1 for 
 HMAC-SHA256 (key = ASCII secret) over "METHOD\\nPATH\\nTIMESTAMP\\nsha256hex(body)", lowercase hex.
 Errors are {"error": code, "message": text, ...} with the codes the client knows.
 
-Start:  python3 stubs/feedback_server.py [PORT] [--data FILE]
+Start:  python3 stubs/feedback_server.py [PORT] [--data FILE] [--skew SECONDS]
         PORT (or env BRAMEMEX_FEEDBACK_STUB_PORT) 0 or absent = a free port; the first line printed
         is "listening on http://127.0.0.1:PORT/". --data (or env BRAMEMEX_FEEDBACK_STUB_DATA) keeps
         clients and reports in a JSON file across runs; otherwise they live in memory only.
+        --skew runs the server's clock that many seconds ahead (a PC whose clock is off, for tests).
 Point the program at it:  BRAMEMEX_FEEDBACK_URL=http://127.0.0.1:PORT/api/feedback/v1/
 """
 import base64, binascii, hashlib, hmac, json, os, secrets, sys, threading, time
@@ -31,6 +32,7 @@ lock = threading.Lock()
 state = {"clients": {}, "reports": []}
 seen = {}                       # (client, timestamp, signature) -> time, to refuse exact replays
 data_file = None
+skew = 0.0                      # seconds the server's clock runs ahead of this machine's
 
 
 class Refused(Exception):
@@ -128,7 +130,7 @@ class Handler(BaseHTTPRequestHandler):
         want = hmac.new(client["secret"].encode("ascii"), canonical.encode("utf-8"), hashlib.sha256).hexdigest()
         if not hmac.compare_digest(want, sig.lower()):
             raise Refused(401, "bad_signature", "The request's signature does not match this PC's client key.")
-        t = time.time()
+        t = time.time() + skew
         if abs(t - ts) > WINDOW:
             raise Refused(401, "stale_timestamp", "This PC's clock differs too much from the server's.",
                           serverTime=int(t))
@@ -224,8 +226,12 @@ class Handler(BaseHTTPRequestHandler):
 
 
 def main():
-    global data_file
+    global data_file, skew
     args = sys.argv[1:]
+    if "--skew" in args:
+        i = args.index("--skew")
+        skew = float(args[i + 1])
+        del args[i:i + 2]
     if "--data" in args:
         i = args.index("--data")
         data_file = args[i + 1]

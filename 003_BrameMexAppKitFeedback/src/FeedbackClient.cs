@@ -523,6 +523,9 @@ public sealed class FeedbackClient
             // The Date header has whole-second precision, so it is used only for a stale
             // timestamp, where the clock is what failed.
             serverTime ??= error == "stale_timestamp" ? resp.Headers.Date : null;
+            // A refused timestamp sets the clock offset from the server's reading, so the next
+            // attempt signs in the server's time.
+            if (error == "stale_timestamp" && serverTime is { } serverNow) ClockOffset = serverNow - DateTimeOffset.UtcNow;
             _log($"feedback: {method.Method} {relative} -> {code} {error}: {message}");
             throw new FeedbackException(error, message, statusCode: code, retryAfter: retryAfter,
                 serverTime: serverTime);

@@ -15,11 +15,11 @@ public sealed class FeedbackStub : IDisposable
 {
     private readonly Process _process;
 
-    public FeedbackStub(int port = 0)
+    public FeedbackStub(int port = 0, int skew = 0)
     {
         _process = Process.Start(new ProcessStartInfo("python3")
         {
-            ArgumentList = { Script(), port.ToString() },
+            ArgumentList = { Script(), port.ToString(), "--skew", skew.ToString() },
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         })!;

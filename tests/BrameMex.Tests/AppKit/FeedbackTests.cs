@@ -16,9 +16,9 @@ public sealed class FeedbackTests : IDisposable
     public FeedbackTests() => Environment.SetEnvironmentVariable(FeedbackPaths.DataVariable, _data);
 
     /// <summary>Starts the stub (on the given port, or a free one) and points the feedback client at it.</summary>
-    private string Start(int port = 0)
+    private string Start(int port = 0, int skew = 0)
     {
-        _stub = new FeedbackStub(port);
+        _stub = new FeedbackStub(port, skew);
         return Use(_stub.Port);
     }
 
@@ -76,6 +76,22 @@ public sealed class FeedbackTests : IDisposable
         Assert.Empty(outbox.List());
         Assert.Contains(sentLog.For(client.ServerKey), t => t.Ticket == sent.Result.Ticket);
         Assert.Contains(await client.Mine(), t => t.Ticket == sent.Result.Ticket);
+    }
+
+    [Fact]
+    public async Task After_a_stale_timestamp_the_client_signs_in_the_servers_time()
+    {
+        Start(skew: 3600);                                  // this PC's clock is an hour behind
+        var client = new FeedbackClient(Program);
+        var outbox = new FeedbackOutbox();
+
+        var result = await FeedbackDelivery.SendOrSave(client, Report(), outbox);
+        Assert.Equal("stale_timestamp", result.Error!.Code);
+        Assert.True(result.IsSaved);
+
+        var round = await outbox.SendAll(client);
+        Assert.Single(round.Sent);
+        Assert.InRange(client.ClockOffset.TotalSeconds, 3590, 3610);
     }
 
     [Theory]
