@@ -128,13 +128,13 @@ public partial class MainViewModel : ObservableObject, IDisposable
             return $"\"{name}\" could not be opened: {ex.Message}";
         }
         SavePosition();
-        Load(text, title, from == null ? path : null, from, false);
+        // The place the script was left at comes back once the new text is laid out.
+        Load(text, title, from == null ? path : null, from, false,
+            Settings.Positions.TryGetValue(path, out var saved) ? ParseAnchor(saved) : null);
         Settings.LastFile = path;
         Settings.RecentFiles.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
         Settings.RecentFiles.Insert(0, path);
         if (Settings.RecentFiles.Count > 20) Settings.RecentFiles.RemoveRange(20, Settings.RecentFiles.Count - 20);
-        // The place the script was left at comes back once the new text is laid out.
-        if (Settings.Positions.TryGetValue(path, out var saved) && ParseAnchor(saved) is { } place) _anchor = place;
         Status = from == null ? $"Opened {name}."
             : $"Imported {name}" + (warnings > 0 ? $" with {warnings} warning{(warnings == 1 ? "" : "s")}." : ".");
         SaveSoon();
@@ -202,9 +202,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
         foreach (var b in doc.Blocks)
         {
             if (b.Kind == BlockKind.Break) { text.AppendLine("---").AppendLine(); continue; }
-            var shown = string.Concat(b.Runs.Where(r => !r.IsCue && r.Class != TextClass.Comment
+            // A cue left out leaves its spaces either side: one space is kept.
+            var shown = string.Join(" ", string.Concat(b.Runs.Where(r => !r.IsCue && r.Class != TextClass.Comment
                 && Settings.PrompterFilters.GetValueOrDefault(r.Class) != ClassView.Hide
-                && !(Settings.HideStruck && r.Style.HasFlag(RunStyle.Strike))).Select(r => r.Text)).Trim();
+                && !(Settings.HideStruck && r.Style.HasFlag(RunStyle.Strike))).Select(r => r.Text))
+                .Split(' ', StringSplitOptions.RemoveEmptyEntries));
             if (shown.Length == 0) continue;
             string lead = b.Kind == BlockKind.Heading
                 ? new string('#', Math.Max(1, doc.Sections.FirstOrDefault(s => s.Block == b.Index)?.Level ?? 1)) + " "
@@ -240,7 +242,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     private static bool IsScriptFile(string path) => Path.GetExtension(path).ToLowerInvariant() is ".md" or ".txt";
 
-    private void Load(string text, string title, string? file, string? importedFrom, bool dirty)
+    private void Load(string text, string title, string? file, string? importedFrom, bool dirty, (int, double)? place = null)
     {
         _text = text;
         Raise(nameof(ScriptText));
@@ -251,7 +253,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         Engine.Pause();
         Engine.Forward();
         Engine.Set(0, null);
-        _anchor = (0, 0);
+        _anchor = place ?? (0, 0);
         _laid = null;
         _elapsed = 0;
         _openedSpeed = Settings.Scroll.Speed;
@@ -264,6 +266,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         Document = MarkupParser.Parse(_text, Settings.Markup);
         ConfigureSurfaces();
         RefreshStructure();
+        EnsureLayouts();
         DocumentChangedExtras();
         DocumentChanged?.Invoke();
     }
@@ -366,9 +369,18 @@ public partial class MainViewModel : ObservableObject, IDisposable
         foreach (var s in Surfaces) ConfigureSurface(s);
     }
 
+    /// <summary>Lays out what needs it; a new layout of the leading surface keeps the reading place.</summary>
     public void EnsureLayouts()
     {
         foreach (var s in Surfaces) s.EnsureLayout();
+        if (Master?.Layout is not { } layout || ReferenceEquals(layout, _laid)) return;
+        // A new layout (typing, another look or mode, another screen leading): the same place in
+        // the text, and the same goal when a jump was under way.
+        var goal = _laid == null ? null : Engine.TargetAnchor;
+        _laid = layout;
+        Engine.Set(PlaceOf(layout, _anchor), layout);
+        if (goal is { } g) Engine.JumpTo(PlaceOf(layout, g), layout);
+        RefreshStructure();
     }
 
     /// <summary>Back to full frame rate, for something that is about to move.</summary>
@@ -399,16 +411,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var layout = master?.Layout;
         if (layout != null)
         {
-            if (!ReferenceEquals(layout, _laid))
-            {
-                // A new layout (typing, another look or mode, another screen leading): the same
-                // place in the text, and the same goal when a jump was under way.
-                var goal = _laid == null ? null : Engine.TargetAnchor;
-                _laid = layout;
-                Engine.Set(PlaceOf(layout, _anchor), layout);
-                if (goal is { } g) Engine.JumpTo(PlaceOf(layout, g), layout);
-                RefreshStructure();
-            }
             Engine.Tick(dt, layout, PixelsPerSecond(layout), Mode, Settings.Scroll.Smoothness, Settings.Voice.Glide,
                 Settings.Scroll.PauseSeconds, Settings.Scroll.EndAction);
             if (Engine.Playing || (Mode == PrompterMode.Voice && VoiceListening)) _elapsed += Math.Min(dt, 0.1);
@@ -428,7 +430,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         foreach (var s in Surfaces)
         {
             // The other surfaces hold the same place by paragraph, whatever their width.
+            int attached = s.AttachedCount;
             if (s.Layout is { } own) s.ScrollTo(ReferenceEquals(s, master) ? Engine.Position : PlaceOf(own, _anchor));
+            // Paragraphs just brought in are placed now, so a picture taken straight after shows them.
+            if (s.AttachedCount != attached) s.UpdateLayout();
             s.Overlay = overlay;
             s.ShowMarks(ReferenceEquals(s, _preview) || Settings.Voice.MarksOnPrompter ? Take : null);
         }
@@ -1003,6 +1008,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     private void OutputsAltered()
     {
+        EnsureLayouts();
         Raise(nameof(OutputsOpen));
         Raise(nameof(PreviewAspect));
         OutputsChanged?.Invoke();
