@@ -789,6 +789,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 foreach (var o in Settings.Outputs)
                     if (actionId == "ToggleMirror") o.MirrorH = !o.MirrorH; else o.MirrorV = !o.MirrorV;
                 ApplyOutputSettings();
+                OutputsChanged?.Invoke();
                 break;
             case "Blackout": Blackout = !Blackout; break;
             case "ToggleReadingLine": Settings.Look.ReadingLine = !Settings.Look.ReadingLine; break;
@@ -853,6 +854,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         bool full = open.Any(o => o.Style != OutputStyle.FullScreen);
         foreach (var o in open) o.Style = full ? OutputStyle.FullScreen : OutputStyle.Window;
         ApplyOutputSettings();
+        OutputsChanged?.Invoke();
     }
 
     /// <summary>A key from a window: its binding's action. Keys that type are left to a text box that has the focus.</summary>
