@@ -26,6 +26,7 @@ public partial class MainViewModel
         u.Changed += () => Dispatcher.UIThread.Post(() =>
         {
             Raise(nameof(UpdateText));
+            Raise(nameof(Updater));
             UpdaterChanged?.Invoke();
         });
         return u;
