@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using BrameMex.AppKit.Avalonia.Feedback;
 using BrameMex.AppKit.Feedback;
@@ -10,29 +7,13 @@ namespace BrameMex.Tests.KitUi;
 
 /// <summary>
 /// The service against the feedback stand-in (stubs/feedback_server.py, started here). Tests that set
-/// BRAMEMEX_FEEDBACK_URL/DATA share this collection, so they do not run at the same time.
+/// BRAMEMEX_FEEDBACK_URL/DATA share one collection, so they do not run at the same time.
 /// </summary>
-[Collection("feedback environment")]
+[Collection("AppKit environment")]
 public class FeedbackServiceTests : IDisposable
 {
     private readonly string _data = Directory.CreateTempSubdirectory("kitui-feedback-").FullName;
-    private Process? _stub;
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    private void StartStub(int port)
-    {
-        _stub = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(UpdatesTests.Root(), "stubs", "feedback_server.py")}\" {port}")
-        { RedirectStandardOutput = true, UseShellExecute = false })!;
-        Assert.StartsWith("listening", _stub.StandardOutput.ReadLine());
-    }
+    private BrameMex.Tests.AppKit.FeedbackStub? _stub;
 
     private FeedbackService Service(int port)
     {
@@ -44,12 +25,12 @@ public class FeedbackServiceTests : IDisposable
     [Fact]
     public async Task AReportSentWhileTheServiceIsDownWaitsAndGoesAtTheNextStart()
     {
-        var port = FreePort();
+        var port = BrameMex.Tests.AppKit.FeedbackStub.FreePort();
         var down = JsonSerializer.SerializeToElement(await Service(port).Remote("feedbacksend", "bug Waited in the outbox"));
         Assert.False(down.GetProperty("sent").GetBoolean());
         Assert.NotNull(down.GetProperty("saved").GetString());
 
-        StartStub(port);
+        _stub = new BrameMex.Tests.AppKit.FeedbackStub(port);
         var service = Service(port);
         Assert.Single(service.Outbox.List(service.Client.ServerKey));
         service.SendOutboxAtStart();
@@ -83,7 +64,6 @@ public class FeedbackServiceTests : IDisposable
     {
         Environment.SetEnvironmentVariable(FeedbackPaths.UrlVariable, null);
         Environment.SetEnvironmentVariable(FeedbackPaths.DataVariable, null);
-        if (_stub is { HasExited: false }) _stub.Kill();
         _stub?.Dispose();
         try { Directory.Delete(_data, true); } catch (IOException) { }
     }
