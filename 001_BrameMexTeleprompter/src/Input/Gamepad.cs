@@ -91,7 +91,7 @@ public sealed class Gamepad
 
     /// <summary>Why a gamepad is off on this machine. Null when it's on.</summary>
     public static string? NotAvailableReason =>
-        IsAvailable ? null : "Game controllers are not available on a Mac yet.";
+        IsAvailable ? null : "Game controllers are not available on this system yet.";
 
     /// <summary>How far each analogue axis is pulled, taken from the first pad
     /// that pulls it. Set by <see cref="Poll"/>.</summary>

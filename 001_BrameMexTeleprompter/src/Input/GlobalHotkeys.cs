@@ -51,7 +51,7 @@ public sealed class GlobalHotkeys : IDisposable
     public static bool IsAvailable => OperatingSystem.IsWindows();
 
     public static string? NotAvailableReason =>
-        !IsAvailable ? "Keys that work in every program are not available on a Mac yet; they work while the teleprompter has the keyboard." : null;
+        !IsAvailable ? "Keys that work in every program are not available on this system yet; they work while the teleprompter has the keyboard." : null;
 
     public GlobalHotkeys()
     {
@@ -96,7 +96,7 @@ public sealed class GlobalHotkeys : IDisposable
         foreach (var text in gestures.Distinct(StringComparer.OrdinalIgnoreCase))
             if (Gesture.TryParse(text, out var g) && g.IsKey) keys.Add(g);
 
-        // There is no thread to own the keys with on a Mac, or after Dispose.
+        // There is no thread to own the keys with off Windows, or after Dispose.
         if (_thread is null || _disposed)
         {
             var none = keys.Select(k => k.ToString()).ToList();

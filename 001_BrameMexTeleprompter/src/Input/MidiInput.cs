@@ -21,7 +21,7 @@ public sealed class MidiInput : IDisposable
     public static bool IsAvailable => OperatingSystem.IsWindows();
 
     public static string? NotAvailableReason =>
-        !IsAvailable ? "MIDI devices are not available on a Mac yet." : null;
+        !IsAvailable ? "MIDI devices are not available on this system yet." : null;
 
     // --- winmm -----------------------------------------------------------
 
