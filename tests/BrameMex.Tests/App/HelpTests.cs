@@ -37,12 +37,18 @@ public sealed class HelpTests
     }
 
     [Fact]
-    public void AReportSentWhileTheServerIsDownGoesAtTheNextStart()
+    public void AReportSentWhileTheServerIsDownGoesAtTheNextStartAndFirstRunWindowsShowOnce()
     {
         int port = Prompter.FreePort();
         using var p = new Prompter();
         p.Env["BRAMEMEX_FEEDBACK_URL"] = Url(port);
         p.Start();
+        // The first run's setup wizard, then What's new when it is closed; neither comes back at the next start.
+        Assert.Contains("Setup check", Windows(p));
+        Assert.True(p.Send("closewindow Setup check").GetBoolean());
+        p.Until("windows", w => w.EnumerateArray().Any(x => x.GetString() == "What's new"));
+        p.Send("closewindow What's new");
+        p.Until("whatsnew", w => w.GetProperty("due").GetArrayLength() == 0);
         var kept = p.Send("feedbacksend question Does it keep this");
         Assert.False(kept.GetProperty("sent").GetBoolean());
         Assert.Single(p.Send("feedbackstatus").GetProperty("outbox").EnumerateArray());
@@ -52,5 +58,10 @@ public sealed class HelpTests
         p.Start();
         var status = p.Until("feedbackstatus", s => s.GetProperty("outbox").GetArrayLength() == 0);
         Assert.Contains("Does it keep this", status.GetProperty("sent").ToString());
+        Thread.Sleep(1000);
+        Assert.DoesNotContain("Setup check", Windows(p));
+        Assert.DoesNotContain("What's new", Windows(p));
     }
+
+    private static List<string?> Windows(Prompter p) => p.Send("windows").EnumerateArray().Select(w => w.GetString()).ToList();
 }

@@ -137,6 +137,9 @@ public class Prompter : IDisposable
     /// <summary>Stops the program (and its pipe), keeping Dir for a later start.</summary>
     public void Stop()
     {
+        // Quit first, so the program saves its settings as it closes; killed if it does not end.
+        try { if (_process is { HasExited: false }) Reply("quit"); } catch (IOException) { }
+        _process?.WaitForExit(15000);
         _pipe?.Dispose();
         if (_process is { HasExited: false }) { _process.Kill(entireProcessTree: true); _process.WaitForExit(); }
         _process?.Dispose();

@@ -79,6 +79,9 @@ public sealed class RemoteTests(RemoteTests.Running p) : IClassFixture<RemoteTes
         p.Send("text " + Prompter.B64(Script));
         Assert.True(p.Send("screens on").GetProperty("running").GetBoolean());
         var port = p.Send("screens").GetProperty("port").GetInt32().ToString();
+        var qr = Path.Combine(p.Dir, "pair.png");
+        Assert.Contains("&port=" + port + "&", p.Send("screenqr " + qr).GetString());
+        Assert.Equal(0x89, File.ReadAllBytes(qr)[0]);
         string[] client = ["screen_client.py", "--port", port, "--id", "phone-1", "--token-file", Path.Combine(p.Dir, "phone.token")];
 
         using (var phone = new Stub(client[0], client[1..]))

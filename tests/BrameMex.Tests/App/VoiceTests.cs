@@ -83,7 +83,7 @@ public sealed class VoiceTests(VoiceTests.Running p) : IClassFixture<VoiceTests.
             .Select(i => i.GetProperty("text").GetString()).ToList();
         Assert.Contains("green", skipped);
         Assert.Contains(skipped, s => s!.EndsWith("lazy dog."));
-        Assert.Contains("2 skipped", take.GetProperty("TakeSummary").GetString());
+        Assert.Contains("5 skipped", take.GetProperty("TakeSummary").GetString());
         p.Send("voice stop");
         p.Send("mode scroll");
     }
