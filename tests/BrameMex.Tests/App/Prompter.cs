@@ -69,11 +69,14 @@ public class Prompter : IDisposable
         var until = DateTime.UtcNow.AddSeconds(60);
         while (true)
         {
-            Assert.False(_process.HasExited, "the program ended at start: " + Log());
             try { _pipe.Connect(500); break; }
             catch (TimeoutException) { }
             catch (IOException) { }
-            Assert.True(DateTime.UtcNow < until, "no control pipe within 60 s: " + Log());
+            if (_process.HasExited || DateTime.UtcNow > until)
+            {
+                Stop();
+                Assert.Fail("no control pipe within 60 s, or the program ended at start: " + Log());
+            }
             Thread.Sleep(200);
         }
         _reader = new StreamReader(_pipe, Encoding.UTF8);
@@ -138,9 +141,10 @@ public class Prompter : IDisposable
     public void Stop()
     {
         // Quit first, so the program saves its settings as it closes; killed if it does not end.
-        try { if (_process is { HasExited: false }) Reply("quit"); } catch (IOException) { }
+        try { if (_writer != null && _process is { HasExited: false }) Reply("quit"); } catch (IOException) { }
         _process?.WaitForExit(15000);
         _pipe?.Dispose();
+        _writer = null;
         if (_process is { HasExited: false }) { _process.Kill(entireProcessTree: true); _process.WaitForExit(); }
         _process?.Dispose();
         _process = null;
@@ -168,7 +172,8 @@ public sealed class Stub : IDisposable
         _process = Process.Start(start)!;
         _process.ErrorDataReceived += (_, _) => { };
         _process.BeginErrorReadLine();
-        FirstLine = _process.StandardOutput.ReadLine() ?? throw new InvalidOperationException(script + " did not start");
+        FirstLine = _process.StandardOutput.ReadLine() ?? "";
+        if (FirstLine.Length == 0) { Dispose(); throw new InvalidOperationException(script + " did not start"); }
         Lines.Add(FirstLine);
         new Thread(() =>
         {
