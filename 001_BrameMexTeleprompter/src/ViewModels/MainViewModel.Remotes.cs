@@ -656,9 +656,10 @@ public partial class MainViewModel
     /// <summary>Sends a device what it lacks: the script (synced, first time or on demand), look, state and position.</summary>
     private void PushScreen(ScreenDevice d, bool scriptNow = false, bool stateOnly = false)
     {
-        if (!d.Connected || !d.Allowed || !d.ShowWanted) return;
+        // A device that lends only its microphone gets the state (its listen flag), not the script.
+        if (!d.Connected || !d.Allowed || !d.ShowWanted && ListeningScreen != d) return;
         var s = d.Setting!;
-        if (!stateOnly)
+        if (!stateOnly && d.ShowWanted)
         {
             if (s.SyncScript || scriptNow || d.SentScript == null)
             {
@@ -675,7 +676,7 @@ public partial class MainViewModel
             if (look != d.SentLook) { d.Link!.Session.Send(look); d.SentLook = look; }
         }
         // Nothing but the script and the look goes before the script itself.
-        if (d.SentScript == null) return;
+        if (d.SentScript == null && d.ShowWanted) return;
         var state = JsonSerializer.Serialize(new
         {
             type = "state", state = PlayStateText, playing = IsPlaying, mode = Mode.ToString(), blackout = Blackout,
@@ -683,6 +684,7 @@ public partial class MainViewModel
             listen = VoiceListening && ListeningScreen == d,
         }, Wire);
         if (state != d.SentState) { d.Link!.Session.Send(state); d.SentState = state; }
+        if (!d.ShowWanted) return;
         if (Master?.Layout is { } layout)
         {
             var (block, fraction) = layout.AnchorAt(Engine.Position);
