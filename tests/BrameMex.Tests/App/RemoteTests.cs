@@ -105,6 +105,31 @@ public sealed class RemoteTests(RemoteTests.Running p) : IClassFixture<RemoteTes
         }
     }
 
+    [Fact]
+    public void APhoneMicrophoneDrivesVoiceFollow()
+    {
+        p.Send("mode voice");
+        p.Send("text " + Prompter.B64(Script));
+        var port = p.Send("screens on").GetProperty("port").GetInt32().ToString();
+        using var phone = new Stub("screen_client.py", "--port", port, "--id", "phone-mic", "--can-listen", "--no-show",
+            "--token-file", Path.Combine(p.Dir, "mic.token"), "--say", "one hello there this is the first part of it all");
+        try
+        {
+            Wait(phone, "<- asking");
+            p.Send("screen phone-mic allow");
+            p.Send("screen phone-mic set microphone device");
+            Assert.Equal("listening", p.Send("voice start").GetString());
+            Wait(phone, "## said: one hello");
+            var heard = p.Until("voice status", v => v.GetProperty("word").GetInt32() >= 8);
+            Assert.True(heard.GetProperty("listening").GetBoolean());
+        }
+        finally
+        {
+            p.Send("voice stop");
+            p.Send("mode scroll");
+        }
+    }
+
     private static string Wait(Stub stub, string text)
     {
         var until = DateTime.UtcNow.AddSeconds(20);

@@ -67,7 +67,7 @@ public sealed class VoiceTests(VoiceTests.Running p) : IClassFixture<VoiceTests.
     }
 
     [Fact]
-    public void WordsSaidMoveThePrompterAndTheTakeShowsSkippedWords()
+    public void WordsSaidMoveThePrompterTheTakeShowsSkippedWordsAndCommandsAct()
     {
         p.Send("mode voice");
         p.Send("text " + Prompter.B64(Script));
@@ -84,6 +84,11 @@ public sealed class VoiceTests(VoiceTests.Running p) : IClassFixture<VoiceTests.
         Assert.Contains("green", skipped);
         Assert.Contains(skipped, s => s!.EndsWith("lazy dog."));
         Assert.Contains("5 skipped", take.GetProperty("TakeSummary").GetString());
+
+        // With commands on, "prompter hold" and "prompter go" act.
+        Assert.True(p.Send("voice text commands").GetProperty("commands").GetBoolean());
+        Assert.True(p.Send("voice hear prompter hold").GetProperty("held").GetBoolean());
+        Assert.False(p.Send("voice hear prompter go").GetProperty("held").GetBoolean());
         p.Send("voice stop");
         p.Send("mode scroll");
     }
