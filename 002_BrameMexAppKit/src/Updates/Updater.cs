@@ -119,15 +119,17 @@ public sealed class Updater
 
     /// <summary>
     /// Hands a downloaded version to Velopack's updater, which waits for this program to exit, puts
-    /// the new version in place and, with <paramref name="restart"/>, starts it. False when there is
-    /// nothing to apply or the updater could not be started.
+    /// the new version in place and, with <paramref name="restart"/>, starts it with this run's arguments
+    /// (a --settings=PATH start comes back on the same settings). False when there is nothing to apply
+    /// or the updater could not be started.
     /// </summary>
     public bool ApplyOnExit(bool restart)
     {
         if (!IsInstalled || _staged is null) return false;
         try
         {
-            _manager!.WaitExitThenApplyUpdates(_staged, silent: true, restart: restart);
+            _manager!.WaitExitThenApplyUpdates(_staged, silent: true, restart: restart,
+                restartArgs: Environment.GetCommandLineArgs().Skip(1).ToArray());
             return true;
         }
         catch (Exception ex)
