@@ -15,7 +15,7 @@ public static class WindowsChecks
     // policy that sets it. .NET patches come through it.
     public static SetupItem MicrosoftUpdate ( )
         {
-        var policy = Registry.GetValue (@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate", "AllowMUUpdateService", null) ;
+        var policy = Registry.GetValue (@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU", "AllowMUUpdateService", null) ;
         var setting = Registry.GetValue (@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\WindowsUpdate\UX\Settings", "AllowMUUpdateService", null) ;
         var on = (policy ?? setting) is int value && value == 1 ;
 
@@ -54,8 +54,8 @@ public static class WindowsChecks
         var edition = Registry.GetValue (key, "EditionID", null) as string ?? "" ;
         var fix = new SetupFix ("Open Windows Update", DotNetReleases.WindowsUpdatePage) ;
 
-        // Long-term servicing editions (EnterpriseS, IoTEnterpriseS) keep their own, longer dates.
-        if ( edition.Contains ("EnterpriseS", StringComparison.Ordinal) )
+        // Long-term servicing editions (EnterpriseS, IoTEnterpriseS) and Windows Server keep their own, longer dates.
+        if ( edition.Contains ("EnterpriseS", StringComparison.Ordinal) || edition.StartsWith ("Server", StringComparison.Ordinal) )
             return new SetupItem ("windows", SetupGroup.Updates, SetupStatus.Info,
                 $"Windows {edition} LTSC, build {build}",
                 "A long-term servicing edition, supported on its own schedule. Windows Update keeps it patched.", fix) ;
