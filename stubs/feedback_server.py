@@ -12,9 +12,8 @@ HMAC-SHA256 (key = ASCII secret) over "METHOD\\nPATH\\nTIMESTAMP\\nsha256hex(bod
 Errors are {"error": code, "message": text, ...} with the codes the client knows.
 
 Start:  python3 stubs/feedback_server.py [PORT] [--data FILE] [--skew SECONDS]
-        PORT (or env BRAMEMEX_FEEDBACK_STUB_PORT) 0 or absent = a free port; the first line printed
-        is "listening on http://127.0.0.1:PORT/". --data (or env BRAMEMEX_FEEDBACK_STUB_DATA) keeps
-        clients and reports in a JSON file across runs; otherwise they live in memory only.
+        PORT 0 or absent = a free port; the first line printed is "listening on http://127.0.0.1:PORT/".
+        --data keeps clients and reports in a JSON file across runs; otherwise they live in memory only.
         --skew runs the server's clock that many seconds ahead (a PC whose clock is off, for tests).
 Point the program at it:  BRAMEMEX_FEEDBACK_URL=http://127.0.0.1:PORT/api/feedback/v1/
 """
@@ -126,9 +125,10 @@ class Handler(BaseHTTPRequestHandler):
             ts = int(stamp)
         except ValueError:
             raise Refused(401, "bad_signature", "The timestamp is not a number.")
-        canonical = f"{method.upper()}\n{path}\n{ts}\n{hashlib.sha256(body).hexdigest()}"
+        # Over the timestamp header as sent, as FeedbackSigner signs it.
+        canonical = f"{method.upper()}\n{path}\n{stamp}\n{hashlib.sha256(body).hexdigest()}"
         want = hmac.new(client["secret"].encode("ascii"), canonical.encode("utf-8"), hashlib.sha256).hexdigest()
-        if not hmac.compare_digest(want, sig.lower()):
+        if not (sig.isascii() and hmac.compare_digest(want, sig)):
             raise Refused(401, "bad_signature", "The request's signature does not match this PC's client key.")
         t = time.time() + skew
         if abs(t - ts) > WINDOW:
@@ -236,11 +236,10 @@ def main():
         i = args.index("--data")
         data_file = args[i + 1]
         del args[i:i + 2]
-    data_file = data_file or os.environ.get("BRAMEMEX_FEEDBACK_STUB_DATA") or None
     if data_file and os.path.exists(data_file):
         with open(data_file, encoding="utf-8") as f:
             state.update(json.load(f))
-    port = int(args[0] if args else os.environ.get("BRAMEMEX_FEEDBACK_STUB_PORT") or 0)
+    port = int(args[0] if args else 0)
     server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
     print(f"listening on http://127.0.0.1:{server.server_address[1]}/", flush=True)
     try:
