@@ -50,7 +50,7 @@ public sealed class SettingsWindow : Window
         body.Children.Add(Check("Look online for setup news (.NET and voice downloads)", s.CheckOnline, v => s.CheckOnline = v));
         body.Children.Add(Check("Look for new versions of the program", s.CheckForUpdates, v => s.CheckForUpdates = v));
         var feed = new TextBox { Text = s.UpdateFeed, PlaceholderText = "the usual place" };
-        feed.LostFocus += (_, _) => { s.UpdateFeed = (feed.Text ?? "").Trim(); vm.SaveSoon(); };
+        feed.TextChanged += (_, _) => { s.UpdateFeed = (feed.Text ?? "").Trim(); vm.SaveSoon(); };
         body.Children.Add(Row("Where new versions come from", feed, null));
 
         var root = new DockPanel { Margin = new Thickness(20) };
