@@ -33,6 +33,18 @@ public static class Displays
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool SetWindowDisplayAffinity(IntPtr hwnd, uint affinity);
 
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern bool GetMonitorInfoW(IntPtr monitor, ref MonitorInfoEx info);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct MonitorInfoEx
+    {
+        public int Size;
+        public int MonitorLeft, MonitorTop, MonitorRight, MonitorBottom, WorkLeft, WorkTop, WorkRight, WorkBottom;
+        public uint Flags;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Device;
+    }
+
     /// <summary>Every display, read on the UI thread (the list is asked for from the setup check's worker too).</summary>
     public static List<DisplayInfo> All()
     {
@@ -88,9 +100,20 @@ public static class Displays
         string name = string.IsNullOrWhiteSpace(screen.DisplayName) ? $"Screen {index + 1}" : screen.DisplayName;
         return new DisplayInfo
         {
-            Device = name, Name = name, Connection = ConnectionOf(name), Primary = screen.IsPrimary,
+            Device = GdiName(screen) ?? name, Name = name, Connection = ConnectionOf(name), Primary = screen.IsPrimary,
             Scale = screen.Scaling > 0 ? screen.Scaling : 1, Bounds = screen.Bounds, WorkArea = screen.WorkingArea,
         };
+    }
+
+    /// <summary>
+    /// Windows' own name for the display ("\\.\DISPLAY2"). Avalonia names a screen by its model there,
+    /// so two screens of one model would otherwise share one Device and an output could open on the other.
+    /// </summary>
+    private static string? GdiName(Screen screen)
+    {
+        if (!OperatingSystem.IsWindows() || screen.TryGetPlatformHandle() is not { } handle) return null;
+        var info = new MonitorInfoEx { Size = Marshal.SizeOf<MonitorInfoEx>() };
+        return GetMonitorInfoW(handle.Handle, ref info) ? info.Device : null;
     }
 
     /// <summary>The cable from an output name such as "HDMI-1", "DP-2" or "eDP-1".</summary>
