@@ -222,8 +222,9 @@ public partial class MainViewModel
             // Raised on the UI thread by GlobalHotkeys itself.
             _hotkeys.Pressed += gesture =>
             {
-                var binding = Settings.Keys.FirstOrDefault(k => k.Global && k.Gesture.Equals(gesture, StringComparison.OrdinalIgnoreCase));
-                if (binding != null) Do(binding.Action);
+                // The gesture comes written as Gesture.ToString(), whatever way the binding spells it.
+                var binding = Settings.Keys.FirstOrDefault(k => k.Global && Gesture.TryParse(k.Gesture, out var g) && g.ToString() == gesture);
+                if (binding != null) Run(gesture, binding.Action);
             };
         }
         _hotkeysRefused = _hotkeys.Register(Settings.Keys.Where(k => k.Global).Select(k => k.Gesture));

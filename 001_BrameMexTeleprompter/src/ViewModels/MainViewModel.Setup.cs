@@ -103,7 +103,7 @@ public partial class MainViewModel
     public IReadOnlyDictionary<string, SetupJob> SetupJobs => _setupJobs;
     public event Action<SetupJob>? SetupJobChanged;
 
-    /// <summary>Starts what a checklist button asks for; returns why it did not start, or null.</summary>
+    /// <summary>Starts a checklist button's job (installing voice follow); returns why it did not start, or null.</summary>
     public string? StartSetupJob(string action)
     {
         switch (action)
@@ -115,13 +115,6 @@ public partial class MainViewModel
                 SetupJobChanged?.Invoke(job);
                 _ = InstallVoice(job);
                 return null;
-            case "check-updates":
-                _ = CheckForUpdatesNow();
-                return null;
-            case "update-restart":
-                return App.MainWindowOrNull is { } main ? main.RestartForUpdate() : "The main window is not open.";
-            case "choose-library":
-                return "Choose the scripts folder with the button in Tools > Setup check.";
             default:
                 return "Nothing called " + action + " can be done here.";
         }

@@ -34,7 +34,13 @@ public partial class MainViewModel
         // The follower raises its events on the listening thread; the text path raises them here.
         Voice.PositionChanged += _ => OnUi(OnVoicePosition);
         Voice.HeardText += (text, _) => OnUi(() => VoiceHeard = text);
-        Voice.HeldChanged += _ => OnUi(() => { Raise(nameof(PlayStateText)); Wake(); });
+        Voice.HeldChanged += held => OnUi(() =>
+        {
+            // In Scroll mode holding voice follow holds the scroll, and going on starts it again.
+            if (Mode == PrompterMode.Scroll) { if (held) Engine.Pause(); else Engine.Play(); }
+            Raise(nameof(PlayStateText));
+            Wake();
+        });
         Voice.TakeChanged += () => OnUi(() => { TakeChanged?.Invoke(); Raise(nameof(TakeSummary)); Wake(); });
         Voice.Command += (action, count) => OnUi(() =>
         {
@@ -101,8 +107,6 @@ public partial class MainViewModel
             case "VoiceResume": Voice.Resume(); return true;
             case "ClearMarks": Voice.NewTake(); return true;
             case "TakeReport": TakeReportRequested?.Invoke(); return true;
-            case "LinesUp": return Lines(-1);
-            case "LinesDown": return Lines(1);
             default: return false;
         }
     }

@@ -559,7 +559,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     public string PlayStateText =>
         Engine.CountdownLeft > 0 ? $"Starting in {Math.Ceiling(Engine.CountdownLeft):0}"
-        : Mode == PrompterMode.Voice && VoiceListening ? "Following your voice"
+        : Mode == PrompterMode.Voice && VoiceListening ? Voice.Held ? "Voice follow held" : "Following your voice"
         : Engine.HoldLeft > 0 && Engine.Playing ? "Holding"
         : Engine.Playing ? Engine.Direction < 0 ? "Playing backwards" : "Playing"
         : Engine.Position <= 0.5 ? "Stopped" : "Paused";
@@ -741,7 +741,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>While set, controller, MIDI and mouse gestures go here instead of running actions.</summary>
     public Action<string>? CaptureGesture { get; set; }
 
-    /// <summary>Runs a KeyMap action (or a voice command's); false when it cannot be done now.</summary>
+    /// <summary>Runs a KeyMap action; false when it cannot be done now.</summary>
     public bool Do(string actionId)
     {
         var layout = Master?.Layout;
@@ -803,7 +803,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             case "ModeSlides": Mode = PrompterMode.Slides; break;
             case "ModeVoice": Mode = PrompterMode.Voice; break;
             case "ToggleUnit": Unit = Unit == SpeedUnit.Level ? SpeedUnit.WordsPerMinute : SpeedUnit.Level; break;
-            case "ToggleVoice" or "Scratch" or "VoiceHold" or "VoiceResume" or "ClearMarks" or "TakeReport" or "LinesUp" or "LinesDown":
+            case "ToggleVoice" or "Scratch" or "VoiceHold" or "VoiceResume" or "ClearMarks" or "TakeReport":
                 done = DoExtra(actionId);
                 break;
             case "ShowPrompter": if (OutputsOpen > 0) CloseOutputs(interactive: true); else OpenOutputs(); break;
@@ -887,7 +887,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private bool Run(string gesture, string action)
     {
         LastGesture = gesture + " -> " + action;
-        return Do(action);
+        // Saved bindings keep the action's spelling (KeyMap.Repair matches it ignoring case).
+        return Do(KeyMap.Find(action)?.Id ?? action);
     }
 
     /// <summary>The main window's zoom, 0.6 to 1.5, kept in the settings.</summary>
