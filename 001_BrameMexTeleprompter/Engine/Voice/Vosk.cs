@@ -58,12 +58,15 @@ internal sealed unsafe class VoskRecognizer : IDisposable
             }
             nint handle;
             if (grammar == null) handle = _new(_model, SampleRate);
-            else fixed (byte* json = Utf8(JsonSerializer.Serialize(grammar.Append("[unk]").ToArray()))) handle = _newGrm(_model, SampleRate, json);
+            // Vosk's JSON reader keeps \u escapes as written, so apostrophes and accents go unescaped.
+            else fixed (byte* json = Utf8(JsonSerializer.Serialize(grammar.Append("[unk]").ToArray(), Unescaped))) handle = _newGrm(_model, SampleRate, json);
             if (handle == 0) throw new InvalidOperationException("The speech engine could not start a recognizer.");
             _setWords(handle, 1);
             return new VoskRecognizer(handle);
         }
     }
+
+    private static readonly JsonSerializerOptions Unescaped = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private static byte[] Utf8(string s) => System.Text.Encoding.UTF8.GetBytes(s + "\0");
 
