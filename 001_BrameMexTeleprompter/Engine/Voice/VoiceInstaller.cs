@@ -12,7 +12,8 @@ namespace BrameMex.Teleprompter.Engine.Voice;
 /// </summary>
 public static class VoiceInstaller
 {
-    public const string EngineVersion = "0.3.45";
+    // Vosk's newest macOS build is 0.3.42; 0.3.45 has none.
+    public static string EngineVersion => OperatingSystem.IsMacOS() ? "0.3.42" : "0.3.45";
     private const string ModelName = "vosk-model-small-en-us-0.15";
     private const long ModelBytes = 41205931;
 
@@ -31,7 +32,7 @@ public static class VoiceInstaller
     public static long TotalBytes => Engine.Bytes + ModelBytes;
 
     private static string Folder => Environment.GetEnvironmentVariable("BRAMEMEX_VOICE_DIR") is { Length: > 0 } dir ? dir
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrameMex Teleprompter", "voice");
+        : Path.Combine(TeleprompterInfo.LocalFolder, "voice");
     public static string EngineFolder => Path.Combine(Folder, "vosk-" + EngineVersion);
     public static string ModelFolder => Path.Combine(Folder, ModelName);
     /// <summary>The engine library the follower loads.</summary>
