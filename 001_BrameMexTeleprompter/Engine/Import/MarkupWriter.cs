@@ -63,6 +63,7 @@ internal sealed class MarkupWriter
         var text = Regex.Replace(block.ToString(), @"[ \t\u00A0]+", " ");
         text = Regex.Replace(text, @" ?\n ?", "\n").Trim();
         if (prefix.StartsWith('#')) text = text.Replace('\n', ' ');
+        else if (prefix == "> ") text = text.Replace("\n", "\n> ");
         // A paragraph of plain text starting with # would otherwise become a heading.
         else if (prefix.Length == 0 && text.StartsWith('#')) text = "\\" + text;
         if (text.Length > 0) done.Append(prefix).Append(text).Append("\n\n");

@@ -124,10 +124,10 @@ public class ImportTests : IDisposable
                 "<a:r><a:t xml:space=\"preserve\"> news</a:t></a:r></a:p>") + "<p:pic/></p:spTree></p:cSld></p:sld>"),
             ("ppt/slides/_rels/slide1.xml.rels", rels + "<Relationship Id=\"rId3\" Type=\"x/notesSlide\" Target=\"../notesSlides/notesSlide1.xml\"/></Relationships>"),
             ("ppt/notesSlides/notesSlide1.xml", $"<p:notes {ns}><p:cSld><p:spTree>" + Shape("<p:ph type=\"sldNum\"/>", "<a:p><a:r><a:t>1</a:t></a:r></a:p>") +
-                Shape("<p:ph type=\"body\"/>", "<a:p><a:r><a:t>smile</a:t></a:r></a:p>") + "</p:spTree></p:cSld></p:notes>"),
+                Shape("<p:ph type=\"body\"/>", "<a:p><a:r><a:t>smile</a:t></a:r><a:br/><a:r><a:t>wave</a:t></a:r></a:p>") + "</p:spTree></p:cSld></p:notes>"),
             ("ppt/slides/slide2.xml", $"<p:sld {ns}><p:cSld><p:spTree>" + Shape("", "<a:p><a:r><a:rPr i=\"1\" u=\"sng\"/><a:t>Thanks</a:t></a:r></a:p>") +
                 "</p:spTree></p:cSld></p:sld>")));
-        Assert.Equal("# Welcome\n\n{#00AA00}**Big**{/} news\n\n> smile\n\n---\n\n++*Thanks*++\n", r.Markup);
+        Assert.Equal("# Welcome\n\n{#00AA00}**Big**{/} news\n\n> smile\n> wave\n\n---\n\n++*Thanks*++\n", r.Markup);
         Assert.Equal(["Pictures are left out."], r.Warnings);
     }
 
