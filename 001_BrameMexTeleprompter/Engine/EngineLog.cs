@@ -4,6 +4,4 @@ namespace BrameMex.Teleprompter.Engine;
 public static class EngineLog
 {
     public static Action<string>? Sink { get; set; }
-
-    public static void Write(string message) => Sink?.Invoke(message);
 }

@@ -82,7 +82,7 @@ public sealed class TakeCheck
         if (Recording != null) text.Append($"Recording: {Recording}\n");
         text.Append(Summary()).Append("\n\n");
         foreach (var issue in Issues())
-            text.Append($"{(int)issue.Seconds / 60}:{(int)issue.Seconds % 60:00}  {issue.Kind,-8} {issue.Text}\n");
+            text.Append($"{Timing.ReadingTime.Clock(issue.Seconds)}  {issue.Kind,-8} {issue.Text}\n");
         return text.ToString();
     }
 

@@ -16,7 +16,7 @@ namespace BrameMex.Teleprompter.Engine.Voice;
 ///   state:    Position (index of the next word to read, 0..Words.Count), Held, Listening,
 ///             Tracking (= Listening &amp;&amp; Follow &amp;&amp; !Held), Heard (last words heard)
 ///   GoTo(word)         the prompter was moved by hand: follow on from there
-///   Hold() / Resume(int? fromWord = null) / Scratch()   for key presses; spoken ones are done here already
+///   Hold() / Resume() / Scratch()   for key presses; spoken ones are done here already
 ///   string? Start(int microphone)          listen to a microphone (-1 = the system's default); null or why not
 ///   StartText() + Hear(string words)       the text path: words as if heard (no engine needed)
 ///   Task&lt;string&gt; FeedFile(wav, realTime)    a 16 kHz mono WAV through the engine; returns the text heard
@@ -127,13 +127,9 @@ public sealed class VoiceFollower : IDisposable
         Flush();
     }
 
-    public void Resume(int? fromWord = null)
+    public void Resume()
     {
-        lock (_gate)
-        {
-            SetHeld(false);
-            if (fromWord is int w) MoveTo(_wordToken[Math.Clamp(w, 0, _doc.Words.Count)], commit: true);
-        }
+        lock (_gate) SetHeld(false);
         Flush();
     }
 
