@@ -502,6 +502,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public bool IsPlaying => Engine.Playing || Engine.CountdownLeft > 0;
 
     public PrompterMode Mode { get => Settings.Scroll.Mode; set => Settings.Scroll.Mode = value; }
+    private PrompterMode _beforeVoice;
     public SpeedUnit Unit { get => Settings.Scroll.Unit; set => Settings.Scroll.Unit = value; }
     public double Speed => Settings.Scroll.Speed;
     public double Wpm => Settings.Scroll.Wpm;
@@ -803,7 +804,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
             case "ModeSlides": Mode = PrompterMode.Slides; break;
             case "ModeVoice": Mode = PrompterMode.Voice; break;
             case "ToggleUnit": Unit = Unit == SpeedUnit.Level ? SpeedUnit.WordsPerMinute : SpeedUnit.Level; break;
-            case "ToggleVoice" or "Scratch" or "VoiceHold" or "VoiceResume" or "ClearMarks" or "TakeReport":
+            case "ToggleVoice":
+                // Between voice follow and the mode it was switched on from.
+                if (Mode == PrompterMode.Voice) Mode = _beforeVoice;
+                else { _beforeVoice = Mode; Mode = PrompterMode.Voice; }
+                break;
+            case "Scratch" or "VoiceHold" or "VoiceResume" or "ClearMarks" or "TakeReport":
                 done = DoExtra(actionId);
                 break;
             case "ShowPrompter": if (OutputsOpen > 0) CloseOutputs(interactive: true); else OpenOutputs(); break;
