@@ -52,7 +52,7 @@ internal static class OfficeImporter
             foreach (var e in parent.Elements())
             {
                 if (e.Name == W + "r") Run(e);
-                else if (e.Name.LocalName is "hyperlink" or "ins" or "smartTag" or "sdt" or "sdtContent" or "fldSimple" or "customXml") Inline(e);
+                else if (e.Name.LocalName is "hyperlink" or "ins" or "moveTo" or "smartTag" or "sdt" or "sdtContent" or "fldSimple" or "customXml") Inline(e);
             }
         }
         void Run(XElement r)

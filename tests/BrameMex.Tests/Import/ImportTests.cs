@@ -80,12 +80,12 @@ public class ImportTests : IDisposable
                 "<w:r><w:commentReference w:id=\"7\"/></w:r><w:r><w:br/><w:t>next</w:t><w:drawing/></w:r></w:p>" +
                 "<w:p><w:pPr><w:numPr><w:ilvl w:val=\"1\"/></w:numPr></w:pPr><w:r><w:t>point</w:t></w:r></w:p>" +
                 "<w:tbl><w:tr><w:tc><w:p><w:r><w:t>cell</w:t></w:r></w:p></w:tc></w:tr></w:tbl>" +
-                "<w:p><w:del><w:r><w:delText>old</w:delText></w:r></w:del><w:ins><w:r><w:rPr><w:strike/></w:rPr><w:t>new</w:t></w:r></w:ins></w:p>" +
+                "<w:p><w:del><w:r><w:delText>old</w:delText></w:r></w:del><w:ins><w:r><w:rPr><w:strike/></w:rPr><w:t>new</w:t></w:r></w:ins><w:moveFrom><w:r><w:t>was</w:t></w:r></w:moveFrom><w:moveTo><w:r><w:t xml:space=\"preserve\"> moved</w:t></w:r></w:moveTo></w:p>" +
                 "</w:body></w:document>"),
             ("word/styles.xml", $"<w:styles {WordNs}><w:style w:styleId=\"H1\"><w:name w:val=\"heading 1\"/><w:rPr><w:b/></w:rPr></w:style>" +
                 "<w:style w:styleId=\"Em\"><w:name w:val=\"Emphasis\"/><w:rPr><w:i/><w:b/></w:rPr></w:style></w:styles>"),
             ("word/comments.xml", $"<w:comments {WordNs}><w:comment w:id=\"7\"><w:p><w:r><w:t>check this</w:t></w:r></w:p></w:comment></w:comments>")));
-        Assert.Equal("# Opening\n\nHello {#0000FF}**blue**{/} *soft* ==lit== <!-- check this -->\nnext\n\n  - point\n\ncell\n\n~~new~~\n", r.Markup);
+        Assert.Equal("# Opening\n\nHello {#0000FF}**blue**{/} *soft* ==lit== <!-- check this -->\nnext\n\n  - point\n\ncell\n\n~~new~~ moved\n", r.Markup);
         Assert.Equal(["Pictures are left out.", "Tables are read as plain paragraphs."], r.Warnings);
         Assert.Equal("Imported from a Word document.", r.Format);
     }
