@@ -196,7 +196,11 @@ public sealed class VoiceFollower : IDisposable
                 }
             }
             catch (OperationCanceledException) { }
-            finally { mic.Dispose(); rec?.Dispose(); }
+            finally
+            {
+                mic.Dispose(); rec?.Dispose();
+                lock (_gate) if (_listen == cts) { Listening = false; _listen = null; }
+            }
         });
         return null;
     }
