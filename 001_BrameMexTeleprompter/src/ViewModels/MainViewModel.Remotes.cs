@@ -662,7 +662,8 @@ public partial class MainViewModel
         var s = d.Setting!;
         if (!stateOnly && d.ShowWanted)
         {
-            if (s.SyncScript || scriptNow || d.SentScript == null)
+            // While typing goes on (the one-second wait runs), a synced device keeps the script it has.
+            if (s.SyncScript && _scriptSoon?.IsEnabled != true || scriptNow || d.SentScript == null)
             {
                 var script = _scriptJson ??= ScriptMessage();
                 if (script != d.SentScript) { d.Link!.Session.Send(script); d.SentScript = script; }
