@@ -311,8 +311,9 @@ public partial class MainWindow : Window
             }
             _closeConfirmed = true;
             // This Close runs OnClosing again; with _closeConfirmed set it goes straight to the
-            // shutdown steps below.
-            Close();
+            // shutdown steps below. It is posted, so it runs after the answer box has finished
+            // closing; run inside that close, the program never shut down.
+            Dispatcher.UIThread.Post(Close);
             return;
         }
         // A close that could not ask still writes the dirty text to the unsaved folder rather than

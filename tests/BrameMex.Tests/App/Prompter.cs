@@ -111,6 +111,9 @@ public class Prompter : IDisposable
         }
     }
 
+    /// <summary>Whether the program ends by itself within the time given.</summary>
+    public bool Exited(int milliseconds) => _process!.WaitForExit(milliseconds);
+
     public string Log() =>
         Directory.Exists(Dir) ? string.Join("\n", Directory.GetFiles(Dir, "*.log", SearchOption.AllDirectories)
             .Select(f => File.ReadAllText(f)).Select(t => t.Length > 3000 ? t[^3000..] : t)) : "";
