@@ -20,8 +20,8 @@ public static class BrowserLauncher
         if (OperatingSystem.IsMacOS()) { MacOpen(string.IsNullOrEmpty(section) ? path : url); return; }
         if (OperatingSystem.IsWindows())
             if (TryDefaultBrowser(url) || TryEdge(url)) return;
-        // The shell opens the plain path, so the section anchor is lost here.
-        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        // The shell opens the plain path, or the URL where it carries a section anchor.
+        Process.Start(new ProcessStartInfo(string.IsNullOrEmpty(section) ? path : url) { UseShellExecute = true });
     }
 
     public static void OpenUrl(string url)
