@@ -112,7 +112,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         int warnings = 0;
         try
         {
-            if (IsScriptFile(path)) text = File.ReadAllText(path);
+            if (IsScriptFile(path)) text = ScriptImporter.Import(path, Settings.Import).Markup;
             else
             {
                 var imported = ScriptImporter.Import(path, Settings.Import);
@@ -146,7 +146,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         SavePosition();
         Load(markup, title, null, null, unsaved);
-        Status = format.Length > 0 ? $"Read \"{title}\" ({format})." : $"Opened \"{title}\".";
+        Status = format.Length > 0 ? $"Read \"{title}\". {format}" : $"Opened \"{title}\".";
     }
 
     public void NewScript()
@@ -172,6 +172,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             return false;
         }
         FilePath = path;
+        ImportedFrom = null;
         Title = Path.GetFileNameWithoutExtension(path);
         IsDirty = false;
         Settings.LastFile = path;

@@ -92,6 +92,17 @@ public sealed class ScriptTests(ScriptTests.Running p) : IClassFixture<ScriptTes
     }
 
     [Fact]
+    public void AWindows1252TextFileOpensAndSavesAsWritten()
+    {
+        string file = Path.Combine(p.Dir, "cafe.txt"), saved = Path.Combine(p.Dir, "cafe_saved.txt");
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        File.WriteAllBytes(file, System.Text.Encoding.GetEncoding(1252).GetBytes("Café “quoted”\n"));
+        p.Send("open " + file);
+        p.Send("save " + saved);
+        Assert.Equal("Café “quoted”\n", File.ReadAllText(saved, new System.Text.UTF8Encoding(false, true)));
+    }
+
+    [Fact]
     public void PrintsTheScriptToPdf()
     {
         // Print has no pipe command: the program's own PrintScript, on the document its parser makes.
