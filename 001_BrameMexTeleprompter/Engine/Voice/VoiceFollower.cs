@@ -257,9 +257,11 @@ public sealed class VoiceFollower : IDisposable
         void Collect(string text, bool final) { if (final) heard.Add(text); }
     }
 
-    /// <summary>The take check over a recording: a new take from the first word, the file fed at full speed.</summary>
+    /// <summary>The take check over a recording: a new take from the first word, the file fed at full speed.
+    /// A file that cannot be read throws before the take is touched.</summary>
     public async Task<string> CheckRecording(string wav, CancellationToken ct = default)
     {
+        VoskRecognizer.ReadWav(wav);
         lock (_gate) { SetHeld(false); MoveTo(0, commit: true); NewTakeLocked(); Take.Recording = wav; }
         Flush();
         bool follow = Follow, check = CheckTake;

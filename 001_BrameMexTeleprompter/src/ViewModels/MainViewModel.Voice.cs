@@ -277,6 +277,12 @@ public partial class MainViewModel
         {
             VoiceListening = Voice.Listening;
             VoiceHeard = Voice.Heard;
+            // Once the feed has ended, the prompter lets go of the voice target and rests at the follower's word.
+            if (!VoiceListening && Engine.VoiceTarget != null && Master?.Layout is { } layout)
+            {
+                Engine.VoiceTarget = null;
+                Engine.Set((Voice.Position >= Document.SpokenWords ? layout.Height : layout.WordY(Voice.Position)) ?? Engine.Position, layout);
+            }
             OnVoicePosition();
         }
     }

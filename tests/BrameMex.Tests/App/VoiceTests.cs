@@ -119,6 +119,28 @@ public sealed class VoiceTests(VoiceTests.Running p) : IClassFixture<VoiceTests.
         Assert.True(take.GetProperty("heardWords").GetInt32() >= 12, take.ToString());
     }
 
+    [Fact]
+    public void AFinishedFeedLeavesThePrompterAtTheFollowersWordAndLetsGo()
+    {
+        p.Install();
+        string wav = Path.Combine(p.Dir, "feed.wav"), wav16 = Path.Combine(p.Dir, "feed16.wav");
+        Run("espeak-ng", "-s", "140", "-w", wav, "The quick brown fox jumps over the lazy dog. A fine morning for a walk in the green park.");
+        Run("sox", wav, "-r", "16000", "-c", "1", "-b", "16", wav16);
+        p.Send("mode voice");
+        p.Send("text " + Prompter.B64(Script));
+        p.Send("goto top");
+        var fed = p.Send("voice feed " + wav16);
+        int word = fed.GetProperty("word").GetInt32();
+        Assert.True(word > 5, fed.ToString());
+        Assert.Equal(word, fed.GetProperty("prompter").GetProperty("wordAt").GetInt32());
+        Assert.False(p.Send("voice status").GetProperty("listening").GetBoolean());
+        // Nothing listens any more: a jump by hand stays where it went.
+        p.Send("goto top");
+        var after = p.Send("frames 120");
+        p.Send("mode scroll");
+        Assert.Equal(0, after.GetProperty("offset").GetDouble());
+    }
+
     private static void Run(string program, params string[] args)
     {
         var start = new ProcessStartInfo(program) { RedirectStandardError = true };

@@ -108,4 +108,28 @@ public class VoiceFollowerTests
         Assert.Equal((0, 0, 0), f.Take.Counts());
         Assert.Equal(9, f.Position);
     }
+
+    [Fact]
+    public async Task ARecordingThatCannotBeReadLeavesTheTakeAsItWas()
+    {
+        var f = Follower("The quick brown fox jumps over the lazy dog. Then it sleeps.");
+        f.Hear("the quick fox jumps");
+        var take = f.Take;
+        string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wav"), notWav = Path.GetTempFileName(), wav22 = Path.GetTempFileName();
+        File.WriteAllText(notWav, "not a recording");
+        // A 22 kHz mono 16-bit header: RIFF, WAVE, then the fmt chunk.
+        File.WriteAllBytes(wav22, [.. "RIFF"u8, 36, 0, 0, 0, .. "WAVEfmt "u8, 16, 0, 0, 0, 1, 0, 1, 0, 0x22, 0x56, 0, 0, 0x44, 0xAC, 0, 0, 2, 0, 16, 0, .. "data"u8, 0, 0, 0, 0]);
+        try
+        {
+            await Assert.ThrowsAsync<FileNotFoundException>(() => f.CheckRecording(missing));
+            await Assert.ThrowsAsync<InvalidDataException>(() => f.CheckRecording(notWav));
+            var wrongRate = await Assert.ThrowsAsync<InvalidDataException>(() => f.CheckRecording(wav22));
+            Assert.Contains("22050 Hz", wrongRate.Message);
+        }
+        finally { File.Delete(notWav); File.Delete(wav22); }
+        Assert.Same(take, f.Take);
+        Assert.Null(take.Recording);
+        Assert.Equal((4, 1, 0), take.Counts());
+        Assert.Equal(5, f.Position);
+    }
 }
