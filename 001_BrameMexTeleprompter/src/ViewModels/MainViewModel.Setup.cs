@@ -15,17 +15,22 @@ public partial class MainViewModel
     private string? _bannerKey;
     private List<SetupItem>? _lastSetup;
 
-    /// <summary>Made once at start (InitExtras), on Settings.UpdateFeed.</summary>
+    /// <summary>Made at start (InitExtras) on Settings.UpdateFeed, and again by a check after the feed is changed.</summary>
     public Updater Updater { get; private set; } = null!;
+    private string? _updaterFeed;
     public event Action? UpdaterChanged;
     public string UpdateText => Updater.Text;
+    /// <summary>A new version is downloaded and goes in at the next restart: the main window's update line.</summary>
+    public bool UpdateReady => Updater.ReadyToApply;
 
     private Updater MakeUpdater()
     {
-        var u = new Updater(Settings.UpdateFeed, AppLog.Write);
+        _updaterFeed = Settings.UpdateFeed;
+        var u = new Updater(_updaterFeed, AppLog.Write);
         u.Changed += () => Dispatcher.UIThread.Post(() =>
         {
             Raise(nameof(UpdateText));
+            Raise(nameof(UpdateReady));
             Raise(nameof(Updater));
             UpdaterChanged?.Invoke();
         });
@@ -162,6 +167,8 @@ public partial class MainViewModel
 
     public async Task<UpdateOutcome> CheckForUpdatesNow()
     {
+        // A feed typed into Settings since the updater was made is the one this check reads.
+        if (Settings.UpdateFeed != _updaterFeed && !Updater.IsBusy) Updater = MakeUpdater();
         var outcome = await Updater.CheckNow();
         Raise(nameof(UpdateText));
         if (_lastSetup != null) UpdateBanner(_lastSetup.Select(i => i.Id == "update" ? UpdateLine() : i).ToList());

@@ -1,6 +1,8 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using BrameMex.AppKit.Updates;
+using BrameMex.Teleprompter.Services;
+using BrameMex.Teleprompter.ViewModels;
 using Xunit;
 
 namespace BrameMex.Tests.KitUi;
@@ -44,5 +46,17 @@ public class UpdatesTests
         Assert.False(described.GetProperty("installed").GetBoolean());
         Assert.Equal(Path.GetTempPath(), described.GetProperty("feed").GetString());
         Assert.Equal(Updater.DefaultFeed, new Updater(" ", null).Feed);
+    }
+
+    [Fact]
+    public async Task AFeedTypedIntoSettingsIsTheOneTheNextCheckReads()
+    {
+        PrompterSettings.FilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+        using var vm = new MainViewModel(new PrompterSettings { UpdateFeed = "/no/such/feed" });
+        Assert.Equal("/no/such/feed", vm.Updater.Feed);
+        // What Settings > "Where new versions come from" does as it is typed into.
+        vm.Settings.UpdateFeed = "/the/typed/feed";
+        await vm.CheckForUpdatesNow();
+        Assert.Equal("/the/typed/feed", vm.Updater.Feed);
     }
 }
