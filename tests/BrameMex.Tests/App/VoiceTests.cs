@@ -96,14 +96,8 @@ public sealed class VoiceTests(VoiceTests.Running p) : IClassFixture<VoiceTests.
     [Fact]
     public void CheckingARecordingGivesTheVerdictsOfTheTakeReport()
     {
-        p.Install();
-        string wav = Path.Combine(p.Dir, "said.wav"), wav16 = Path.Combine(p.Dir, "said16.wav");
         // "green" is left out and "walk" becomes "run".
-        Run("espeak-ng", "-s", "140", "-w", wav, "The quick brown fox jumps over the lazy dog. A fine morning for a run in the park. Then we all went home for tea and cake.");
-        Run("sox", wav, "-r", "16000", "-c", "1", "-b", "16", wav16);
-        p.Send("mode voice");
-        p.Send("text " + Prompter.B64(Script));
-        p.Send("goto top");
+        string wav16 = Said("said", "The quick brown fox jumps over the lazy dog. A fine morning for a run in the park. Then we all went home for tea and cake.");
         var check = p.Send("checkrecording " + wav16);
         string report = p.Send("takereport").GetString()!;
         p.Send("mode scroll");
@@ -122,13 +116,7 @@ public sealed class VoiceTests(VoiceTests.Running p) : IClassFixture<VoiceTests.
     [Fact]
     public void AFinishedFeedLeavesThePrompterAtTheFollowersWordAndLetsGo()
     {
-        p.Install();
-        string wav = Path.Combine(p.Dir, "feed.wav"), wav16 = Path.Combine(p.Dir, "feed16.wav");
-        Run("espeak-ng", "-s", "140", "-w", wav, "The quick brown fox jumps over the lazy dog. A fine morning for a walk in the green park.");
-        Run("sox", wav, "-r", "16000", "-c", "1", "-b", "16", wav16);
-        p.Send("mode voice");
-        p.Send("text " + Prompter.B64(Script));
-        p.Send("goto top");
+        string wav16 = Said("feed", "The quick brown fox jumps over the lazy dog. A fine morning for a walk in the green park.");
         var fed = p.Send("voice feed " + wav16);
         int word = fed.GetProperty("word").GetInt32();
         Assert.True(word > 5, fed.ToString());
@@ -139,6 +127,19 @@ public sealed class VoiceTests(VoiceTests.Running p) : IClassFixture<VoiceTests.
         var after = p.Send("frames 120");
         p.Send("mode scroll");
         Assert.Equal(0, after.GetProperty("offset").GetDouble());
+    }
+
+    /// <summary>The words spoken by espeak-ng into a 16 kHz WAV, with voice follow installed and the script open at the top in Voice mode.</summary>
+    private string Said(string name, string words)
+    {
+        p.Install();
+        string wav = Path.Combine(p.Dir, name + ".wav"), wav16 = Path.Combine(p.Dir, name + "16.wav");
+        Run("espeak-ng", "-s", "140", "-w", wav, words);
+        Run("sox", wav, "-r", "16000", "-c", "1", "-b", "16", wav16);
+        p.Send("mode voice");
+        p.Send("text " + Prompter.B64(Script));
+        p.Send("goto top");
+        return wav16;
     }
 
     private static void Run(string program, params string[] args)
