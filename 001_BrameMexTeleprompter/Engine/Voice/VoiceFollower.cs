@@ -222,7 +222,12 @@ public sealed class VoiceFollower : IDisposable
     public async Task<string> FeedFile(string wav, bool realTime, CancellationToken ct = default)
     {
         Stop();
-        byte[] pcm = VoskRecognizer.ReadWav(wav);
+        return await FeedSound(VoskRecognizer.ReadWav(wav), realTime, ct);
+    }
+
+    /// <summary>The sound of a WAV, as ReadWav gives it, through the engine; returns the text heard.</summary>
+    private async Task<string> FeedSound(byte[] pcm, bool realTime, CancellationToken ct)
+    {
         var recognizer = OpenRecognizer(out string? failure) ?? throw new InvalidOperationException(failure);
         var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         Begin(cts);
@@ -261,12 +266,13 @@ public sealed class VoiceFollower : IDisposable
     /// A file that cannot be read throws before the take is touched.</summary>
     public async Task<string> CheckRecording(string wav, CancellationToken ct = default)
     {
-        VoskRecognizer.ReadWav(wav);
+        byte[] pcm = VoskRecognizer.ReadWav(wav);
+        Stop();
         lock (_gate) { SetHeld(false); MoveTo(0, commit: true); NewTakeLocked(); Take.Recording = wav; }
         Flush();
         bool follow = Follow, check = CheckTake;
         Follow = CheckTake = true;
-        try { await FeedFile(wav, realTime: false, ct); }
+        try { await FeedSound(pcm, realTime: false, ct); }
         finally { Follow = follow; CheckTake = check; }
         return Take.Summary();
     }

@@ -74,10 +74,14 @@ public partial class MainViewModel
             }
             else if (Engine.Target == null) _voiceJump = null;
             // Recomputed every frame, so a new layout keeps the word at the reading line.
-            Engine.VoiceTarget = Voice.Position >= Document.SpokenWords ? layout.Height : layout.WordY(Voice.Position);
+            Engine.VoiceTarget = FollowerY(layout);
         }
         FrameScreens();
     }
+
+    /// <summary>Where the follower's word sits in the layout: the end once every word is read.</summary>
+    private double? FollowerY(Rendering.PrompterLayout layout) =>
+        Voice.Position >= Document.SpokenWords ? layout.Height : layout.WordY(Voice.Position);
 
     private void DocumentChangedExtras()
     {
@@ -281,7 +285,7 @@ public partial class MainViewModel
             if (!VoiceListening && Engine.VoiceTarget != null && Master?.Layout is { } layout)
             {
                 Engine.VoiceTarget = null;
-                Engine.Set((Voice.Position >= Document.SpokenWords ? layout.Height : layout.WordY(Voice.Position)) ?? Engine.Position, layout);
+                Engine.Set(FollowerY(layout) ?? Engine.Position, layout);
             }
             OnVoicePosition();
         }
