@@ -8,7 +8,8 @@ The real server cannot be had here. This one does the same job on 127.0.0.1 for 
   GET  {base}mine      signed; the reports this client sent, with status and replies
   GET  {base}status/T  a plain page for one ticket (the statusUrl)
 {base} is any path prefix, e.g. /api/feedback/v1/. Requests are signed as FeedbackSigner does:
-HMAC-SHA256 (key = ASCII secret) over "METHOD\\nPATH\\nTIMESTAMP\\nsha256hex(body)", lowercase hex.
+HMAC-SHA256 (key = ASCII secret) over "METHOD\\nPATH\\nTIMESTAMP\\nsha256hex(body)", lowercase hex;
+each client's timestamps must go up from one signed request to the next.
 Errors are {"error": code, "message": text, ...} with the codes the client knows.
 
 Start:  python3 stubs/feedback_server.py [PORT] [--data FILE] [--skew SECONDS]
@@ -29,7 +30,7 @@ TYPES = ("image/png", "image/jpeg", "text/plain")
 
 lock = threading.Lock()
 state = {"clients": {}, "reports": []}
-seen = {}                       # (client, timestamp, signature) -> time, to refuse exact replays
+last = {}                       # client -> the last timestamp it signed, which the next must exceed
 data_file = None
 skew = 0.0                      # seconds the server's clock runs ahead of this machine's
 
@@ -135,11 +136,10 @@ class Handler(BaseHTTPRequestHandler):
             raise Refused(401, "stale_timestamp", "This PC's clock differs too much from the server's.",
                           serverTime=int(t))
         with lock:
-            for k in [k for k, v in seen.items() if t - v > 2 * WINDOW]:
-                del seen[k]
-            if (cid, ts, sig) in seen:
-                raise Refused(401, "stale_timestamp", "This exact request was already received.", serverTime=int(t))
-            seen[(cid, ts, sig)] = t
+            if ts <= last.get(cid, 0):
+                raise Refused(401, "stale_timestamp", "This PC's timestamp does not go up from its last request.",
+                              serverTime=int(t))
+            last[cid] = ts
         return cid
 
     def ping(self, method, path, body):

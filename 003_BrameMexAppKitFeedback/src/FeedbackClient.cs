@@ -32,7 +32,7 @@ public sealed class FeedbackClient
     { Timeout = Timeout.InfiniteTimeSpan };
 
     /// <summary>
-    /// The last timestamp signed in this process for each client and request. The server keeps the
+    /// The last timestamp signed in this process for each client. The server keeps the
     /// last timestamp it sees from each client and refuses one that does not go up, so a reading that
     /// would not differ from the last one signed is raised above it.
     /// </summary>
@@ -380,30 +380,30 @@ public sealed class FeedbackClient
     }
 
     /// <summary>
-    /// A unix timestamp in seconds, raised above every one this client has signed for the request so
-    /// that a program signing several requests at once cannot sign the same second twice, after
+    /// A unix timestamp in seconds, raised above every one this client has signed so that a program
+    /// signing several requests at once cannot sign the same second twice, after
     /// <see cref="ClockOffset"/> has taken it forward to the server's clock.
     /// </summary>
-    private long Timestamp(string requestKey)
+    private long Timestamp(string clientId)
     {
         var now = (DateTimeOffset.UtcNow + ClockOffset).ToUnixTimeSeconds();
         lock (LastStamp)
         {
-            // A concurrent send of the same request in the same second would otherwise carry the
-            // same timestamp; the server refuses one that does not go up. Example: last
+            // A second request of this client in the same second would otherwise carry the same
+            // timestamp; the server refuses one that does not go up. Example: last
             // 1700000000, clock reads 1700000000, so 1700000001 is signed.
-            if (LastStamp.TryGetValue(requestKey, out var last) && last >= now)
+            if (LastStamp.TryGetValue(clientId, out var last) && last >= now)
             {
                 now = last + 1;
             }
-            LastStamp[requestKey] = now;
+            LastStamp[clientId] = now;
             // Cleared in one go instead of evicting singly; the entry just written is lost too,
-            // which lets that request sign from the clock next time.
+            // which lets that client sign from the clock next time.
             if (LastStamp.Count > 200)
             {
-                // Entries for other requests are only ever replaced, so one that is no longer asked
-                // about would otherwise be kept for the process's life; forgetting them just lets a
-                // long-idle request sign from the clock again.
+                // Entries for other clients are only ever replaced, so one that is no longer used
+                // would otherwise be kept for the process's life; forgetting them just lets a
+                // long-idle client sign from the clock again.
                 LastStamp.Clear();
             }
             return now;
@@ -432,9 +432,9 @@ public sealed class FeedbackClient
         if (identity is not null)
         {
             var path = url.AbsolutePath;
-            // The key covers the identity, method, path and body hash, so only a resend of the
-            // same request is raised; different requests keep their own clock readings.
-            var timestamp = Timestamp(identity.ClientId + " " + method.Method + " " + path + " " + FeedbackSigner.BodyHash(body));
+            // Keyed by the client alone: the server wants each client's timestamps to go up,
+            // whichever request carries them.
+            var timestamp = Timestamp(identity.ClientId);
             req.Headers.Add("X-BrameMex-Client", identity.ClientId);
             req.Headers.Add("X-BrameMex-Timestamp", timestamp.ToString(CultureInfo.InvariantCulture));
             req.Headers.Add("X-BrameMex-Signature", FeedbackSigner.Sign(identity.ClientSecret, method.Method, path, timestamp, body));

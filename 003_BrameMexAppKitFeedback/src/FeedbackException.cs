@@ -27,8 +27,9 @@ public sealed class FeedbackException : Exception
 
     /// <summary>
     /// Worth trying again later, automatically: the server is unreachable,
-    /// busy, or its clock is out. Anything else needs a person to decide.
+    /// busy, or its clock is out. Anything else needs a person to decide,
+    /// such as an identity refused again after registering anew.
     /// </summary>
     public bool IsTransient => Code is "network" or "server_error" or "rate_limited"
-        or "stale_timestamp" or "bad_signature" or "unknown_client" or "bad_reply";
+        or "stale_timestamp" or "bad_reply";
 }

@@ -124,8 +124,9 @@ public sealed class FeedbackOutbox
             var state = ReadState(id) ?? StateFromReport(path);
             if (state is null) continue;
             // The report went through on an earlier round but could not be deleted then. It is
-            // deleted now and never sent again.
-            if (state.SentTicket is not null) { TryDelete(path); DeleteState(id); continue; }
+            // deleted now, or keeps its ticket until a later round can delete it; it is never
+            // sent again.
+            if (state.SentTicket is not null) { if (TryDelete(path)) DeleteState(id); continue; }
             // Reports for other servers are counted even after a stop, so OtherServer does not
             // depend on where the round stopped.
             if (!FeedbackPaths.SameServer(state.Server, client.ServerKey)) { round.OtherServer++; continue; }

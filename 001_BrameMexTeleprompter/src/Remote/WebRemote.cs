@@ -108,11 +108,12 @@ public sealed class WebRemote : IDisposable
         {
             try
             {
-                // Five seconds each way.
-                client.ReceiveTimeout = 5000;
-                client.SendTimeout = 5000;
+                // Five seconds each way. Async reads and writes ignore the socket's own timeouts, so
+                // a token ends them; it is tied to _stop, so Dispose ends this connection too.
+                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
+                timeout.CancelAfter(5000);
                 var stream = client.GetStream();
-                var req = await ReadRequest(stream);
+                var req = await ReadRequest(stream, timeout.Token);
                 // A request that never finished its headers gets no reply at all; the connection
                 // is just closed.
                 if (req == null) return;
@@ -135,10 +136,11 @@ public sealed class WebRemote : IDisposable
                     head.Append("Set-Cookie: tpcode=").Append(setCookie).Append("; Path=/; Max-Age=31536000; SameSite=Strict; HttpOnly\r\n");
                 head.Append("\r\n");
                 var headBytes = Encoding.ASCII.GetBytes(head.ToString());
-                await stream.WriteAsync(headBytes);
-                await stream.WriteAsync(body);
+                timeout.CancelAfter(5000);
+                await stream.WriteAsync(headBytes, timeout.Token);
+                await stream.WriteAsync(body, timeout.Token);
             }
-            catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException)
+            catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or OperationCanceledException)
             {
                 // A phone that walks out of range mid-request is routine.
             }
@@ -153,14 +155,14 @@ public sealed class WebRemote : IDisposable
         Dictionary<string, string> Query,
         Dictionary<string, string> Headers);
 
-    private static async Task<Request?> ReadRequest(NetworkStream stream)
+    private static async Task<Request?> ReadRequest(NetworkStream stream, CancellationToken ct)
     {
         // The request line and headers; no body is read.
         var buf = new byte[8192];
         var total = 0;
         while (total < buf.Length)
         {
-            var n = await stream.ReadAsync(buf.AsMemory(total, buf.Length - total));
+            var n = await stream.ReadAsync(buf.AsMemory(total, buf.Length - total), ct);
             if (n <= 0) break;
             total += n;
             // The buffer is searched again after each read, so headers split across packets are

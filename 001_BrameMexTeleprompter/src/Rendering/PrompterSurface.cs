@@ -127,7 +127,7 @@ namespace BrameMex.Teleprompter.Rendering
                 bool wanted = (block.Visible || block.IsBreak) && block.Top + block.Height >= top && block.Top <= bottom;
                 if (wanted && !_attached.Contains(block))
                 {
-                    _content.Add(look.VisualFor(block), _content.Count - 1); // below the paint layers
+                    _content.Add(look.VisualFor(block), _content.Count - 2); // below both paint layers
                     _attached.Add(block);
                 }
                 else if (!wanted && _attached.Contains(block))

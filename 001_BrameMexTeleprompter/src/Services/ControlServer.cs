@@ -865,7 +865,7 @@ public sealed class ControlServer : IDisposable
                     string heard = await Vm.FeedVoiceFile(file, realTime: paced);
                     // After feeding, 90 frames (1.5 simulated seconds) let the prompter catch up.
                     for (int i = 0; i < 90; i++) Vm.Frame(1.0 / 60);
-                    return Ok(new { heard, word = Vm.VoiceWord, position = Vm.Document.SpokenWords, parsed = Vm.VoiceHeard, prompter = Position() });
+                    return Ok(new { heard, word = Vm.VoiceWord, position = Vm.Voice.Position, parsed = Vm.VoiceHeard, prompter = Position() });
                 }
 
             default:

@@ -42,7 +42,7 @@ public readonly record struct Gesture(string Kind, KeyModifiers Modifiers,
         ["."] = Key.OemPeriod, [","] = Key.OemComma, ["["] = Key.OemOpenBrackets,
         ["]"] = Key.OemCloseBrackets, ["-"] = Key.OemMinus,
         ["="] = Key.OemPlus, ["+"] = Key.OemPlus, [";"] = Key.OemSemicolon,
-        ["'"] = Key.OemQuotes, ["/"] = Key.OemQuestion, ["\\"] = Key.OemBackslash,
+        ["'"] = Key.OemQuotes, ["/"] = Key.OemQuestion, ["\\"] = Key.OemPipe,
         ["`"] = Key.OemTilde
     };
 

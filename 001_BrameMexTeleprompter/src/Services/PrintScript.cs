@@ -57,7 +57,7 @@ public static class PrintScript
             try
             {
                 // The first file is "Title (printout).pdf", then "Title (printout) 2.pdf" and so
-                // on; each name still matches the "* (printout*).pdf" pattern that RemoveOld looks
+                // on; each name still matches the "* (printout)*.pdf" pattern that RemoveOld looks
                 // for.
                 var path = Path.Combine(Folder, (n == 1 ? stem : stem + " " + n) + ".pdf");
                 File.WriteAllBytes(path, pdf);
@@ -102,9 +102,10 @@ public static class PrintScript
     {
         try
         {
-            foreach (var f in Directory.EnumerateFiles(Folder, "* (printout*).pdf"))
+            foreach (var f in Directory.EnumerateFiles(Folder, "* (printout)*.pdf"))
                 if (File.GetLastWriteTime(f) < DateTime.Now.AddDays(-1))
-                    File.Delete(f);
+                    try { File.Delete(f); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }

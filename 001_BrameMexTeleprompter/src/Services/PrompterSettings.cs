@@ -130,7 +130,7 @@ public sealed class PrompterSettings
             AppLog.Error("reading the settings", ex);
             // The broken file is kept aside before defaults can overwrite it at the next Save; a
             // copy failure is ignored so loading still succeeds.
-            try { File.Copy(FilePath, FilePath + ".unreadable", overwrite: true); } catch (IOException) { }
+            try { File.Copy(FilePath, FilePath + ".unreadable", overwrite: true); } catch (Exception copy) when (copy is IOException or UnauthorizedAccessException) { }
         }
         // FileExisted stays true after a parse failure, so a damaged file is not treated as a
         // first run.

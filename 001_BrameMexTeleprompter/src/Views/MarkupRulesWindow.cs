@@ -41,16 +41,18 @@ public sealed class MarkupRulesWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 14, 0, 0)
         };
+        CheckBox breaks = null!, speakers = null!;
         var defaults = DialogLook.SmallButton("Back to the defaults");
         defaults.Margin = new Thickness(0, 0, 8, 0);
         defaults.Click += (_, _) =>
         {
             // Both rule lists are replaced with fresh default lists, and the rows are then rebuilt
-            // from them.
+            // from them; the two option boxes are set to match.
             _options.Delimiters = MarkupOptions.DefaultDelimiters();
             _options.LineRules = MarkupOptions.DefaultLineRules();
             _options.KeepLineBreaks = true;
             _options.SpeakerLabels = true;
+            breaks.IsChecked = speakers.IsChecked = true;
             Fill();
         };
         var ok = DialogLook.DialogButton("OK", true, 100);
@@ -113,7 +115,7 @@ public sealed class MarkupRulesWindow : Window
         body.Children.Add(addLine);
 
         body.Children.Add(Heading("LINES AND SPEAKERS"));
-        var breaks = new CheckBox
+        breaks = new CheckBox
         {
             Content = "Keep single line breaks as typed (off: join them into one paragraph, the Markdown way)",
             IsChecked = _options.KeepLineBreaks,
@@ -123,7 +125,7 @@ public sealed class MarkupRulesWindow : Window
         // effect on OK.
         breaks.Click += (_, _) => _options.KeepLineBreaks = breaks.IsChecked == true;
         body.Children.Add(breaks);
-        var speakers = new CheckBox
+        speakers = new CheckBox
         {
             Content = "Read NAME: at the start of a line as a speaker",
             IsChecked = _options.SpeakerLabels

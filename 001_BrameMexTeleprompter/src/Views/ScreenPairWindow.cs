@@ -59,11 +59,12 @@ public sealed class ScreenPairWindow : Window
         {
             _code.Text = "";
             _address.Text = "Switch on Let phones and tablets connect on the Remotes tab first.";
+            if (_qr.Source is IDisposable shown) shown.Dispose();
             _qr.Source = null;
             return;
         }
         _code.Text = "Code " + _vm.ScreenPairCode;
-        _address.Text = string.Join("\n", _vm.ScreenAddresses.Select(a => $"{a} : {_vm.ScreensPort}"));
+        _address.Text = string.Join("\n", _vm.ScreenAddresses.Select(a => $"{a}:{_vm.ScreensPort}"));
         // The old bitmap is released before the new one replaces it, so repeated refreshes do not
         // keep every earlier QR image in memory.
         if (_qr.Source is IDisposable old) old.Dispose();

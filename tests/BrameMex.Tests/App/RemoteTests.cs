@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -71,6 +72,10 @@ public sealed class RemoteTests(RemoteTests.Running p) : IClassFixture<RemoteTes
         }
         Assert.False(Api("/api/do?a=Stop", code).GetProperty("playing").GetBoolean());
         Assert.Equal(HttpStatusCode.BadRequest, Get("/api/do?a=NoSuchThing", code).Item1);
+
+        // A connection that sends nothing is closed after the remote's five seconds.
+        using var idle = new TcpClient("127.0.0.1", p.WebPort) { ReceiveTimeout = 15000 };
+        Assert.Equal(0, idle.GetStream().Read(new byte[1]));
     }
 
     [Fact]

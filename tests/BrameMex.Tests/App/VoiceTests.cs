@@ -121,7 +121,9 @@ public sealed class VoiceTests(VoiceTests.Running p) : IClassFixture<VoiceTests.
         int word = fed.GetProperty("word").GetInt32();
         Assert.True(word > 5, fed.ToString());
         Assert.Equal(word, fed.GetProperty("prompter").GetProperty("wordAt").GetInt32());
-        Assert.False(p.Send("voice status").GetProperty("listening").GetBoolean());
+        var status = p.Send("voice status");
+        Assert.False(status.GetProperty("listening").GetBoolean());
+        Assert.Equal(status.GetProperty("position").GetInt32(), fed.GetProperty("position").GetInt32());
         // Nothing listens any more: a jump by hand stays where it went.
         p.Send("goto top");
         var after = p.Send("frames 120");

@@ -96,4 +96,28 @@ public sealed class WindowTests
         Assert.Equal("#ch10", url.Fragment);
         Assert.Contains("<h2 id=\"ch10\">10. Voice follow", File.ReadAllText(url.LocalPath));
     }
+
+    [Fact]
+    public void BackToTheDefaultsShowsTheOptionsItSets()
+    {
+        using var p = new OnScreen();
+        p.Start();
+        p.Send("show markup");
+        var rules = p.Window("^Markup rules$");
+        // Keep single line breaks off, Back to the defaults, the box off again by hand, then OK.
+        foreach (var (x, y) in new[] { (47, 462), (453, 724), (47, 462), (581, 724) })
+            p.Xdo("mousemove", "--window", rules, x.ToString(), y.ToString(), "click", "1");
+        Assert.False(p.Send("markup").GetProperty("KeepLineBreaks").GetBoolean());
+    }
+
+    [Fact]
+    public void AKeyBoundWithABackslashActsWhenPressed()
+    {
+        using var p = new OnScreen();
+        p.Start();
+        p.Send(@"bind ToEnd Ctrl+\");
+        p.Click(950, 150);
+        p.Xdo("key", "ctrl+backslash");
+        Assert.Equal(@"Ctrl+\ -> ToEnd", p.Send("status").GetProperty("hotkey").GetString());
+    }
 }

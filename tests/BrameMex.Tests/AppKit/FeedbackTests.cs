@@ -1,4 +1,6 @@
 using Xunit;
+using System.Diagnostics;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using BrameMex.AppKit.Downloads;
@@ -109,6 +111,70 @@ public sealed class FeedbackTests : IDisposable
 
         Assert.NotEmpty(result.Ticket);
         Assert.NotEqual(refused.ClientId, client.Store.Load(client.ServerKey)!.ClientId);
+    }
+
+    [Fact]
+    public async Task An_identity_refused_again_after_registering_anew_holds_the_report_for_a_person()
+    {
+        var port = FeedbackStub.FreePort();
+        Use(port);
+        var client = new FeedbackClient(Program);
+        var outbox = new FeedbackOutbox();
+        Assert.True((await FeedbackDelivery.SendOrSave(client, Report(), outbox)).IsSaved);
+
+        // A server that registers every PC and then knows none of them.
+        using var server = new HttpListener { Prefixes = { FeedbackStub.Url(port) } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var c = await server.GetContextAsync();
+                var (status, json) = c.Request.Url!.AbsolutePath.Split('/')[^1] switch
+                {
+                    "ping" => (200, """{"ok":true,"api":1,"kinds":["bug"],"maxBodyBytes":65536,"maxAttachmentBytes":5242880,"maxAttachments":3,"minClientApi":1}"""),
+                    "register" => (200, $$"""{"clientId":"{{Guid.NewGuid():N}}","clientSecret":"{{new string('1', 64)}}","issuedAt":"2026-01-01T00:00:00Z"}"""),
+                    _ => (401, """{"error":"unknown_client","message":"This server does not know this PC."}"""),
+                };
+                c.Response.StatusCode = status;
+                c.Response.ContentType = "application/json";
+                await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(json));
+                c.Response.Close();
+            }
+        });
+
+        var round = await outbox.SendAll(client);
+
+        Assert.Null(round.StoppedBecause);
+        Assert.True(Assert.Single(outbox.List()).Held);
+    }
+
+    [Fact]
+    public async Task A_sent_report_that_cannot_be_deleted_keeps_its_ticket_and_is_not_sent_again()
+    {
+        var port = FeedbackStub.FreePort();
+        Use(port);
+        var client = new FeedbackClient(Program);
+        var outbox = new FeedbackOutbox();
+        var report = Path.Combine(outbox.Folder, (await FeedbackDelivery.SendOrSave(client, Report(), outbox)).SavedId + ".json");
+        // A report held where it cannot be deleted (chattr +i, which needs root on a file system that has it).
+        if (!Chattr("+i", report)) return;
+        try
+        {
+            Start(port);
+            Assert.Single((await outbox.SendAll(client)).Sent);
+            await outbox.SendAll(client);
+            Assert.Empty((await outbox.SendAll(client)).Sent);
+            Assert.Single(await client.Mine());
+        }
+        finally { Chattr("-i", report); }
+    }
+
+    private static bool Chattr(string flag, string path)
+    {
+        using var chattr = Process.Start(new ProcessStartInfo("chattr") { ArgumentList = { flag, path }, RedirectStandardError = true })!;
+        chattr.WaitForExit();
+        return chattr.ExitCode == 0;
     }
 
     [Fact]
