@@ -54,20 +54,19 @@ public sealed class ScreenPairWindow : Window
 
     private void Refresh()
     {
+        // The old bitmap is released before it is cleared or replaced, so repeated refreshes do not
+        // keep every earlier QR image in memory.
+        if (_qr.Source is IDisposable old) old.Dispose();
         // With the service off, the code, address and image are cleared so no stale code is shown.
         if (!_vm.ScreensRunning)
         {
             _code.Text = "";
             _address.Text = "Switch on Let phones and tablets connect on the Remotes tab first.";
-            if (_qr.Source is IDisposable shown) shown.Dispose();
             _qr.Source = null;
             return;
         }
         _code.Text = "Code " + _vm.ScreenPairCode;
         _address.Text = string.Join("\n", _vm.ScreenAddresses.Select(a => $"{a}:{_vm.ScreensPort}"));
-        // The old bitmap is released before the new one replaces it, so repeated refreshes do not
-        // keep every earlier QR image in memory.
-        if (_qr.Source is IDisposable old) old.Dispose();
         // Disposing the stream after the Bitmap is built assumes the Bitmap has already read all
         // of the image data.
         using var ms = new MemoryStream(_vm.ScreenPairQr());
