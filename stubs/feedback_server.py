@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the BrameMex feedback server (the service 003_BrameMexAppKitFeedback's FeedbackClient talks to).
+"""Stand-in for the BrameMex feedback server (the service BrameMex.AppKit.Feedback's FeedbackClient talks to).
 
 The real server cannot be had here. This one does the same job on 127.0.0.1 for tests and trials:
   GET  {base}ping      limits, unsigned

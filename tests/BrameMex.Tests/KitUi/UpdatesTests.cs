@@ -15,7 +15,7 @@ public class UpdatesTests
     [Fact]
     public void WhatsNewReadsTheShippedFileAndAMissingFileIsEmpty()
     {
-        var shipped = WhatsNew.Load(Path.Combine(Root(), "001_BrameMexTeleprompter", "src", WhatsNew.FileName));
+        var shipped = WhatsNew.Load(Path.Combine(Root(), "BrameMex.Teleprompter", "src", WhatsNew.FileName));
         Assert.NotEmpty(shipped);
         Assert.All(shipped, e => { Assert.NotEmpty(e.Version); Assert.NotEmpty(e.Date); Assert.NotEmpty(e.Items); });
 
