@@ -1,10 +1,10 @@
 namespace BrameMex.AppKit.Setup
 {
+    /// <summary>
+    /// Groups for setup checks.
+    /// </summary>
     public enum SetupGroup
     {
-        /// <summary>
-        /// Groups for setup checks.
-        /// </summary>
         Needed,
         Optional,
         Updates,
