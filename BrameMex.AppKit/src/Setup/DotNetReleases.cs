@@ -60,10 +60,10 @@ public static class DotNetReleases
                     ? value.GetString ()
                     : "" ;
 
-            var support = Text (release, "eol-date") ;
+            var eolDate = Text (release, "eol-date") ;
             DateTime? end = DateTime.TryParseExact (
-                    support, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var whole)
-                ? whole
+                    eolDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+                ? date
                 : null ;
 
             // Only a JSON true counts; a missing property or the string "true" is taken as false.
