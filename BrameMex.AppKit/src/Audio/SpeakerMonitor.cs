@@ -46,8 +46,8 @@ public sealed class SpeakerMonitor : IDisposable
             if (_mac is not null)
             {
                 // A null result counts as neither played nor dropped.
-                var mac = _mac.Write(pcm, count, sampleRate, MaxQueuedMs, StartAfterMs);
-                if (mac is not null) { if (mac.Value) PiecesPlayed++; else PiecesDropped++; }
+                var queued = _mac.Write(pcm, count, sampleRate, MaxQueuedMs, StartAfterMs);
+                if (queued is not null) { if (queued.Value) PiecesPlayed++; else PiecesDropped++; }
                 return;
             }
             if (_device == 0 || sampleRate != _rate) { CloseDevice(); if (!OpenDevice(sampleRate)) return; }
