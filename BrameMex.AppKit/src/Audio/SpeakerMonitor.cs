@@ -29,7 +29,7 @@ public sealed class SpeakerMonitor : IDisposable
             Marshal.StructureToPtr(default(WaveHeader), _headers[i], false);
         }
     }
-    public bool Open { get { lock (_gate) return _mac?.IsOpen ?? _device != 0; } }
+    public bool IsOpen { get { lock (_gate) return _mac?.IsOpen ?? _device != 0; } }
     /// <summary>
     /// Muting closes the device, so queued audio is discarded rather than paused.
     /// </summary>
