@@ -163,8 +163,7 @@ public sealed class FeedbackService
                     var kind = FeedbackKinds.Parse(space < 0 ? arg : arg[..space]);
                     if (kind is null || space < 0) throw new ArgumentException("feedbacksend needs a kind and a title");
                     var title = arg[(space + 1)..].Trim();
-                    var report = Build(kind, title, "Sent through the control pipe.", null, false, true, true, []);
-                    var result = await Deliver(report);
+                    var result = await Deliver(Build(kind, title, "Sent through the control pipe.", null, false, true, true, []));
                     return new
                     {
                         sent = result.IsSent,

@@ -75,8 +75,7 @@ internal sealed class ReportForm : FeedbackWindow
     {
         try
         {
-            var w = Panel.TextWindow("What is sent with this report", FeedbackJson.Preview(Report()), true);
-            w.Show(this);
+            Panel.TextWindow("What is sent with this report", FeedbackJson.Preview(Report()), true).Show(this);
         }
         catch (FeedbackException ex) { _status.Text = ex.Message; }
     }
