@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace BrameMex.AppKit.Audio;
 
-/// <summary>Small callback queue for macOS.</summary>
+/// <summary>SpeakerMonitor's output on macOS: a ring of buffers played through an AudioToolbox audio queue.</summary>
 internal sealed class MacSpeakerOutput
 {
     /// <summary>
