@@ -178,12 +178,12 @@ public sealed class WebRemote : IDisposable
         var parts = lines[0].Split(' ');
         if (parts.Length < 2) return null;
         var target = parts[1];
-        var query = target;
+        var path = target;
         var qs = "";
         var i = target.IndexOf('?');
         // Whatever follows the first '?' is the query string, and only the part before it is used
         // as the path.
-        if (i >= 0) { query = target[..i]; qs = target[(i + 1)..]; }
+        if (i >= 0) { path = target[..i]; qs = target[(i + 1)..]; }
 
         var q = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var pair in qs.Split('&', StringSplitOptions.RemoveEmptyEntries))
@@ -201,7 +201,7 @@ public sealed class WebRemote : IDisposable
             // c > 0 skips lines with no name before the colon.
             if (c > 0) h[line[..c].Trim()] = line[(c + 1)..].Trim();
         }
-        return new Request(parts[0], query, q, h);
+        return new Request(parts[0], path, q, h);
     }
 
     /// <summary>
