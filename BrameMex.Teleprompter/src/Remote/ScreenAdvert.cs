@@ -90,7 +90,7 @@ public sealed class ScreenAdvert : IDisposable
             return fixed_.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         }
 
-        List<string> private_ = new();
+        List<string> withGateway = new();
         List<string> rest = new();
         try
         {
@@ -115,7 +115,7 @@ public sealed class ScreenAdvert : IDisposable
                         continue; // link-local
                     }
 
-                    (props.GatewayAddresses.Count > 0 ? private_ : rest).Add(txt);
+                    (props.GatewayAddresses.Count > 0 ? withGateway : rest).Add(txt);
                 }
             }
         }
@@ -125,8 +125,8 @@ public sealed class ScreenAdvert : IDisposable
         }
 
         // Gateway addresses first, then the rest; StartWindows announces only the first entry.
-        private_.AddRange(rest);
-        return private_;
+        withGateway.AddRange(rest);
+        return withGateway;
     }
 
     private void StartMac(string name, int port, IReadOnlyDictionary<string, string> txt)
