@@ -109,13 +109,13 @@ public sealed class ScreenAdvert : IDisposable
                         continue;
                     }
 
-                    string txt = a.Address.ToString();
-                    if (txt.StartsWith("169.254.", StringComparison.Ordinal))
+                    string address = a.Address.ToString();
+                    if (address.StartsWith("169.254.", StringComparison.Ordinal))
                     {
                         continue; // link-local
                     }
 
-                    (props.GatewayAddresses.Count > 0 ? withGateway : rest).Add(txt);
+                    (props.GatewayAddresses.Count > 0 ? withGateway : rest).Add(address);
                 }
             }
         }
