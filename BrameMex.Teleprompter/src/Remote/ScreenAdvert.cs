@@ -162,7 +162,7 @@ public sealed class ScreenAdvert : IDisposable
         // Windows wants a full instance name and a host name, both ending in .local.
         string[] keys = txt.Keys.ToArray();
         string[] values = txt.Values.ToArray();
-        string instance = name + "._siggyprompter._tcp.local";
+        string instance = name + "." + ServiceType + ".local";
         string host = Environment.MachineName + ".local";
         string? ip = Addresses().FirstOrDefault();
         if (ip != null && IPAddress.TryParse(ip, out IPAddress? parsed))
