@@ -132,12 +132,12 @@ public sealed class MidiInput : IDisposable
             case 0xB0:                          // control change
                 // A controller sends 127 on press and 0 on release; treat
                 // only the press, or every button would page twice.
-                var press = channel * 128 + data1;
+                var slot = channel * 128 + data1;
                 // Values 64 and up count as down, so a pedal sending a sweep of values fires once
                 // when it crosses the middle.
                 var down = data2 >= 0x40;
-                if (down && !_ccDown[press]) Pressed?.Invoke($"CC {data1}");
-                _ccDown[press] = down;
+                if (down && !_ccDown[slot]) Pressed?.Invoke($"CC {data1}");
+                _ccDown[slot] = down;
                 break;
             case 0xC0:                          // program change
                 Pressed?.Invoke($"Program {data1}");
