@@ -116,7 +116,7 @@ public sealed class MidiInput : IDisposable
 
         var message = param1.ToInt32();
         // The short message packs status in the low byte, first data byte in the next, second in
-        // the third; 0x00403B0 is CC on channel 0, controller 59, value 64.
+        // the third; 0x00403BB0 is CC on channel 0, controller 59, value 64.
         var status = message & 0xF0;
         var channel = message & 0x0F;
         var data1 = (message >> 8) & 0x7F;
