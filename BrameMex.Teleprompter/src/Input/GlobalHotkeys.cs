@@ -73,7 +73,7 @@ public sealed class GlobalHotkeys : IDisposable
     /// Ids only grow, even across Register calls, so a WM_HOTKEY from a key unregistered a moment
     /// ago finds no entry in _ids and is dropped.
     /// </summary>
-    private int _next = 0x5000;
+    private int _nextId = 0x5000;
 
     public event Action<string>? Pressed;
 
@@ -125,7 +125,7 @@ public sealed class GlobalHotkeys : IDisposable
 
                 // A key with no virtual-key code counts as refused without calling Windows.
                 var vk = VirtualKey(k.Key);
-                var id = _next++;
+                var id = _nextId++;
                 if (vk != 0 && RegisterHotKey(0, id, mods, vk))
                     lock (_ids) _ids[id] = k.ToString();
                 else
