@@ -62,17 +62,17 @@ public static class SnapshotMode
 			return new PixelPoint((int)Math.Max(-30000, Math.Min(left, -20000)), y);
 		}
 
-		Screen lowest = all.MinBy(s => s.Bounds.X)!;
-		Screen highest = all.MaxBy(s => s.Bounds.Right)!;
+		Screen leftmost = all.MinBy(s => s.Bounds.X)!;
+		Screen rightmost = all.MaxBy(s => s.Bounds.Right)!;
 		// The window goes beside a screen with the primary screen's scaling where it can, and
 		// otherwise to the left.
-		if (lowest.Scaling == primary.Scaling || highest.Scaling != primary.Scaling)
+		if (leftmost.Scaling == primary.Scaling || rightmost.Scaling != primary.Scaling)
 		{
 			// Past the leftmost screen unless only the rightmost one has the primary screen's scaling.
-			return new PixelPoint(Math.Max(lowest.Bounds.X - 20000, -31000), y);
+			return new PixelPoint(Math.Max(leftmost.Bounds.X - 20000, -31000), y);
 		}
 		// 20000 pixels past the rightmost edge, but never above 29000.
-		return new PixelPoint(Math.Min(highest.Bounds.Right + 20000, 29000), y);
+		return new PixelPoint(Math.Min(rightmost.Bounds.Right + 20000, 29000), y);
 	}
 
 	public static async void Run(MainWindow main, string path, double delaySeconds)
