@@ -117,17 +117,17 @@ namespace BrameMex.Teleprompter.Rendering
         /// <summary>Makes the visuals for exactly the paragraphs that are on (or adjacent to) screen, and drops the rest.</summary>
         void Attach(double y)
         {
-            var look = Layout!;
+            var layout = Layout!;
             // The window's top edge sits at y - ReadingLineY, so this keeps one full window above
             // it and one below it. For example, with ReadingLineY 300, viewport 1000 and y 5000,
             // the window spans 4700–5700 and blocks touching 3700–6700 are kept.
-            double top = y - look.ReadingLineY - look.ViewportHeight, bottom = y - look.ReadingLineY + look.ViewportHeight * 2;
-            foreach (var block in look.Blocks)
+            double top = y - layout.ReadingLineY - layout.ViewportHeight, bottom = y - layout.ReadingLineY + layout.ViewportHeight * 2;
+            foreach (var block in layout.Blocks)
             {
                 bool wanted = (block.Visible || block.IsBreak) && block.Top + block.Height >= top && block.Top <= bottom;
                 if (wanted && !_attached.Contains(block))
                 {
-                    _content.Add(look.VisualFor(block), _content.Count - 2); // below both paint layers
+                    _content.Add(layout.VisualFor(block), _content.Count - 2); // below both paint layers
                     _attached.Add(block);
                 }
                 else if (!wanted && _attached.Contains(block))
