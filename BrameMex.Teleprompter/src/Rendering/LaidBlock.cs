@@ -16,7 +16,7 @@ public sealed class LaidBlock
     public double X { get; set; }
     public FormattedText? Text { get; set; }
 
-    /// Text drawn in place of the formatted runs.
+    /// The string <see cref="Text"/> was built from, hidden runs left out; word offsets are mapped into it.
     public string Display { get; set; } = "";
 
     /// <summary>
