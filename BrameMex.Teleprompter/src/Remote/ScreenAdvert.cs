@@ -90,7 +90,7 @@ public sealed class ScreenAdvert : IDisposable
             return fixed_.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         }
 
-        List<string> private_ = new();
+        List<string> withGateway = new();
         List<string> rest = new();
         try
         {
@@ -109,13 +109,13 @@ public sealed class ScreenAdvert : IDisposable
                         continue;
                     }
 
-                    string txt = a.Address.ToString();
-                    if (txt.StartsWith("169.254.", StringComparison.Ordinal))
+                    string address = a.Address.ToString();
+                    if (address.StartsWith("169.254.", StringComparison.Ordinal))
                     {
                         continue; // link-local
                     }
 
-                    (props.GatewayAddresses.Count > 0 ? private_ : rest).Add(txt);
+                    (props.GatewayAddresses.Count > 0 ? withGateway : rest).Add(address);
                 }
             }
         }
@@ -125,8 +125,8 @@ public sealed class ScreenAdvert : IDisposable
         }
 
         // Gateway addresses first, then the rest; StartWindows announces only the first entry.
-        private_.AddRange(rest);
-        return private_;
+        withGateway.AddRange(rest);
+        return withGateway;
     }
 
     private void StartMac(string name, int port, IReadOnlyDictionary<string, string> txt)
@@ -162,7 +162,7 @@ public sealed class ScreenAdvert : IDisposable
         // Windows wants a full instance name and a host name, both ending in .local.
         string[] keys = txt.Keys.ToArray();
         string[] values = txt.Values.ToArray();
-        string instance = name + "._siggyprompter._tcp.local";
+        string instance = name + "." + ServiceType + ".local";
         string host = Environment.MachineName + ".local";
         string? ip = Addresses().FirstOrDefault();
         if (ip != null && IPAddress.TryParse(ip, out IPAddress? parsed))
