@@ -9,7 +9,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using HexColor = BrameMex.Teleprompter.Rendering.PrompterLayout;
+using BrameMex.Teleprompter.Rendering;
 
 namespace BrameMex.Teleprompter.Views;
 
@@ -58,7 +58,7 @@ public sealed class ColorBox : Control
             var cell = new Border
             {
                 Width = 24, Height = 24, Margin = new Thickness (2), CornerRadius = new CornerRadius (4),
-                Cursor = Hand, Background = new SolidColorBrush (HexColor.ParseColor (hex)),
+                Cursor = Hand, Background = new SolidColorBrush (PrompterLayout.ParseColor (hex)),
                 BorderBrush = DialogLook.Brush ("Line"), BorderThickness = new Thickness (1),
             };
             ToolTip.SetTip (cell, hex);
@@ -136,7 +136,7 @@ public sealed class ColorBox : Control
         // Setting Color before the constructor builds the swatch raises OnPropertyChanged early;
         // this check skips that call.
         if (_swatch == null) return;
-        _swatch.Background = new SolidColorBrush (HexColor.ParseColor (Color ?? "#FFFFFF"));
+        _swatch.Background = new SolidColorBrush (PrompterLayout.ParseColor (Color ?? "#FFFFFF"));
         // While the user is typing, the box is left alone so the edit is not overwritten.
         if (!_hex.IsKeyboardFocusWithin) _hex.Text = Color;
     }
