@@ -98,10 +98,10 @@ public sealed class PrompterWindow : Window
         PositionChanged += OnMoved;
         Resized += OnResized;
         // A display changing size or going away: the window is placed again.
-        Screens.Changed += OnResized;
+        Screens.Changed += OnScreensChanged;
         Closing += OnClosing;
         Closed += OnClosed;
-        Closed += (_, _) => Screens.Changed -= OnResized;
+        Closed += (_, _) => Screens.Changed -= OnScreensChanged;
     }
 
     public void ShowPrompter()
@@ -352,7 +352,7 @@ public sealed class PrompterWindow : Window
     }
 
     private void OnCursorHide(object? sender, EventArgs e) => HideCursor();
-    private void OnResized(object? sender, EventArgs e) => Apply();
+    private void OnScreensChanged(object? sender, EventArgs e) => Apply();
 
     private void OnWheel(object? sender, PointerWheelEventArgs e)
     {
@@ -366,7 +366,7 @@ public sealed class PrompterWindow : Window
     private void OnResized(object? sender, WindowResizedEventArgs e) => Remember();
     private void OnClosing(object? sender, WindowClosingEventArgs e)
     {
-        // A window closed by name stays closed by name; closing shut down,
+        // A window the user closes stays closed at the next start; closing at shut down,
         // switching modes or opening another copy is just this window going away.
         if (!_quietClose) Output.OpenAtStart = false;
         // The geometry is saved before the window goes away, while IsVisible and _closed still
