@@ -14,12 +14,12 @@ namespace BrameMex.Teleprompter.Views;
 public sealed class OutputCard : Border
 {
     private readonly MainViewModel _vm;
-    private readonly OutputSettings _o;
+    private readonly OutputSettings _output;
 
     public OutputCard(MainViewModel vm, OutputSettings o, List<DisplayInfo> displays)
     {
         _vm = vm;
-        _o = o;
+        _output = o;
         Classes.Add("Card");
         Padding = new Thickness(10);
         Margin = new Thickness(0, 0, 0, 10);
@@ -90,13 +90,13 @@ public sealed class OutputCard : Border
 
         // style
         var styles = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
-        (OutputStyle Style, string Name, string Why)[] chosen =
+        (OutputStyle Style, string Name, string Why)[] choices =
         {
             (OutputStyle.Window,     "Window",           "A window you can drag to any screen and resize"),
             (OutputStyle.FullScreen, "Full screen",      "Fills the display chosen above (or the one the window is on)"),
             (OutputStyle.Strip,      "Strip at the top", "A band across the top of the screen, under a webcam, kept on top"),
         };
-        foreach (var (style, name, why) in chosen)
+        foreach (var (style, name, why) in choices)
         {
             var rb = new RadioButton
             {
