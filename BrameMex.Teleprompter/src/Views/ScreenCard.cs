@@ -14,13 +14,13 @@ namespace BrameMex.Teleprompter.Views;
 public sealed class ScreenCard : Border
 {
     private readonly MainViewModel _vm;
-    private readonly ScreenDevice _d;
+    private readonly ScreenDevice _device;
     private readonly TextBlock _line;
 
     public ScreenCard(MainViewModel vm, ScreenDevice d)
     {
         _vm = vm;
-        _d = d;
+        _device = d;
         Classes.Add("Card");
         Padding = new Avalonia.Thickness(10);
         Margin = new Avalonia.Thickness(0, 0, 0, 10);
@@ -129,7 +129,7 @@ public sealed class ScreenCard : Border
     }
 
     /// <summary>Updates the status line.</summary>
-    public void Refresh() => _line.Text = _vm.ScreenStatusText(_d);
+    public void Refresh() => _line.Text = _vm.ScreenStatusText(_device);
 
     /// <summary>
     /// Buttons dock right in the order added, so the first one added sits at the far right.
@@ -173,7 +173,7 @@ public sealed class ScreenCard : Border
         if (tip is not null) ToolTip.SetTip(c, tip);
         // Click fires only for the user's own change, not when IsChecked is set in code, so
         // building the card sends nothing.
-        c.Click += (_, _) => { set(c.IsChecked == true); _vm.ScreenSettingChanged(_d, rebuild); };
+        c.Click += (_, _) => { set(c.IsChecked == true); _vm.ScreenSettingChanged(_device, rebuild); };
         return c;
     }
 }
