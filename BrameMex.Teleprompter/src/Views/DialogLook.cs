@@ -178,9 +178,9 @@ internal static class DialogLook
             // must not stop anyone choosing a folder; it goes in the record
             AppLog.Write("the folder chooser could not start in " + start + ": " + ex.Message);
         }
-        IReadOnlyList<IStorageFolder> folder = await sp.OpenFolderPickerAsync(options);
+        IReadOnlyList<IStorageFolder> folders = await sp.OpenFolderPickerAsync(options);
         // Only the first folder is used; TryGetLocalPath can still give null for a location
         // without a local path.
-        return folder.Count > 0 ? folder[0].TryGetLocalPath() : null;
+        return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
     }
 }
