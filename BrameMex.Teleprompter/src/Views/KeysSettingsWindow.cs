@@ -16,7 +16,7 @@ public sealed class KeysSettingsWindow : Window
     private readonly List<KeyBindingSetting> _keys;
     private readonly StackPanel _list = new();
     private readonly TextBox _filter = new() { Margin = new Thickness(0, 0, 0, 10) };
-    private readonly TextBlock _waiting = new() { Foreground = DialogLook.Brush("Warn"), Margin = new Thickness(0, 0, 0, 8), TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+    private readonly TextBlock _message = new() { Foreground = DialogLook.Brush("Warn"), Margin = new Thickness(0, 0, 0, 8), TextWrapping = Avalonia.Media.TextWrapping.Wrap };
     private string? _capturingFor;
 
     public KeysSettingsWindow(MainViewModel vm)
@@ -47,7 +47,7 @@ public sealed class KeysSettingsWindow : Window
 
         _filter.TextChanged += (_, _) => Fill();
         Grid.SetRow(_filter, 1);
-        Grid.SetRow(_waiting, 2);
+        Grid.SetRow(_message, 2);
         _list.Margin = new Thickness(14, 6, 14, 14);
         var listFrame = DialogLook.Frame(new ScrollViewer { Content = _list, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto });
         Grid.SetRow(listFrame, 3);
@@ -82,7 +82,7 @@ public sealed class KeysSettingsWindow : Window
 
         grid.Children.Add(intro);
         grid.Children.Add(_filter);
-        grid.Children.Add(_waiting);
+        grid.Children.Add(_message);
         grid.Children.Add(listFrame);
         grid.Children.Add(buttons);
         Content = grid;
@@ -176,7 +176,7 @@ public sealed class KeysSettingsWindow : Window
                 // A plain letter or arrow would then stop working in every other program while this one runs; say so.
                 if (k.Global && (g.Modifiers & (KeyModifiers.Meta | KeyModifiers.Control | KeyModifiers.Alt)) == 0
                     && !(g.Key >= Key.F13 && g.Key <= Key.F24) && !g.Key.ToString().StartsWith("Media", StringComparison.Ordinal))
-                    _waiting.Text = Gesture.Friendly(k.Gesture) + " without Ctrl or Alt would stop working in every other program while this one runs. Consider Ctrl+Alt with it instead.";
+                    _message.Text = Gesture.Friendly(k.Gesture) + " without Ctrl or Alt would stop working in every other program while this one runs. Consider Ctrl+Alt with it instead.";
             };
             chip.Children.Add(global);
         }
@@ -205,7 +205,7 @@ public sealed class KeysSettingsWindow : Window
     {
         _capturingFor = action;
         var noun = OperatingSystem.IsMacOS() ? "key or mouse button" : "key, mouse button, controller button or MIDI pedal";
-        _waiting.Text = $"Press the {noun} for \"{KeyMap.Find(action)?.Title}\". Esc alone cancels.";
+        _message.Text = $"Press the {noun} for \"{KeyMap.Find(action)?.Title}\". Esc alone cancels.";
         // The teleprompter's own window sends whatever arrives from a controller or a pedal here.
         _vm.CaptureGesture = gesture => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
@@ -261,7 +261,7 @@ public sealed class KeysSettingsWindow : Window
             _keys.Add(new KeyBindingSetting { Action = action, Gesture = gesture });
         var doesAlso = _keys.Where(k => k.Action != action && string.Equals(k.Gesture, gesture, StringComparison.OrdinalIgnoreCase))
                             .Select(k => KeyMap.Find(k.Action)?.Title).ToList();
-        _waiting.Text = doesAlso.Count > 0
+        _message.Text = doesAlso.Count > 0
             ? Gesture.Friendly(gesture) + " added. It also does: " + string.Join(", ", doesAlso) + ". Remove it there if one action is wanted."
             : Gesture.Friendly(gesture) + " added.";
         Fill();
@@ -272,7 +272,7 @@ public sealed class KeysSettingsWindow : Window
         _vm.CaptureGesture = null;
         _capturingFor = null;
         // Also clears any earlier message, such as a clash report.
-        _waiting.Text = "";
+        _message.Text = "";
         Fill();
     }
 
