@@ -56,7 +56,7 @@ internal static class DialogLook
         }
         catch (Exception ex)
         {
-            // the face will not show; the reason goes in the record
+            // the icon will not show; the reason goes in the record
             AppLog.Write("the window icon could not be read: " + ex.Message);
         }
         return _icon;
