@@ -248,7 +248,7 @@ public partial class MainWindow : Window
             var env = Environment.GetEnvironmentVariable("BRAMEMEX_PROMPTER_PIPE");
             // A non-empty BRAMEMEX_PROMPTER_PIPE variable chooses the control pipe name; otherwise
             // the fixed name is used.
-            _control = new ControlServer(this, env is { Length: > 0 } ? env : "BrameMex.Teleprompter.Control");
+            _control = new ControlServer(this, env is { Length: > 0 } ? env : ControlServer.DefaultPipe);
             _control.Start();
         }
         Vm.RefreshLibrary();
