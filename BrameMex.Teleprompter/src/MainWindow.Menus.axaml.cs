@@ -285,8 +285,7 @@ public partial class MainWindow : Window
 
     private async void TakeSave_Click(object sender, RoutedEventArgs e)
     {
-        var files = StorageProvider;
-        var file = await files.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
         {
             Title = "Save the take report",
             SuggestedFileName = $"{Vm.Title} take report {System.DateTime.Now:yyyy-MM-dd HHmm}.txt",
@@ -310,8 +309,7 @@ public partial class MainWindow : Window
     // A WAV recording is checked against the script and the result shown in the status line.
     private async void CheckRecording_Click(object sender, RoutedEventArgs e)
     {
-        var files = StorageProvider;
-        var picked = await files.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var picked = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
             Title = "Check a recording against the script",
             FileTypeFilter = FileTypes("WAV recordings (16 kHz mono)|*.wav|Every file|*.*"),
