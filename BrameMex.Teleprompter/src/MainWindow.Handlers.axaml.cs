@@ -13,7 +13,7 @@ namespace BrameMex.Teleprompter
 {
     public partial class MainWindow : Window
     {
-        // Each library row shows the font's name rendered in that very font.
+        // Each row of the font boxes shows the font's name rendered in that very font.
         static readonly FuncDataTemplate<string> FontNameTemplate = new FuncDataTemplate<string>((name, _) =>
         {
             var block = new TextBlock { Text = name };

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
             .OrderBy(f => f, StringComparer.CurrentCultureIgnoreCase).ToList();
         FontBox.ItemsSource = fonts;
         FontBox.ItemTemplate = FontNameTemplate;
-        // A second copy of the same font list.
+        // The quick font box under the preview shares the same list.
         QuickFontBox.ItemsSource = fonts;
         QuickFontBox.ItemTemplate = FontNameTemplate;
         ShowQuickFont();

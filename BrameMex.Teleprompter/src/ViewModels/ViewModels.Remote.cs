@@ -13,12 +13,12 @@ namespace BrameMex.Teleprompter.ViewModels;
 /// </summary>
 public sealed class ScreenLink(ScreenSession session)
 {
-    /// <summary>
-    /// Starts equal to ConnectedAt; whoever receives from the link moves it forward.
-    /// </summary>
     public ScreenSession Session { get; } = session;
     public ScreenDevice? Device { get; set; }
     public DateTime ConnectedAt { get; } = DateTime.UtcNow;
+    /// <summary>
+    /// When the last tock came back; starts at the time of connecting.
+    /// </summary>
     public DateTime LastTock { get; set; } = DateTime.UtcNow;
 }
 
