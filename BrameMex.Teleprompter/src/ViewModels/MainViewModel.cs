@@ -27,7 +27,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private readonly List<PrompterWindow> _windows = new();
     private PrompterSurface? _preview;
-    private PrompterLayout? _laid;
+    private PrompterLayout? _engineLayout;
     private (int Block, double Fraction) _anchor;
     private double _lastTick, _idleSince, _textsDue, _elapsed, _openedSpeed, _openedWpm;
     private bool _wasPlaying, _blackout, _timersShown = true, _dirty;
@@ -255,7 +255,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         Engine.Forward();
         Engine.Set(0, null);
         _anchor = place ?? (0, 0);
-        _laid = null;
+        _engineLayout = null;
         _elapsed = 0;
         _openedSpeed = Settings.Scroll.Speed;
         _openedWpm = Settings.Scroll.Wpm;
@@ -374,11 +374,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public void EnsureLayouts()
     {
         foreach (var s in Surfaces) s.EnsureLayout();
-        if (Master?.Layout is not { } layout || ReferenceEquals(layout, _laid)) return;
+        if (Master?.Layout is not { } layout || ReferenceEquals(layout, _engineLayout)) return;
         // A new layout (typing, another look or mode, another screen leading): the same place in
         // the text, and the same goal when a jump was under way.
-        var goal = _laid == null ? null : Engine.TargetAnchor;
-        _laid = layout;
+        var goal = _engineLayout == null ? null : Engine.TargetAnchor;
+        _engineLayout = layout;
         Engine.Set(PlaceOf(layout, _anchor), layout);
         if (goal is { } g) Engine.JumpTo(PlaceOf(layout, g), layout);
         RefreshStructure();
