@@ -307,15 +307,15 @@ public partial class MainViewModel
     /// <summary>A recording against the script: a new take from the first word; returns its summary.</summary>
     public async Task<string> CheckRecording(string path)
     {
-        bool was = VoiceListening;
-        if (was) StopVoice();
+        bool wasListening = VoiceListening;
+        if (wasListening) StopVoice();
         ApplyVoiceSettings();
         var summary = await Voice.CheckRecording(path);
         VoiceHeard = Voice.Heard;
         OnVoicePosition();
         TakeChanged?.Invoke();
         Raise(nameof(TakeSummary));
-        if (was) StartVoice(interactive: false);
+        if (wasListening) StartVoice(interactive: false);
         return summary;
     }
 
