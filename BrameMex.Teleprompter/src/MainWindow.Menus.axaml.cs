@@ -246,9 +246,9 @@ public partial class MainWindow : Window
             // The title's position is taken relative to the scroll content, so its Y value is the
             // offset that brings the title to the top. Either lookup can fail before layout, and
             // then nothing scrolls.
-            if (scroll?.Content is Visual content && TakeTitle.TranslatePoint(new Point(0, 0), content) is Point above)
+            if (scroll?.Content is Visual content && TakeTitle.TranslatePoint(new Point(0, 0), content) is Point titleAt)
             {
-                scroll.Offset = new Vector(scroll.Offset.X, above.Y);
+                scroll.Offset = new Vector(scroll.Offset.X, titleAt.Y);
             }
         }, DispatcherPriority.Loaded);
     }
@@ -350,11 +350,11 @@ public partial class MainWindow : Window
         string wake = v.WakeWord.Trim();
         // Blank phrases are dropped and repeated phrases are listed once. The phrases are trimmed
         // but not lower-cased, so phrases differing only in case both appear.
-        List<string> leads = v.CommandRules.Select(r => r.Phrase.Trim()).Where(p => p.Length > 0).Distinct().ToList();
-        string said = wake.Length > 0 ? "Say \"" + wake + "\" and then a command: " : "Commands (no wake word, so any of these words moves the text): ";
+        List<string> phrases = v.CommandRules.Select(r => r.Phrase.Trim()).Where(p => p.Length > 0).Distinct().ToList();
+        string intro = wake.Length > 0 ? "Say \"" + wake + "\" and then a command: " : "Commands (no wake word, so any of these words moves the text): ";
         // With no wake word, the Trim turns the example " up three" into "up three".
         string example = (wake + " up three").Trim();
-        CommandsHint.Text = $"Say \"{v.ScratchPhrase}\" to read a sentence again. {said}{string.Join(", ", leads)}. "
+        CommandsHint.Text = $"Say \"{v.ScratchPhrase}\" to read a sentence again. {intro}{string.Join(", ", phrases)}. "
             + $"Up and down take a number of lines, \"{example}\". A command that is the script's own next words is read as script.";
     }
 }
