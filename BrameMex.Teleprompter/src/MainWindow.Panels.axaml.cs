@@ -256,12 +256,12 @@ public partial class MainWindow
         // The heading sits over the choice column, in row 0; the class rows start at 1.
         Grid.SetColumn(FilterGrid.Children[^1], 1);
         int row = 1;
-        foreach (var (cls, label, help) in FilterRows)
+        foreach (var (cls, label, sample) in FilterRows)
         {
             FilterGrid.RowDefinitions.Add(new(GridLength.Auto));
             var name = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new(0, 0, 8, 8) };
             name.Children.Add(new TextBlock { Text = label });
-            name.Children.Add(new TextBlock { Text = help, FontSize = 11, Foreground = Res<IBrush>("Ink3"), FontFamily = Res<Avalonia.Media.FontFamily>("MonoFont") });
+            name.Children.Add(new TextBlock { Text = sample, FontSize = 11, Foreground = Res<IBrush>("Ink3"), FontFamily = Res<Avalonia.Media.FontFamily>("MonoFont") });
             Grid.SetRow(name, row);
             FilterGrid.Children.Add(name);
 
@@ -318,19 +318,19 @@ public partial class MainWindow
         {
             // A copy of the loop variable for the handler to hold, so each box writes its own
             // preset.
-            int k = i;
-            var box = new TextBox { Text = Vm.Settings.Scroll.Presets[k].ToString("0.#"), Margin = new(0, 0, 4, 0),
+            int preset = i;
+            var box = new TextBox { Text = Vm.Settings.Scroll.Presets[preset].ToString("0.#"), Margin = new(0, 0, 4, 0),
                 TextAlignment = Avalonia.Media.TextAlignment.Center, Padding = new(2, 3) };
-            ToolTip.SetTip(box, "Key " + (k + 1) + ": speed preset " + (k + 1) + " (1 to 100)");
+            ToolTip.SetTip(box, "Key " + (preset + 1) + ": speed preset " + (preset + 1) + " (1 to 100)");
             box.LostFocus += (_, _) =>
             {
                 // Parsed in the user's culture, so a decimal comma works where that is the custom;
                 // text that does not parse is dropped.
                 if (double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var v))
-                { Vm.Settings.Scroll.Presets[k] = Math.Clamp(v, 1, 100); Vm.SaveSoon(); }
+                { Vm.Settings.Scroll.Presets[preset] = Math.Clamp(v, 1, 100); Vm.SaveSoon(); }
                 // Always rewrites the box, showing the clamped value or putting back the old one
                 // after bad input.
-                box.Text = Vm.Settings.Scroll.Presets[k].ToString("0.#");
+                box.Text = Vm.Settings.Scroll.Presets[preset].ToString("0.#");
             };
             PresetGrid.Children.Add(box);
         }
