@@ -338,7 +338,7 @@ public partial class MainWindow
 
     private void FitTimeBox_Click(object? sender, RoutedEventArgs e)
     {
-        if (ReadingTime.ParseClock(FitTimeBox.Text ?? "") is { } ts)  Vm.Status = Vm.FitToTime(ts);
+        if (ReadingTime.ParseClock(FitTimeBox.Text ?? "") is { } seconds)  Vm.Status = Vm.FitToTime(seconds);
         else Vm.Status = "Type a time such as 3:00 or 2m30s.";
     }
 
@@ -348,7 +348,7 @@ public partial class MainWindow
             "How long should the rest of the script take? (for example 3:00, 90 or 2m30s)",
             ReadingTime.Clock(ReadingTime.Seconds(Vm.Document.SpokenWords, Vm.ReferenceWpm, 0)));
         if (await dialog.ShowDialog<bool>(this))
-            if (ReadingTime.ParseClock(dialog.Value) is { } ts)  Vm.Status = Vm.FitToTime(ts);
+            if (ReadingTime.ParseClock(dialog.Value) is { } seconds)  Vm.Status = Vm.FitToTime(seconds);
     }
 
     /// <summary>the outputs tab</summary>
