@@ -151,7 +151,7 @@ public partial class MainWindow
         if (FontBox.SelectedItem is string f) Vm.Settings.Look.FontFamily = f;
     }
 
-    /// <summary>picking a family in the scroller just sets it; showing the current one again does not re-set it</summary>
+    /// <summary>picking a family in the quick font box just sets it; showing the current one again does not re-set it</summary>
     private void QuickFontBox_Changed(object? sender, SelectionChangedEventArgs e)
     {
         // Setting the same family again is skipped, so ShowQuickFont selecting it does not write
