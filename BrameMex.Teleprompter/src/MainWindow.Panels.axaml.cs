@@ -151,7 +151,7 @@ public partial class MainWindow
         if (FontBox.SelectedItem is string f) Vm.Settings.Look.FontFamily = f;
     }
 
-    /// <summary>picking a family in the scroller just sets it; showing the current one again does not re-set it</summary>
+    /// <summary>picking a family in the quick font box just sets it; showing the current one again does not re-set it</summary>
     private void QuickFontBox_Changed(object? sender, SelectionChangedEventArgs e)
     {
         // Setting the same family again is skipped, so ShowQuickFont selecting it does not write
@@ -256,12 +256,12 @@ public partial class MainWindow
         // The heading sits over the choice column, in row 0; the class rows start at 1.
         Grid.SetColumn(FilterGrid.Children[^1], 1);
         int row = 1;
-        foreach (var (cls, label, help) in FilterRows)
+        foreach (var (cls, label, sample) in FilterRows)
         {
             FilterGrid.RowDefinitions.Add(new(GridLength.Auto));
             var name = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new(0, 0, 8, 8) };
             name.Children.Add(new TextBlock { Text = label });
-            name.Children.Add(new TextBlock { Text = help, FontSize = 11, Foreground = Res<IBrush>("Ink3"), FontFamily = Res<Avalonia.Media.FontFamily>("MonoFont") });
+            name.Children.Add(new TextBlock { Text = sample, FontSize = 11, Foreground = Res<IBrush>("Ink3"), FontFamily = Res<Avalonia.Media.FontFamily>("MonoFont") });
             Grid.SetRow(name, row);
             FilterGrid.Children.Add(name);
 
@@ -318,19 +318,19 @@ public partial class MainWindow
         {
             // A copy of the loop variable for the handler to hold, so each box writes its own
             // preset.
-            int k = i;
-            var box = new TextBox { Text = Vm.Settings.Scroll.Presets[k].ToString("0.#"), Margin = new(0, 0, 4, 0),
+            int preset = i;
+            var box = new TextBox { Text = Vm.Settings.Scroll.Presets[preset].ToString("0.#"), Margin = new(0, 0, 4, 0),
                 TextAlignment = Avalonia.Media.TextAlignment.Center, Padding = new(2, 3) };
-            ToolTip.SetTip(box, "Key " + (k + 1) + ": speed preset " + (k + 1) + " (1 to 100)");
+            ToolTip.SetTip(box, "Key " + (preset + 1) + ": speed preset " + (preset + 1) + " (1 to 100)");
             box.LostFocus += (_, _) =>
             {
                 // Parsed in the user's culture, so a decimal comma works where that is the custom;
                 // text that does not parse is dropped.
                 if (double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var v))
-                { Vm.Settings.Scroll.Presets[k] = Math.Clamp(v, 1, 100); Vm.SaveSoon(); }
+                { Vm.Settings.Scroll.Presets[preset] = Math.Clamp(v, 1, 100); Vm.SaveSoon(); }
                 // Always rewrites the box, showing the clamped value or putting back the old one
                 // after bad input.
-                box.Text = Vm.Settings.Scroll.Presets[k].ToString("0.#");
+                box.Text = Vm.Settings.Scroll.Presets[preset].ToString("0.#");
             };
             PresetGrid.Children.Add(box);
         }
@@ -338,7 +338,7 @@ public partial class MainWindow
 
     private void FitTimeBox_Click(object? sender, RoutedEventArgs e)
     {
-        if (ReadingTime.ParseClock(FitTimeBox.Text ?? "") is { } ts)  Vm.Status = Vm.FitToTime(ts);
+        if (ReadingTime.ParseClock(FitTimeBox.Text ?? "") is { } seconds)  Vm.Status = Vm.FitToTime(seconds);
         else Vm.Status = "Type a time such as 3:00 or 2m30s.";
     }
 
@@ -348,7 +348,7 @@ public partial class MainWindow
             "How long should the rest of the script take? (for example 3:00, 90 or 2m30s)",
             ReadingTime.Clock(ReadingTime.Seconds(Vm.Document.SpokenWords, Vm.ReferenceWpm, 0)));
         if (await dialog.ShowDialog<bool>(this))
-            if (ReadingTime.ParseClock(dialog.Value) is { } ts)  Vm.Status = Vm.FitToTime(ts);
+            if (ReadingTime.ParseClock(dialog.Value) is { } seconds)  Vm.Status = Vm.FitToTime(seconds);
     }
 
     /// <summary>the outputs tab</summary>

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
             .OrderBy(f => f, StringComparer.CurrentCultureIgnoreCase).ToList();
         FontBox.ItemsSource = fonts;
         FontBox.ItemTemplate = FontNameTemplate;
-        // A second copy of the same font list.
+        // The quick font box under the preview shares the same list.
         QuickFontBox.ItemsSource = fonts;
         QuickFontBox.ItemTemplate = FontNameTemplate;
         ShowQuickFont();
@@ -248,7 +248,7 @@ public partial class MainWindow : Window
             var env = Environment.GetEnvironmentVariable("BRAMEMEX_PROMPTER_PIPE");
             // A non-empty BRAMEMEX_PROMPTER_PIPE variable chooses the control pipe name; otherwise
             // the fixed name is used.
-            _control = new ControlServer(this, env is { Length: > 0 } ? env : "BrameMex.Teleprompter.Control");
+            _control = new ControlServer(this, env is { Length: > 0 } ? env : ControlServer.DefaultPipe);
             _control.Start();
         }
         Vm.RefreshLibrary();
