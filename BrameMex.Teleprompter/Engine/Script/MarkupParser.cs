@@ -46,7 +46,7 @@ public static partial class MarkupParser
 
     private sealed class Reader(string markup, MarkupOptions options)
     {
-        private readonly char[] _t = markup.ToCharArray();
+        private readonly char[] _chars = markup.ToCharArray();
         private readonly DelimiterRule[] _delimiters = (options.Delimiters ?? [])
             .Where(d => d.Enabled && d.Open.Length > 0 && d.Close.Length > 0)
             .OrderByDescending(d => d.Open.Length).ToArray();
@@ -72,10 +72,10 @@ public static partial class MarkupParser
         {
             MaskComments();
             var start = 0;
-            while (start <= _t.Length)
+            while (start <= _chars.Length)
             {
-                var end = Array.IndexOf(_t, '\n', start);
-                if (end < 0) end = _t.Length;
+                var end = Array.IndexOf(_chars, '\n', start);
+                if (end < 0) end = _chars.Length;
                 Line(start, end);
                 start = end + 1;
             }
@@ -107,7 +107,7 @@ public static partial class MarkupParser
             {
                 var close = markup.IndexOf("-->", at + 4, StringComparison.Ordinal);
                 if (close < 0) break;
-                Array.Fill(_t, '\0', at, close + 3 - at);
+                Array.Fill(_chars, '\0', at, close + 3 - at);
                 at = close + 3;
             }
         }
@@ -117,16 +117,16 @@ public static partial class MarkupParser
         private void Line(int start, int end)
         {
             var s = start;
-            while (s < end && Blank(_t[s])) s++;
+            while (s < end && Blank(_chars[s])) s++;
             var e = end;
-            while (e > s && Blank(_t[e - 1])) e--;
+            while (e > s && Blank(_chars[e - 1])) e--;
             if (s == e)
             {
                 // A line holding only a comment is not a blank line.
-                if (Array.IndexOf(_t, '\0', start, end - start) < 0) Flush();
+                if (Array.IndexOf(_chars, '\0', start, end - start) < 0) Flush();
                 return;
             }
-            var line = new string(_t, s, e - s);
+            var line = new string(_chars, s, e - s);
             if (line.StartsWith("//", StringComparison.Ordinal)) return;
 
             if (BreakLine().IsMatch(line))
@@ -152,7 +152,7 @@ public static partial class MarkupParser
                 Flush();
                 // Levels come from the indents seen so far in this list, so two or four spaces both nest.
                 var indent = 0;
-                for (var i = start; i < s; i++) indent += _t[i] == '\t' ? 4 : 1;
+                for (var i = start; i < s; i++) indent += _chars[i] == '\t' ? 4 : 1;
                 while (_listIndents.Count > 0 && _listIndents[^1] > indent) _listIndents.RemoveAt(_listIndents.Count - 1);
                 if (_listIndents.Count == 0 || _listIndents[^1] < indent) _listIndents.Add(indent);
                 Begin(BlockKind.ListItem, s);
@@ -169,7 +169,7 @@ public static partial class MarkupParser
                 var prefix = rule.Prefix.Trim();
                 var from = s;
                 if (!prefix.Any(char.IsLetterOrDigit))
-                    for (from += prefix.Length; from < e && Blank(_t[from]); from++) { }
+                    for (from += prefix.Length; from < e && Blank(_chars[from]); from++) { }
                 Add(new Segment(from, e, rule.Class, true), s);
                 return;
             }
@@ -229,7 +229,7 @@ public static partial class MarkupParser
                 }
                 starts.Add((text.Length, seg.Class));
                 for (var p = seg.Start; p < seg.End; p++)
-                    if (_t[p] != '\0') { text.Append(_t[p]); map.Add(p); }
+                    if (_chars[p] != '\0') { text.Append(_chars[p]); map.Add(p); }
             }
             _segments.Clear();
 
