@@ -288,7 +288,7 @@ public static partial class MarkupParser
     }
 
     /// <summary>Reads one block's text into runs: kinds from the rules, looks, colours, cues and escapes.</summary>
-    private sealed class Inline(string b, List<int> map, List<(int At, TextClass? Class)> starts,
+    private sealed class Inline(string blockText, List<int> map, List<(int At, TextClass? Class)> starts,
         DelimiterRule[] delimiters, int block, List<MarkRef> marks)
     {
         private readonly List<Run> _runs = [];
@@ -306,10 +306,10 @@ public static partial class MarkupParser
         {
             var segment = 0;
             var i = 0;
-            while (i < b.Length)
+            while (i < blockText.Length)
             {
                 while (segment < starts.Count && starts[segment].At <= i) _line = starts[segment++].Class;
-                var c = b[i];
+                var c = blockText[i];
                 if (_open.Count > 0 && i >= _open.Peek().Close)
                 {
                     var (close, rule) = _open.Pop();
@@ -322,7 +322,7 @@ public static partial class MarkupParser
                     }
                     continue;
                 }
-                if (c == '\\' && i + 1 < b.Length && (char.IsPunctuation(b[i + 1]) || char.IsSymbol(b[i + 1])))
+                if (c == '\\' && i + 1 < blockText.Length && (char.IsPunctuation(blockText[i + 1]) || char.IsSymbol(blockText[i + 1])))
                 {
                     Put(i + 1);
                     i += 2;
@@ -350,7 +350,7 @@ public static partial class MarkupParser
                     i = next;
                     continue;
                 }
-                if (c == '{' && ColorTag().Match(b, i) is { Success: true } tag)
+                if (c == '{' && ColorTag().Match(blockText, i) is { Success: true } tag)
                 {
                     var name = tag.Groups[1].Value;
                     if (name == "/") { if (_colors.Count > 0) _colors.Pop(); }
@@ -368,8 +368,8 @@ public static partial class MarkupParser
         /// <summary>Where the mark next occurs from a place, not counting escaped ones; -1 if nowhere.</summary>
         private int Find(string mark, int from)
         {
-            for (var at = b.IndexOf(mark, from, StringComparison.Ordinal); at >= 0; at = b.IndexOf(mark, at + 1, StringComparison.Ordinal))
-                if (at == 0 || b[at - 1] != '\\') return at;
+            for (var at = blockText.IndexOf(mark, from, StringComparison.Ordinal); at >= 0; at = blockText.IndexOf(mark, at + 1, StringComparison.Ordinal))
+                if (at == 0 || blockText[at - 1] != '\\') return at;
             return -1;
         }
 
@@ -377,7 +377,7 @@ public static partial class MarkupParser
         {
             var close = Find("]", i + 1);
             if (close < 0) return null;
-            var m = CueText().Match(b, i + 1, close - i - 1);
+            var m = CueText().Match(blockText, i + 1, close - i - 1);
             if (!m.Success) return null;
             var kind = m.Groups[1].Success ? CueKind.Pause : m.Groups[3].Success ? CueKind.Stop
                 : m.Groups[4].Success ? CueKind.Speed : CueKind.Mark;
@@ -386,7 +386,7 @@ public static partial class MarkupParser
             Cut();
             _runs.Add(new Run
             {
-                Class = TextClass.Cue, Text = b[i..(close + 1)], Cue = kind, CueName = name,
+                Class = TextClass.Cue, Text = blockText[i..(close + 1)], Cue = kind, CueName = name,
                 CueValue = number.Length > 0 ? double.Parse(number, CultureInfo.InvariantCulture) : double.NaN,
                 SourceMap = map.GetRange(i, close + 1 - i).ToArray(),
             });
@@ -398,7 +398,7 @@ public static partial class MarkupParser
         {
             foreach (var rule in delimiters)
             {
-                if (string.CompareOrdinal(b, i, rule.Open, 0, rule.Open.Length) != 0) continue;
+                if (string.CompareOrdinal(blockText, i, rule.Open, 0, rule.Open.Length) != 0) continue;
                 var close = Find(rule.Close, i + rule.Open.Length);
                 // A rule opens only when it closes, and inside the one already open.
                 if (close < 0 || _open.Count > 0 && close + rule.Close.Length > _open.Peek().Close) continue;
@@ -414,14 +414,14 @@ public static partial class MarkupParser
         {
             foreach (var (mark, style) in Looks)
             {
-                if (string.CompareOrdinal(b, i, mark, 0, mark.Length) != 0) continue;
+                if (string.CompareOrdinal(blockText, i, mark, 0, mark.Length) != 0) continue;
                 var after = i + mark.Length;
                 if (_style.HasFlag(style))
                 {
                     _style &= ~style;
                     return after;
                 }
-                if (after < b.Length && !char.IsWhiteSpace(b[after]) && Find(mark, after + 1) > after)
+                if (after < blockText.Length && !char.IsWhiteSpace(blockText[after]) && Find(mark, after + 1) > after)
                 {
                     _style |= style;
                     return after;
@@ -435,7 +435,7 @@ public static partial class MarkupParser
             var look = (cls ?? Class, _style, _colors.Count > 0 ? _colors.Peek() : null);
             if (look != _current) Cut();
             _current = look;
-            _text.Append(b[i]);
+            _text.Append(blockText[i]);
             _map.Add(map[i]);
         }
 
