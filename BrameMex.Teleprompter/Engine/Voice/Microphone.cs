@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace BrameMex.Teleprompter.Engine.Voice;
 
 /// <summary>
-/// Microphone capture at 16 kHz mono 16-bit, the way 002's SpeakerMonitor plays: winmm (waveIn) on
+/// Microphone capture at 16 kHz mono 16-bit, the way the AppKit's SpeakerMonitor plays: winmm (waveIn) on
 /// Windows, an AudioQueue on a Mac (its default input). Elsewhere there is none.
 /// </summary>
 internal sealed class Microphone : IDisposable
