@@ -8,7 +8,7 @@ namespace BrameMex.Teleprompter.Engine.Voice;
 /// </summary>
 internal sealed class Microphone : IDisposable
 {
-    private const int Rate = 16000, Buffers = 8, BufferBytes = Rate / 10 * 2;
+    private const int Rate = VoskRecognizer.SampleRate, Buffers = 8, BufferBytes = Rate / 10 * 2;
     private readonly Action<byte[]> _chunk;
     private readonly nint[] _headers = new nint[Buffers], _data = new nint[Buffers];
     private nint _device, _queue;
