@@ -40,11 +40,11 @@ internal static class PdfImporter
             else if (gap) w.Block();
             foreach (var word in line.Words)
             {
-                var font = word.Letters[0];
+                var letter = word.Letters[0];
                 w.Text(word.Text + " ", level > 0 ? new Look() : new Look(
-                    Bold: font.FontDetails?.IsBold == true || font.FontName?.Contains("Bold", StringComparison.OrdinalIgnoreCase) == true,
-                    Italic: font.FontDetails?.IsItalic == true || font.FontName?.Contains("Italic", StringComparison.OrdinalIgnoreCase) == true
-                            || font.FontName?.Contains("Oblique", StringComparison.OrdinalIgnoreCase) == true));
+                    Bold: letter.FontDetails?.IsBold == true || letter.FontName?.Contains("Bold", StringComparison.OrdinalIgnoreCase) == true,
+                    Italic: letter.FontDetails?.IsItalic == true || letter.FontName?.Contains("Italic", StringComparison.OrdinalIgnoreCase) == true
+                            || letter.FontName?.Contains("Oblique", StringComparison.OrdinalIgnoreCase) == true));
             }
             if (level > 0) w.End();
             previous = line;
