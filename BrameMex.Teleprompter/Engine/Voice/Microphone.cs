@@ -3,12 +3,12 @@ using System.Runtime.InteropServices;
 namespace BrameMex.Teleprompter.Engine.Voice;
 
 /// <summary>
-/// Microphone capture at 16 kHz mono 16-bit, the way 002's SpeakerMonitor plays: winmm (waveIn) on
+/// Microphone capture at 16 kHz mono 16-bit, the way the AppKit's SpeakerMonitor plays: winmm (waveIn) on
 /// Windows, an AudioQueue on a Mac (its default input). Elsewhere there is none.
 /// </summary>
 internal sealed class Microphone : IDisposable
 {
-    private const int Rate = 16000, Buffers = 8, BufferBytes = Rate / 10 * 2;
+    private const int Rate = VoskRecognizer.SampleRate, Buffers = 8, BufferBytes = Rate / 10 * 2;
     private readonly Action<byte[]> _chunk;
     private readonly nint[] _headers = new nint[Buffers], _data = new nint[Buffers];
     private nint _device, _queue;
