@@ -258,23 +258,23 @@ public sealed class FeedbackClient
         {
             throw new FeedbackException("client_too_old",
                 "This version of the program is too old to send feedback. Update it, then try again.",
-                appMatters: true);
+                local: true);
         }
         // An empty list of kinds means the server names none, and every kind is taken.
         if (limits.Kinds.Count > 0 && !limits.Kinds.Contains(report.Kind))
         {
             throw new FeedbackException("bad_request", "The feedback service does not take reports of the kind \""
-                + report.Kind + "\".", appMatters: true);
+                + report.Kind + "\".", local: true);
         }
         if (string.IsNullOrWhiteSpace(report.Title))
         {
-            throw new FeedbackException("bad_request", "Give the report a title.", appMatters: true);
+            throw new FeedbackException("bad_request", "Give the report a title.", local: true);
         }
         // The limits are checked before the upload begins.
         if (report.Attachments.Count > limits.MaxAttachments)
         {
             throw new FeedbackException("too_large", $"At most {limits.MaxAttachments} files can go with a report; "
-                + $"this one has {report.Attachments.Count}.", appMatters: true);
+                + $"this one has {report.Attachments.Count}.", local: true);
         }
         long attachmentBytes = 0;
         foreach (var a in report.Attachments)
@@ -289,7 +289,7 @@ public sealed class FeedbackClient
             catch (FormatException)
             {
                 throw new FeedbackException("bad_request", $"\"{a.Name}\" is damaged and cannot be sent.",
-                    appMatters: true);
+                    local: true);
             }
             var sniffed = FeedbackAttachment.Sniff(raw);
             // The declared type must match what the bytes are, so a file renamed to look like a
@@ -297,7 +297,7 @@ public sealed class FeedbackClient
             if (sniffed is null || sniffed != a.ContentType)
             {
                 throw new FeedbackException("bad_request", $"\"{a.Name}\" is not a PNG or JPEG picture or a plain text file.",
-                    appMatters: true);
+                    local: true);
             }
             attachmentBytes += raw.Length;
         }
@@ -305,7 +305,7 @@ public sealed class FeedbackClient
         {
             throw new FeedbackException("too_large", $"The files come to {Size(attachmentBytes)}; at most "
                 + $"{Size(limits.MaxAttachmentBytes)} can go with a report. Remove one, or send a smaller picture.",
-                appMatters: true);
+                local: true);
         }
         var body = FeedbackJson.SubmitBody(report);
         // Attachments are measured on their own limit, so their base64 text is taken out here to
@@ -316,7 +316,7 @@ public sealed class FeedbackClient
         {
             throw new FeedbackException("too_large", $"The report's text comes to {Size(textBytes)}; at most "
                 + $"{Size(limits.MaxBodyBytes)} can be sent. Shorten the description or leave out the log.",
-                appMatters: true);
+                local: true);
         }
         return body;
     }
@@ -452,14 +452,14 @@ public sealed class FeedbackClient
         {
             _log($"feedback: {method.Method} {relative}: no answer within {timeout.TotalSeconds:0} s");
             throw new FeedbackException("network", $"{Server.Host} did not answer within {timeout.TotalSeconds:0} seconds.",
-                appMatters: true);
+                local: true);
         }
         catch (HttpRequestException ex)
         {
-            // The cause keeps the cause, so the log records what the stack said and not only this one line.
+            // The inner exception keeps the cause, so the log records what the stack said and not only this one line.
             _log($"feedback: {method.Method} {relative}: {ex.Message}");
             throw new FeedbackException("network", $"{Server.Host} could not be reached ({ex.Message}).",
-                appMatters: true, cause: ex);
+                local: true, inner: ex);
         }
         using (resp)
         {
@@ -487,7 +487,7 @@ public sealed class FeedbackClient
                 {
                     throw new FeedbackException("bad_reply",
                         $"{Server.Host} answered, but not with the feedback service's reply.",
-                        statusCode: code);
+                        httpStatus: code);
                 }
                 _log($"feedback: {method.Method} {relative} -> {code}");
                 return okReply;
@@ -527,7 +527,7 @@ public sealed class FeedbackClient
             // attempt signs in the server's time.
             if (error == "stale_timestamp" && serverTime is { } serverNow) ClockOffset = serverNow - DateTimeOffset.UtcNow;
             _log($"feedback: {method.Method} {relative} -> {code} {error}: {message}");
-            throw new FeedbackException(error, message, statusCode: code, retryAfter: retryAfter,
+            throw new FeedbackException(error, message, httpStatus: code, retryAfter: retryAfter,
                 serverTime: serverTime);
         }
     }

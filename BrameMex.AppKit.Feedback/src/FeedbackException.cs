@@ -3,13 +3,13 @@ namespace BrameMex.AppKit.Feedback;
 /// <summary>What went wrong, with what the server (or this computer's own checks) said to tell the person.</summary>
 public sealed class FeedbackException : Exception
 {
-    public FeedbackException(string code, string message, bool appMatters = false,
-        int? statusCode = null, TimeSpan? retryAfter = null, DateTimeOffset? serverTime = null,
-        Exception? cause = null) : base(message, cause)
+    public FeedbackException(string code, string message, bool local = false,
+        int? httpStatus = null, TimeSpan? retryAfter = null, DateTimeOffset? serverTime = null,
+        Exception? inner = null) : base(message, inner)
     {
         Code = code;
-        Local = appMatters;
-        HttpStatus = statusCode;
+        Local = local;
+        HttpStatus = httpStatus;
         RetryAfter = retryAfter;
         ServerTime = serverTime;
     }
