@@ -21,9 +21,8 @@ public static class FeedbackDelivery
         catch (FeedbackException error) when (error.IsTransient)
         {
             // A transient failure is kept as attempt 1 so a later retry can count on from it; the
-            // returned path says where it went.
-            var path = outbox.Save(report, client.ServerKey, 1, error.Message);
-            return new DeliveryResult(null, path, error);
+            // result's saved id says where it went.
+            return new DeliveryResult(null, outbox.Save(report, client.ServerKey, 1, error.Message), error);
         }
         catch (FeedbackException error)
         {
