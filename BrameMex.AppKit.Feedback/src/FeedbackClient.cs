@@ -435,9 +435,9 @@ public sealed class FeedbackClient
             // Keyed by the client alone: the server wants each client's timestamps to go up,
             // whichever request carries them.
             var timestamp = Timestamp(identity.ClientId);
-            req.Headers.Add("X-BrameMex-Client", identity.ClientId);
-            req.Headers.Add("X-BrameMex-Timestamp", timestamp.ToString(CultureInfo.InvariantCulture));
-            req.Headers.Add("X-BrameMex-Signature", FeedbackSigner.Sign(identity.ClientSecret, method.Method, path, timestamp, body));
+            req.Headers.Add(FeedbackSigner.ClientHeader, identity.ClientId);
+            req.Headers.Add(FeedbackSigner.TimestampHeader, timestamp.ToString(CultureInfo.InvariantCulture));
+            req.Headers.Add(FeedbackSigner.SignatureHeader, FeedbackSigner.Sign(identity.ClientSecret, method.Method, path, timestamp, body));
         }
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(timeout);
