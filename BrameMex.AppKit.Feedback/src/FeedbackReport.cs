@@ -59,7 +59,7 @@ public sealed class FeedbackReport
     /// A copy of the license file, sent verbatim, so a registered or supporter user's message
     /// can be checked. See <see cref="FeedbackLicense.SendWithReports"/>.
     /// </summary>
-    [JsonPropertyName("license")]
+    [JsonPropertyName(FeedbackLicense.Field)]
     public JsonObject? License { get; set; }
 
     /// <summary>A report ready to submit.</summary>
