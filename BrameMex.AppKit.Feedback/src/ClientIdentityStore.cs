@@ -39,11 +39,11 @@ public sealed class ClientIdentityStore
     public async Task<IDisposable> Lock(CancellationToken ct)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath))!);
-        var give_up = DateTime.UtcNow.AddSeconds(10);
+        var giveUpAt = DateTime.UtcNow.AddSeconds(10);
         while (true)
         {
             try { return new FileStream(FilePath + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-            catch (IOException) when (DateTime.UtcNow < give_up) { await Task.Delay(50, ct); }
+            catch (IOException) when (DateTime.UtcNow < giveUpAt) { await Task.Delay(50, ct); }
         }
     }
 

@@ -79,13 +79,13 @@ public sealed class FeedbackSentLog
     /// <summary>A lock held while the file is being rewritten, so two programs on the same computer do not lose each other's records.</summary>
     private FileStream Lock()
     {
-        var give_up = DateTime.UtcNow.AddSeconds(10);
+        var giveUpAt = DateTime.UtcNow.AddSeconds(10);
         while (true)
         {
             // FileShare.None on the lock file makes a second program wait until the first is done
             // with it.
             try { return new FileStream(FilePath + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-            catch (IOException) when (DateTime.UtcNow < give_up) { Thread.Sleep(50); }
+            catch (IOException) when (DateTime.UtcNow < giveUpAt) { Thread.Sleep(50); }
         }
     }
 }
