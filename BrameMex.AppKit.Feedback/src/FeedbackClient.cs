@@ -171,8 +171,7 @@ public sealed class FeedbackClient
         // first load and taking the lock, and registering again would replace its identity.
         using (await _store.Lock(ct))
         {
-            var again = _store.Load(ServerKey);
-            return again ?? await RegisterLocked(ct);
+            return _store.Load(ServerKey) ?? await RegisterLocked(ct);
         }
     }
 
