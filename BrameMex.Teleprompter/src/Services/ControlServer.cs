@@ -590,9 +590,9 @@ public sealed class ControlServer : IDisposable
             case "install":
                 if (!arg.Equals("voice", StringComparison.OrdinalIgnoreCase))
                     return Error("install needs voice");
-                var pressedAt = Vm.StartSetupJob("install-voice");
+                var whyNotStarted = Vm.StartSetupJob("install-voice");
                 // A non-null result is the reason the job did not start.
-                return pressedAt != null ? Error(pressedAt) : Ok("started; watch installs");
+                return whyNotStarted != null ? Error(whyNotStarted) : Ok("started; watch installs");
 
             case "installs":
                 return Ok(Vm.SetupJobs.Values.Select(j => new { j.Action, j.Running, j.Text, fraction = Math.Round(j.Fraction, 3), j.Error, j.Succeeded }));
@@ -649,8 +649,8 @@ public sealed class ControlServer : IDisposable
 
             case "restartforupdate":
                 // The same close the banner asks for.
-                string? restarted = _window.RestartForUpdate();
-                return restarted != null ? Error(restarted) : Ok("closing to update");
+                string? whyNoRestart = _window.RestartForUpdate();
+                return whyNoRestart != null ? Error(whyNoRestart) : Ok("closing to update");
 
             case "quit":
                 _window.CloseNow();
@@ -964,13 +964,13 @@ public sealed class ControlServer : IDisposable
 
     private static object ConvertTo(Type t, string value)
     {
-        var nullable = Nullable.GetUnderlyingType(t) ?? t;
-        if (nullable.IsEnum) return Enum.Parse(nullable, value, true);
+        var type = Nullable.GetUnderlyingType(t) ?? t;
+        if (type.IsEnum) return Enum.Parse(type, value, true);
         // For booleans "on"/"1" and "off"/"0" are accepted as well as true/false; numbers use
         // invariant digits. Any type not handled here is set as the raw string.
-        if (nullable == typeof(bool)) return bool.Parse(value switch { "on" or "1" => "true", "off" or "0" => "false", _ => value });
-        if (nullable == typeof(int)) return int.Parse(value, C);
-        if (nullable == typeof(double)) return double.Parse(value, C);
+        if (type == typeof(bool)) return bool.Parse(value switch { "on" or "1" => "true", "off" or "0" => "false", _ => value });
+        if (type == typeof(int)) return int.Parse(value, C);
+        if (type == typeof(double)) return double.Parse(value, C);
         return value;
     }
 
