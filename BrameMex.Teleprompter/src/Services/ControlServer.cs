@@ -617,8 +617,8 @@ public sealed class ControlServer : IDisposable
                     return Ok(new { engine = SpellCheck.Engine,
                         wanted = Vm.Settings.SpellCheck,
                         count = flagged.Count,
-                        words = flagged.Take(50).Where(f => f.Item1 + f.Item2 <= text.Length)
-                            .Select(f => text.Substring(f.Item1, f.Item2)).ToList() });
+                        words = flagged.Take(50).Where(f => f.Start + f.Length <= text.Length)
+                            .Select(f => text.Substring(f.Start, f.Length)).ToList() });
                 }
 
             case "zoom":
@@ -643,7 +643,7 @@ public sealed class ControlServer : IDisposable
                 return Ok(new
                 {
                     outcome = (await Vm.CheckForUpdatesNow()).ToString(),
-                    source = (object)Vm.Updater.Describe(),
+                    source = Vm.Updater.Describe(),
                     banner = Vm.SetupBanner
                 });
 
@@ -887,7 +887,7 @@ public sealed class ControlServer : IDisposable
         return new
         {
             Vm.TakeSummary,
-            counts = new { heard = t.Counts().Item1, not_heard = t.Counts().Item2, stumbled = t.Counts().Item3 },
+            counts = new { heard = t.Counts().Heard, not_heard = t.Counts().NotHeard, stumbled = t.Counts().Stumbled },
             issues = Vm.TakeIssues().Select(i => new { word = i.Word, kind = i.Kind, text = i.Text,
                 seconds = Math.Round(i.Seconds, 2) }),
             // The words that came back wrong, with what was said instead. What a retake is about.
