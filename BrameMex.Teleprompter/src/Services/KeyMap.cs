@@ -252,7 +252,7 @@ public static class KeyMap
 
             // Defaults is rebuilt for each shape, so the added bindings are fresh objects and
             // never shared with another list.
-            foreach (var d in Defaults().Where(d => System.MemoryExtensions.Contains((System.ReadOnlySpan<string>)added.Actions, d.Action)))
+            foreach (var d in Defaults().Where(d => added.Actions.Contains(d.Action)))
             {
                 // Once an action has any binding, its defaults are skipped. Because kept grows
                 // inside this loop, only the first default of each added action is ever taken, in
