@@ -231,7 +231,7 @@ public static class KeyMap
     /// and whose gesture is free; and when there are no saved key bindings at all the shipped
     /// defaults come back.
     /// </summary>
-    public static List<KeyBindingSetting> Repair(List<KeyBindingSetting>? keys, int version = 1)
+    public static List<KeyBindingSetting> Repair(List<KeyBindingSetting>? keys, int version = KeysVersion)
     {
         // Only a null list brings back the defaults. An empty list is kept empty, apart from any
         // added actions the version check lets through.

@@ -172,7 +172,7 @@ public sealed class PrompterSettings
         if (Scroll.Presets is not {Count: 9}) Scroll.Presets = new ScrollSettings().Presets;
         Keys = KeyMap.Repair(Keys, KeysVersion);
         // Set after the repair so the saved bindings are marked as current.
-        KeysVersion = 1;
+        KeysVersion = KeyMap.KeysVersion;
         // An empty or missing rule list falls back to the defaults; otherwise only null entries
         // are removed.
         Voice.CommandRules = Voice.CommandRules is {Count: > 0} ? Voice.CommandRules.Where(r => r != null).ToList()
