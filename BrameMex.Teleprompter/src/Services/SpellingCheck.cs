@@ -155,10 +155,8 @@ internal sealed class EditorChecker
         var menu = new ContextMenu();
         foreach (var suggestion in suggestions.Take(5))
         {
-            // A copy per item, so each Click handler holds its own suggestion.
-            var s = suggestion;
-            var item = new MenuItem { Header = s, FontWeight = FontWeight.SemiBold };
-            item.Click += (_, _) => Replace(error.Value, word, s);
+            var item = new MenuItem { Header = suggestion, FontWeight = FontWeight.SemiBold };
+            item.Click += (_, _) => Replace(error.Value, word, suggestion);
             menu.Items.Add(item);
         }
         // Still shows a menu when there are no suggestions, so "Ignore all" and the edit commands
