@@ -449,11 +449,11 @@ public static class PrintScript
                         foreach (var p in word)
                             foreach (var ch in p.Text)
                             {
-                                var ch2 = p with { Text = ch.ToString(), Width = Width(p.Font, ch.ToString(), size) };
+                                var cut = p with { Text = ch.ToString(), Width = Width(p.Font, ch.ToString(), size) };
                                 // Here a new line begins without any pending space, because the
                                 // cut falls inside the word.
-                                if (line.Pieces.Count > 0 && line.Width + ch2.Width > wrap) { lines.Add(line); line = new(); }
-                                Place(ch2);
+                                if (line.Pieces.Count > 0 && line.Width + cut.Width > wrap) { lines.Add(line); line = new(); }
+                                Place(cut);
                             }
                 }
             if (line.Pieces.Count > 0) lines.Add(line);
