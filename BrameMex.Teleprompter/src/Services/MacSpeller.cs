@@ -52,7 +52,7 @@ internal sealed partial class MacSpeller : Speller
                     if (r.Location >= text.Length) break;   // the trailing not-found range
                     found.Add(((int)r.Location, (int)r.Length));
                     // Resume just past the reported word; a word at 10 with length 4 makes the
-                    // next search start at 16.
+                    // next search start at 14.
                     at = r.Location + r.Length;
                 }
             }
