@@ -18,7 +18,7 @@ public sealed class OutputSettings : ObservableObject
     private double _windowOpacity = 1.0;
 
     public string Name { get; set; } = "Prompter";
-    /// <summary>Estilo que cria a saída — Custom mantém o visual pessoal.</summary>
+    /// <summary>How the output is shown: a window, full screen, or a strip across the top.</summary>
     public OutputStyle Style { get => _style; set => Set(ref _style, value); }
     public string DisplayLabel { get; set; } = "";
     /// <summary>

@@ -32,13 +32,13 @@ public sealed class ScrollSettings : ObservableObject
     /// <summary>«Smoothness»: 0 segue instantaneamente, valores altos deslizam.</summary>
     public double Smoothness { get => _smoothness; set => Set(ref _smoothness, Math.Clamp(value, 0, 3)); }
 
-    /// <summary>Paragraph Pause (secs).</summary>
+    /// <summary>Seconds a [pause] cue without a number holds.</summary>
     public double PauseSeconds { get => _pauseSeconds; set => Set(ref _pauseSeconds, Math.Clamp(value, 0.2, 60)); }
 
-    /// <summary>«Begin the countdown beep ... seconds before» — 0 desliga a contagem.</summary>
+    /// <summary>Seconds the countdown runs before the scroll starts; 0 switches it off.</summary>
     public int Countdown { get => _countdown; set => Set(ref _countdown, Math.Clamp(value, 0, 30)); }
 
-    /// <summary>«Velocity change buttons will change by N%».</summary>
+    /// <summary>How far Faster and Slower move the speed, on the 1 to 100 scale.</summary>
     public double SpeedStep { get => _speedStep; set => Set(ref _speedStep, Math.Clamp(value, 0.5, 20)); }
 
     /// <summary>
@@ -46,7 +46,7 @@ public sealed class ScrollSettings : ObservableObject
     /// </summary>
     public double WpmStep { get => _wpmStep; set => Set(ref _wpmStep, Math.Clamp(value, 1, 50)); }
 
-    /// <summary>«Slide Pages Scroll N lines».</summary>
+    /// <summary>How many lines LineDown and LineUp move the text.</summary>
     public int LinesPerStep { get => _linesPerStep; set => Set(ref _linesPerStep, Math.Clamp(value, 1, 30)); }
 
     /// <summary>«Scroll Wheel scrolls text at N lines per click».</summary>
