@@ -146,7 +146,7 @@ public sealed class LookSettings : ObservableObject
     }
 }
 
-/// <summary>Um estilo de tela guardado com nome — «Leitura», «Câmara», «Ensaio».</summary>
+/// <summary>A look saved under a name, such as "Reading", "Camera" or "Rehearsal".</summary>
 public sealed class NamedLook
 {
     /// <summary>

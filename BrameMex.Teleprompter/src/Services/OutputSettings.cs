@@ -4,7 +4,7 @@ using BrameMex.Teleprompter.Infrastructure;
 
 namespace BrameMex.Teleprompter.Services;
 
-/// <summary>Uma janela de saída de vídeo — refletida, ecrã inteiro, ou recortada para HUD de atleta/piloto.</summary>
+/// <summary>One prompter output: a window, full screen, or a strip across the top under a webcam; mirrored or not.</summary>
 public sealed class OutputSettings : ObservableObject
 {
     /// <summary>
@@ -36,7 +36,7 @@ public sealed class OutputSettings : ObservableObject
     public bool HideFromCapture { get => _hideFromCapture; set => Set(ref _hideFromCapture, value); }
     public bool OpenAtStart { get => _openAtStart; set => Set(ref _openAtStart, value); }
 
-    /// <summary>Altura da faixa em saídas recortadas — fração da altura (HUD de piloto).</summary>
+    /// <summary>Height of the strip in a strip output, as a fraction of the screen's height.</summary>
     public double StripHeight { get => _stripHeight; set => Set(ref _stripHeight, Math.Clamp(value, 0.08, 0.6)); }
 
     /// <summary>
@@ -44,7 +44,7 @@ public sealed class OutputSettings : ObservableObject
     /// </summary>
     public double WindowOpacity { get => _windowOpacity; set => Set(ref _windowOpacity, Math.Clamp(value, 0.3, 1.0)); }
 
-    // Posição e tamanho da janela
+    // Position and size of the window
     public double Left { get; set; } = double.NaN;
     /// <summary>
     /// Defaults to NaN, like Left. NaN is unequal to everything, including itself, so test it with

@@ -3,7 +3,7 @@ using BrameMex.Teleprompter.Infrastructure;
 
 namespace BrameMex.Teleprompter.Services;
 
-/// <summary>Telecomandos e ecrãs — rede, comando de jogos, MIDI e dispositivos emparelhados.</summary>
+/// <summary>Remotes and screens: the web remote, the gamepad, MIDI and paired devices.</summary>
 public sealed class RemoteSettings : ObservableObject
 {
     private bool _web, _webLocalWithoutCode = true, _gamepad = true, _gamepadAnalog = true;
@@ -14,7 +14,7 @@ public sealed class RemoteSettings : ObservableObject
     private bool _screens;
     private int _screenPort = 8766;
 
-    // Telecomando web no telemóvel
+    // The web remote on a phone
     public bool Web { get => _web; set => Set(ref _web, value); }
     /// <summary>
     /// Clamped to 1024–65535, which keeps the port outside the privileged range below 1024.
@@ -27,7 +27,7 @@ public sealed class RemoteSettings : ObservableObject
     /// </summary>
     public string WebCode { get; set; } = RandomNumberGenerator.GetInt32(100000, 999999).ToString();
 
-    // Comando de jogos
+    // Gamepad
     public bool Gamepad { get => _gamepad; set => Set(ref _gamepad, value); }
     public bool GamepadAnalog { get => _gamepadAnalog; set => Set(ref _gamepadAnalog, value); }
     /// <summary>
@@ -39,7 +39,7 @@ public sealed class RemoteSettings : ObservableObject
     public bool Midi { get => _midi; set => Set(ref _midi, value); }
     public string MidiDevice { get => _midiDevice; set => Set(ref _midiDevice, value ?? ""); }
 
-    // Dispositivos como ecrãs em rede
+    // Devices as prompter screens over the network
     public bool Screens { get => _screens; set => Set(ref _screens, value); }
     public int ScreenPort { get => _screenPort; set => Set(ref _screenPort, Math.Clamp(value, 1024, 65535)); }
     /// <summary>
@@ -50,7 +50,7 @@ public sealed class RemoteSettings : ObservableObject
     public List<RemoteScreenSetting> ScreenDevices { get; set; } = [];
 }
 
-/// <summary>O ecrã de um dispositivo emparelhado: rotação e espelho guardados no PC.</summary>
+/// <summary>The screen of a paired device: its rotation and mirroring, kept on this computer.</summary>
 public sealed class RemoteScreenSetting
 {
     public string DeviceId { get; set; } = "";
@@ -67,11 +67,11 @@ public sealed class RemoteScreenSetting
     /// Unlike OutputSettings.Rotation, this value is stored as given, without normalizing.
     /// </summary>
     public int Rotation { get; set; }
-    /// <summary>O PC envia o texto para este ecrã.</summary>
+    /// <summary>This computer sends the script to this screen.</summary>
     public bool SyncScript { get; set; } = true;
-    /// <summary>Tamanho do texto neste ecrã, em percentagem da leitura.</summary>
+    /// <summary>Size of the text on this screen, as a percentage of the look's size.</summary>
     public double TextScale { get; set; } = 100;
-    /// <summary>Utiliza o microfone deste ecrã para reconhecimento de voz.</summary>
+    /// <summary>Use this device's microphone for voice follow.</summary>
     public bool UseDeviceMicrophone { get; set; }
 }
 

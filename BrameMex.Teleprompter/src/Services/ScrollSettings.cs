@@ -21,15 +21,15 @@ public sealed class ScrollSettings : ObservableObject
     private PrompterMode _mode;
     private SlideUnit _slideUnit;
 
-    /// <summary>1–100, como o curso «Velocity 1-100».</summary>
+    /// <summary>The speed on the 1–100 scale.</summary>
     public double Speed { get => _speed; set => Set(ref _speed, Math.Round(Math.Clamp(value, 1, 100), 1)); }
 
-    /// <summary>Palavras por minuto — o curso «Words/Minute (20-600)».</summary>
+    /// <summary>Words a minute, from 20 to 600.</summary>
     public double Wpm { get => _wpm; set => Set(ref _wpm, Math.Round(Math.Clamp(value, 20, 600))); }
 
     public SpeedUnit Unit { get => _unit; set => Set(ref _unit, value); }
 
-    /// <summary>«Smoothness»: 0 segue instantaneamente, valores altos deslizam.</summary>
+    /// <summary>0 follows at once; higher values glide.</summary>
     public double Smoothness { get => _smoothness; set => Set(ref _smoothness, Math.Clamp(value, 0, 3)); }
 
     /// <summary>Seconds a [pause] cue without a number holds.</summary>
@@ -49,16 +49,16 @@ public sealed class ScrollSettings : ObservableObject
     /// <summary>How many lines LineDown and LineUp move the text.</summary>
     public int LinesPerStep { get => _linesPerStep; set => Set(ref _linesPerStep, Math.Clamp(value, 1, 30)); }
 
-    /// <summary>«Scroll Wheel scrolls text at N lines per click».</summary>
+    /// <summary>Lines the text moves for one wheel notch.</summary>
     public double WheelLines { get => _wheelLines; set => Set(ref _wheelLines, Math.Clamp(value, 0.25, 10)); }
 
     public EndAction EndAction { get => _endAction; set => Set(ref _endAction, value); }
 
-    /// <summary>«Scroll Type»: reprodução contínua ou slide-a-slide.</summary>
+    /// <summary>Scroll on its own, or go slide by slide.</summary>
     public PrompterMode Mode { get => _mode; set => Set(ref _mode, value); }
 
     public SlideUnit SlideUnit { get => _slideUnit; set => Set(ref _slideUnit, value); }
 
-    /// <summary>Os botões de velocidade «#% or text».</summary>
+    /// <summary>The speeds of the preset buttons.</summary>
     public List<double> Presets { get; set; } = [20, 30, 40, 48, 55, 62, 70, 80, 92];
 }

@@ -17,25 +17,25 @@ public sealed class VoiceSettings : ObservableObject
     private string _wakeWord = "prompter";
     private string _scratchPhrase = "scratch that";
 
-    /// <summary>Índice do microfone escolhido.</summary>
+    /// <summary>Index of the chosen microphone.</summary>
     public int Microphone { get => _microphone; set => Set(ref _microphone, value); }
 
-    /// <summary>Nome do microfone escolhido — o índice muda quando se ligam mais microfones, o nome não.</summary>
+    /// <summary>Name of the chosen microphone: the index changes when more microphones are plugged in, the name does not.</summary>
     public string MicrophoneName { get; set; } = "";
 
-    /// <summary>Reconhecimento restrito às palavras do guião.</summary>
+    /// <summary>Listen only for the words of the script.</summary>
     public bool RestrictToScript { get => _restrictToScript; set => Set(ref _restrictToScript, value); }
 
-    /// <summary>«Lead Lines»: quantas linhas à frente dos olhos entram na gramática restrita.</summary>
+    /// <summary>Lines ahead: how many lines past the reader's place the follower looks for the words heard.</summary>
     public double LeadLines { get => _leadLines; set => Set(ref _leadLines, Math.Clamp(value, -1, 3)); }
 
-    /// <summary>«Glide Scrolling»: duração da transição suave entre linhas reconhecidas (0 salta).</summary>
+    /// <summary>Seconds the prompter glides to a newly heard place (0 jumps).</summary>
     public double Glide { get => _glide; set => Set(ref _glide, Math.Clamp(value, 0, 2)); }
 
-    /// <summary>«Check Take most of the time».</summary>
+    /// <summary>Check the take: mark skipped and changed words.</summary>
     public bool CheckTake { get => _checkTake; set => Set(ref _checkTake, value); }
 
-    /// <summary>«Show recognized words on teleprompter».</summary>
+    /// <summary>Show the take's marks on the prompter, not only in the preview.</summary>
     public bool MarksOnPrompter { get => _marksOnPrompter; set => Set(ref _marksOnPrompter, value); }
 
     /// <summary>
