@@ -938,7 +938,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             open.Activate();
             return;
         }
-        // Opened by name, it opens again with the program, until it is closed by name.
+        // Once opened, it opens again with the program, until the user closes it.
         output.OpenAtStart = true;
         var window = new PrompterWindow(this, output);
         _windows.Add(window);
@@ -963,7 +963,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         foreach (var o in Settings.Outputs.Where(o => o.OpenAtStart).ToList()) OpenOutput(o);
     }
 
-    /// <summary>Closes every prompter window; <paramref name="interactive"/> is the user closing them by name.</summary>
+    /// <summary>Closes every prompter window; <paramref name="interactive"/> is the user closing them.</summary>
     public void CloseOutputs(bool interactive)
     {
         foreach (var w in _windows.ToList())
