@@ -69,7 +69,7 @@ public partial class MainViewModel
                 try { await DotNetReleases.RefreshIfStale(CancellationToken.None); }
                 catch (Exception ex) { AppLog.Write("setup: could not read Microsoft's .NET release index: " + ex.Message); }
             }
-            UpdateBanner(await Task.Run(() => RunSetupCheck(online: false)));
+            UpdateBanner(await Task.Run(() => RunSetupCheck(full: false)));
             if (Settings.CheckForUpdates && Updater.IsInstalled) await CheckForUpdatesNow();
         }
         catch (Exception ex)
@@ -78,8 +78,8 @@ public partial class MainViewModel
         }
     }
 
-    /// <summary>The checklist with the update line; online asks for the slower probes. Runs on a worker thread.</summary>
-    public List<SetupItem> RunSetupCheck(bool online) => SetupCheck.Run(Settings, online, UpdateLine());
+    /// <summary>The checklist with the update line; full asks for the slower probes. Runs on a worker thread.</summary>
+    public List<SetupItem> RunSetupCheck(bool full) => SetupCheck.Run(Settings, full, UpdateLine());
 
     /// <summary>The banner shows the first item that has something to say and was not dismissed.</summary>
     public void UpdateBanner(List<SetupItem> items)

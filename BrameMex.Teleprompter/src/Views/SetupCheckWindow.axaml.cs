@@ -114,7 +114,7 @@ public partial class SetupCheckWindow : Window
             }
             // RunSetupCheck runs on a worker thread, which includes a write test in the scripts
             // folder. Show and UpdateBanner run after the await, back on the window's thread.
-            var items = await Task.Run(() => _vm.RunSetupCheck(online: true));
+            var items = await Task.Run(() => _vm.RunSetupCheck(full: true));
             Show(items);
             _vm.UpdateBanner(items);
         }
