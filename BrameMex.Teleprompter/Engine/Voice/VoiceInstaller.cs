@@ -15,7 +15,7 @@ public static class VoiceInstaller
     // Vosk's newest macOS build is 0.3.42; 0.3.45 has none.
     public static string EngineVersion => OperatingSystem.IsMacOS() ? "0.3.42" : "0.3.45";
     private const string ModelName = "vosk-model-small-en-us-0.15";
-    private const long ModelBytes = 41205931;
+    public const long ModelBytes = 41205931;
 
     /// <summary>The engine archive for this system: (file name, library inside it, approximate size).</summary>
     private static (string File, string Library, long Bytes) Engine =>
@@ -58,8 +58,8 @@ public static class VoiceInstaller
             string digest = (await Downloader.GetText(url + ".sha256", ct)).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
             if (digest.Length != 64) throw new InvalidDataException($"{url} has no SHA-256 beside it to check it against");
             string zip = Path.Combine(Folder, Path.GetFileName(url));
-            var bytes = new Relay(done => progress?.Report(("downloading " + what, (before + Math.Min(done, size)) / (double)TotalBytes)));
-            await Downloader.DownloadFile(url, zip, digest, bytes, ct);
+            var downloaded = new Relay(done => progress?.Report(("downloading " + what, (before + Math.Min(done, size)) / (double)TotalBytes)));
+            await Downloader.DownloadFile(url, zip, digest, downloaded, ct);
             progress?.Report(("unpacking " + what, (double)(before + size) / TotalBytes));
             string temp = folder + ".new";
             if (Directory.Exists(temp)) Directory.Delete(temp, true);

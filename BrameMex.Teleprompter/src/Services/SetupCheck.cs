@@ -156,7 +156,7 @@ public static class SetupCheck
             "With it, the text follows your voice as you read, and goes past directions and notes by itself. " +
             $"Install downloads the Vosk speech engine {VoiceInstaller.EngineVersion} " +
             $"({BrameMex.AppKit.Downloads.Downloader.Megabytes(VoiceInstaller.EngineBytes)}) and its small US English model " +
-            $"({BrameMex.AppKit.Downloads.Downloader.Megabytes(41205931L)}), both under the Apache 2.0 license from " +
+            $"({BrameMex.AppKit.Downloads.Downloader.Megabytes(VoiceInstaller.ModelBytes)}), both under the Apache 2.0 license from " +
             $"Alpha Cephei, checks each against its SHA-256, and keeps them in your own " +
             $"{(Mac ? "Library" : "AppData")} folder. Recognition runs " +
             $"on {ThisComputer}, with no account and nothing sent.",
