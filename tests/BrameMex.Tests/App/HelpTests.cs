@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BrameMex.Tests.App;
 
-/// <summary>Issue 9: What's new, updates in a plain run, and feedback through the stand-in server and the outbox.</summary>
+/// <summary>What's new, updates in a plain run, and feedback through the stand-in server and the outbox.</summary>
 [Collection("App")]
 public sealed class HelpTests
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BrameMex.Tests.App;
 
-/// <summary>Issue 7: the phone web remote, phones as screens, pad and MIDI gestures, and why the rest is off.</summary>
+/// <summary>The phone web remote, phones as screens, pad and MIDI gestures, and why the rest is off.</summary>
 [Collection("App")]
 public sealed class RemoteTests(RemoteTests.Running p) : IClassFixture<RemoteTests.Running>
 {

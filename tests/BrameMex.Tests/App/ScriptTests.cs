@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BrameMex.Tests.App;
 
-/// <summary>Issue 6: the program starts with its welcome script; the editor, preview, files, outputs and prompting work.</summary>
+/// <summary>The program starts with its welcome script; the editor, preview, files, outputs and prompting work.</summary>
 [Collection("App")]
 public sealed class ScriptTests(ScriptTests.Running p) : IClassFixture<ScriptTests.Running>
 {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BrameMex.Tests.App;
 
-/// <summary>Issue 8: the setup check, installing voice follow from the stand-in host, voice follow and the take check.</summary>
+/// <summary>The setup check, installing voice follow from the stand-in host, voice follow and the take check.</summary>
 [Collection("App")]
 public sealed class VoiceTests(VoiceTests.Running p) : IClassFixture<VoiceTests.Running>
 {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BrameMex.Tests.App;
 
-/// <summary>Issues 12, 13 and 14: the main window's menus and its close question, used with the mouse and keys (xdotool).</summary>
+/// <summary>The main window's menus and its close question, used with the mouse and keys (xdotool).</summary>
 [Collection("App")]
 public sealed class WindowTests
 {
